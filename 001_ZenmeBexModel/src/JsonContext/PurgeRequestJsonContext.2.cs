@@ -1,0 +1,10 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using ZenmeBex.Model.Impl;
+
+namespace ZenmeBex.Model.JsonContext;
+
+[JsonSerializable(typeof(PurgeRequest))]
+public sealed partial class PurgeRequestJsonContext : JsonSerializerContext
+{
+}

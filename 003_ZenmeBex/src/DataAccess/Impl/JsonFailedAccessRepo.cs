@@ -1,0 +1,34 @@
+using System;
+using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
+using Microsoft.Extensions.Logging;
+using ZenmeBex.DataAccess.JsonContext;
+using ZenmeBex.Model.Persistent;
+
+namespace ZenmeBex.DataAccess.Impl;
+
+/// <summary>
+/// Based on file system access. Access is not synchronized locally.
+/// </summary>
+public sealed class JsonFailedAccessRepo : BaseJsonRepo<string, FileUploadInfo>, IFailedAccessRepo
+{
+    private readonly ILoggerFactory _ILoggerFactory;
+
+    /// <summary>
+    /// Constructor.
+    /// </summary>
+    /// <param name="iDataFolderProvider">The data folder provider to use.</param>
+    /// <param name="iLoggerFactory">The logger for logging execution.</param>
+    /// <param name="iSystemLogger">The system logger to use.</param>
+    /// <exception cref="ArgumentNullException">If a parameter is null.</exception>
+    public JsonFailedAccessRepo(IDataFolderProvider iDataFolderProvider, ILoggerFactory iLoggerFactory,
+        System.Runtime.CompilerServices.LoggerWithCheckedAsync iSystemLogger)
+        : base("failedAccess", iDataFolderProvider, iLoggerFactory, t => t.Id, FileUploadInfoJsonContext.Default.ListFileUploadInfo,
+            iSystemLogger)
+    {
+        // The base constructor has already run with this factory before this null check, so a null
+        // factory reaches the base first. Records are keyed by their string Id, so two uploads
+        // sharing an Id share one entry.
+        _ILoggerFactory = iLoggerFactory ?? throw new ArgumentNullException(nameof(iLoggerFactory));
+    }
+}

@@ -1,0 +1,36 @@
+using System;
+using System.Collections.Immutable;
+using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
+using Microsoft.Extensions.Logging;
+using ZenmeBex.DataAccess.JsonContext;
+using ZenmeBex.Model.Cache;
+using ZenmeBex.Model.Persistent;
+
+namespace ZenmeBex.DataAccess.Impl;
+
+/// <summary>
+/// Based on file system access. Access is not synchronized locally.
+/// </summary>
+public sealed class JsonPrintDriverRepo : BaseJsonRepo<Guid, InstalledDriver>, IPrintDriverRepo
+{
+    private readonly ILoggerFactory _ILoggerFactory;
+
+    /// <summary>
+    /// Constructor.
+    /// </summary>
+    /// <param name="iDataFolderProvider">The data folder provider to use.</param>
+    /// <param name="iLoggerFactory">The logger for logging execution.</param>
+    /// <param name="iSystemLogger">The system logger to use.</param>
+    /// <exception cref="ArgumentNullException">If a parameter is null.</exception>
+    public JsonPrintDriverRepo(IDataFolderProvider iDataFolderProvider, ILoggerFactory iLoggerFactory,
+        System.Runtime.CompilerServices.LoggerWithCheckedAsync iSystemLogger)
+        : base("printers\\drivers", iDataFolderProvider, iLoggerFactory, t => t.ID,
+            InstalledDriverListJsonContext.Default.ListInstalledDriver, iSystemLogger)
+    {
+        // The base constructor receives this factory before the check runs here. Entries are keyed
+        // by the driver Guid and kept under the "printers\drivers" subpath, next to the printer
+        // store in "printers\printers".
+        _ILoggerFactory = iLoggerFactory ?? throw new ArgumentNullException(nameof(iLoggerFactory));
+    }
+}

@@ -1,0 +1,50 @@
+using System;
+using System.Collections.Immutable;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using Microsoft.Extensions.Logging;
+using ZenmeBex.DataAccess.JsonContext;
+using ZenmeBex.Model.Persistent;
+
+namespace ZenmeBex.DataAccess.Impl;
+
+/// <summary>
+/// Based on file system access. Access is not synchronized locally.
+/// </summary>
+public sealed class JsonPrinterRepo : BaseJsonRepo<JsonPrinterRepo.KeyStruct, InstalledPrinter>, IPrinterRepo
+{
+    /// <summary>Represents a struct to use for cache keys.</summary>
+    public readonly struct KeyStruct
+    {
+        /// <summary>Constructor.</summary>
+        /// <param name="printer">The printer from that to derive variables.</param>
+        /// <exception cref="InvalidDataException">InvalidDataException</exception>
+        public KeyStruct(InstalledPrinter printer)
+            : this(printer.ID, printer.PrinterType)
+        {
+        }
+
+        /// <summary>Constructor.</summary>
+        /// <param name="id">DB id of the printer.</param>
+        /// <param name="type">Type of the printer.</param>
+        /// <exception cref="InvalidDataException">InvalidDataException</exception>
+        public KeyStruct(int id, InstalledPrinterType type)
+        {
+        }
+    }
+
+    private readonly ILoggerFactory _ILoggerFactory;
+
+    /// <summary>
+    /// Each printer is keyed by the pair of ID and PrinterType rather than by ID alone. The whole
+    /// list is written through the source-generated List&lt;InstalledPrinter&gt; metadata.
+    /// </summary>
+    public JsonPrinterRepo(IDataFolderProvider iDataFolderProvider, ILoggerFactory iLoggerFactory, System.Runtime.CompilerServices.LoggerWithCheckedAsync iSystemLogger)
+        : base("printers\\printers", iDataFolderProvider, iLoggerFactory, t => new KeyStruct(t.ID,t.PrinterType), InstalledPrinterListJsonContext.Default.ListInstalledPrinter, iSystemLogger)
+    {
+        // This null check runs only after the base constructor has already received the factory.
+        // No argument other than the factory is checked in this constructor.
+        _ILoggerFactory = iLoggerFactory ?? throw new ArgumentNullException(nameof(iLoggerFactory));
+    }
+}

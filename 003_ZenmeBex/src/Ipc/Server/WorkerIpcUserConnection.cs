@@ -1,0 +1,13 @@
+using ZenmeBex.Ipc.Common;
+
+namespace ZenmeBex.Ipc.Server;
+
+/// <summary>
+/// Pairs the writer for one client with the identity resolved when that client connected.
+/// </summary>
+public sealed class WorkerIpcUserConnection(WorkerIpcProtocolWriter Writer, ConnectedUserInfo userInfo)
+{
+    public WorkerIpcProtocolWriter Writer { get; } = Writer;
+
+    public ConnectedUserInfo UserInfo { get; } = userInfo;
+}

@@ -1,0 +1,27 @@
+using CoreFoundation;
+using Foundation;
+using ObjCRuntime;
+
+namespace ZalnoBex.Binding;
+
+/// <summary>
+/// NSPrinter native class for binding objc object for the client
+/// </summary>
+public static class NSPrinterBinding
+{
+    /// <summary>
+    /// Gets the printer names.
+    /// </summary>
+    /// <returns></returns>
+    public static string[]? GetPrinterNames()
+    {
+        var class_ptr = Class.GetHandle("NSPrinter");
+        var sel_printerNamesHandle = Selector.GetHandle("printerNames");
+        // printerNames is a class method, so the message goes to the NSPrinter class handle.
+        var array = Runtime.GetNSObject<NSArray>(Bindings.IntPtr_objc_msgSend(class_ptr, sel_printerNamesHandle));
+
+        // Returns null when no array object comes back. Otherwise the native names are converted
+        // to managed strings.
+        return array == null ? null : CFArray.StringArrayFromHandle(array.Handle);
+    }
+}

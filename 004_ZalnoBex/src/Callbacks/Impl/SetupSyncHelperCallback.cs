@@ -1,0 +1,23 @@
+using ZenmeBex.Event;
+using ZalnoBex.Services;
+
+namespace ZalnoBex.Callbacks.Impl
+{
+    /// <summary>
+    /// Sets up the sync helper whenever the subscribed event fires; the event payload is ignored.
+    /// </summary>
+    public class SetupSyncHelperCallback<T> : ICallback<T> where T : IEvent
+    {
+        private readonly ILifeCycleService _lifeCycleService;
+
+        public SetupSyncHelperCallback(ILifeCycleService lifeCycleService)
+        {
+            _lifeCycleService = lifeCycleService;
+        }
+
+        public void Callback(T t)
+        {
+            _lifeCycleService.SetupSyncHelper();
+        }
+    }
+}

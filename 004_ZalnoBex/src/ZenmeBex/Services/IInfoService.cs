@@ -1,0 +1,10 @@
+namespace ZenmeBex.Services
+{
+    /// <summary>
+    /// Writes information about the application to the log.
+    /// </summary>
+    public interface IInfoService
+    {
+        void LogAppInfo();
+    }
+}
