@@ -1,0 +1,6 @@
+namespace ZenmeBex.Model;
+
+public interface IForceEvent
+{
+	string Name { get; set; }
+}

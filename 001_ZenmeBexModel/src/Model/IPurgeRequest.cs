@@ -1,0 +1,6 @@
+namespace ZenmeBex.Model;
+
+public interface IPurgeRequest
+{
+	string? PurgeTicketPath { get; set; }
+}

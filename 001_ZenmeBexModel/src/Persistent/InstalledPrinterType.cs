@@ -1,0 +1,7 @@
+namespace ZenmeBex.Model.Persistent;
+
+public enum InstalledPrinterType
+{
+	VirtualSpooler,
+	NetworkDevice,
+}

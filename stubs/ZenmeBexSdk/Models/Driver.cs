@@ -1,0 +1,10 @@
+// Stand-in for the maker's SDK: a printer driver as the cloud lists it.
+namespace ZenmeBex.Sdk.Models;
+
+public class Driver
+{
+    public Guid Id { get; set; }
+    public string Name { get; set; } = "";
+    public string DisplayName { get; set; } = "";
+    public string? InfFileName { get; set; }
+}
