@@ -30,8 +30,8 @@ public sealed class InstalledPrinterLocalInfo
 		string? portName,
 		string nameInOs,
 		InstalledPrinterType type,
-		bool isConfigured,
-		string? configuredSettingsId)
+		bool isConfigured = false,
+		string? configuredSettingsId = null)
 	{
 		DriverId = driverId;
 		DriverName = driverName;

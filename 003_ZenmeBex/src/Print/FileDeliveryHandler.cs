@@ -64,7 +64,7 @@ public class FileDeliveryHandler : IFileDeliveryHandler
     {
         // A separate authenticated client sends the print response; it is disposed once the
         // response is sent.
-        using var spoolerClient = new TelvizoCaptureClient(CredentialManager.BaseUri);
+        using var spoolerClient = new OptimiCaptureClient(CredentialManager.BaseUri);
 
         spoolerClient.AuthenticationProvider = new AuthenticationProvider(spoolerClient);
 

@@ -67,7 +67,7 @@ public sealed class CloudServerAccountingHelper : IAccountingHelper
         var appContextInfo = _contextSupplier.GetAppContext();
 
         // A new client is made per call and disposed after the upload.
-        using var client = new VeldeTroClient(appContextInfo.BaseUri, null);
+        using var client = new OptimiCaptureClient(appContextInfo.BaseUri, null);
         client.AuthenticationProvider = new AuthenticationProvider(client);
         await client.Accounting.UploadAccountingEntry(accountingRequest).ConfigureAwait(false);
     }

@@ -126,12 +126,12 @@ internal class IppHelper
             "requesting-user-name", task.UserName);
 
         //task info
-        if (task.Sides != PrintSide.NoSideSetup && task.Vendor != PrinterVendor.Kyocera)
+        if (task.Sides != SidesOption.NotSelected && task.Vendor != PrinterVendor.Kyocera)
             ipp.AddAttribute(IppAttributeGroup.Job, IppAttributeSyntax.Keyword, "sides", task.Sides.ToIpp());
         if (task.Copies > 0)
             ipp.AddAttribute(IppAttributeGroup.Job, IppAttributeSyntax.Integer, @"copies",
                 $@"{task.Copies}");
-        if (task.Color != ColorMode.NoColorSetup)
+        if (task.Color != ColorOption.NotSelected)
             ipp.AddAttribute(IppAttributeGroup.Job, IppAttributeSyntax.Keyword, @"print-color-mode",
                 task.Color.ToIpp());
 

@@ -8,7 +8,7 @@ public enum Scope
     VirtualPrinter,
 }
 
-public static class ScopeExtensions
+public static class ScopeHelper
 {
     public static string ToMessage(this Scope scope) => scope switch
     {

@@ -7,4 +7,8 @@ public class Driver
     public string Name { get; set; } = "";
     public string DisplayName { get; set; } = "";
     public string? InfFileName { get; set; }
+    public string? DownloadUrl { get; set; }
+    public string? SettingsUrl { get; set; }
+    public string? SettingsId { get; set; }
+    public string? SettingsFileName { get; set; }
 }

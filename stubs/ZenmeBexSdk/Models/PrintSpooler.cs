@@ -12,5 +12,6 @@ public class PrintSpooler
     public string? Address { get; set; }
     public string? Directory { get; set; }
     public bool SetAsDefault { get; set; }
-    public Driver Driver { get; set; } = new();
+    public bool IsDriverless { get; set; }
+    public Driver? Driver { get; set; }
 }

@@ -3,7 +3,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization.Metadata;
 using Microsoft.Extensions.Logging;
 using ZenmeBex.DataAccess.JsonContext;
-using ZenmeBex.Model.Persistent;
+using ZenmeBex.PrinterManagement;
 
 namespace ZenmeBex.DataAccess.Impl;
 
@@ -22,13 +22,13 @@ public sealed class JsonFailedAccessRepo : BaseJsonRepo<string, FileUploadInfo>,
     /// <param name="iSystemLogger">The system logger to use.</param>
     /// <exception cref="ArgumentNullException">If a parameter is null.</exception>
     public JsonFailedAccessRepo(IDataFolderProvider iDataFolderProvider, ILoggerFactory iLoggerFactory,
-        System.Runtime.CompilerServices.LoggerWithCheckedAsync iSystemLogger)
-        : base("failedAccess", iDataFolderProvider, iLoggerFactory, t => t.Id, FileUploadInfoJsonContext.Default.ListFileUploadInfo,
+        ILogger<JsonFailedAccessRepo> iSystemLogger)
+        : base("failedAccess", iDataFolderProvider, iLoggerFactory, t => t.InputFilePath, FileUploadInfoJsonContext.Default.ListFileUploadInfo,
             iSystemLogger)
     {
         // The base constructor has already run with this factory before this null check, so a null
-        // factory reaches the base first. Records are keyed by their string Id, so two uploads
-        // sharing an Id share one entry.
+        // factory reaches the base first. Records are keyed by their input file path, so two
+        // uploads of one file share one entry.
         _ILoggerFactory = iLoggerFactory ?? throw new ArgumentNullException(nameof(iLoggerFactory));
     }
 }

@@ -3,7 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.Json.Serialization.Metadata;
-using ZenmeBex.Model.Persistent;
+using ZenmeBex.PrinterManagement;
 
 namespace ZenmeBex.DataAccess.JsonContext;
 

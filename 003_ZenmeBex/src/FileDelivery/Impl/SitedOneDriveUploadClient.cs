@@ -12,7 +12,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using ZenmeBex.Model;
 using ZenmeBex.Model.Destinations.OneDrive;
-using ZenmeBex.Model.Persistent;
+using ZenmeBex.PrinterManagement;
 using ZenmeBex.Sdk.Models;
 using Microsoft.Extensions.Logging;
 

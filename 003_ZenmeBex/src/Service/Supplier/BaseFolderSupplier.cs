@@ -2,7 +2,7 @@ using System.IO;
 
 namespace ZenmeBex.Service.Supplier;
 
-public sealed class BaseFolderSupplier : IFolderSupplier
+public class BaseFolderSupplier : IFolderSupplier
 {
     public const string RootDir                 = "/etc/ZenmeBex/PrinterDriverService";
     public const string RootTransientDir        = RootDir + "/transient";
@@ -23,7 +23,7 @@ public sealed class BaseFolderSupplier : IFolderSupplier
     /// <summary>
     /// CreateDirectory also builds any missing parent folders.
     /// </summary>
-    private static string Ensure(string folder)
+    protected static string Ensure(string folder)
     {
         if (!Directory.Exists(folder))
         {

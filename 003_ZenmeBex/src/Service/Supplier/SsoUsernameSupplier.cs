@@ -11,7 +11,7 @@ public class SsoUsernameSupplier(ILogger<SsoUsernameSupplier> logger) : ISsoUser
     public async Task<string?> GetCurrentUsernameAsync()
     {
         // The client is created and disposed on every call, so nothing is cached between lookups.
-        using var client = new VeldeTroClient(CredentialManager.BaseUri);
+        using var client = new OptimiCaptureClient(CredentialManager.BaseUri);
 
         client.AuthenticationProvider = new AuthenticationProvider(client);
 

@@ -74,7 +74,7 @@ public class SettingsService : ISettingsService
 		IList<ScanWorkflow>? result = null;
 		try
 		{
-			using var client = new VeldeTroClient(CredentialManager.BaseUri, null);
+			using var client = new OptimiCaptureClient(CredentialManager.BaseUri, null);
 			client.AuthenticationProvider = new AuthenticationProvider(client);
 			var pw = _settingsViewModel.WorkflowPassword;
 			result = await client.ScanWorkflows.ListAsync(pw);

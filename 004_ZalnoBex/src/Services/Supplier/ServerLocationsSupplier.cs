@@ -14,7 +14,7 @@ public class ServerLocationsSupplier : IServerLocationsSupplier
 	/// </summary>
 	public async Task<List<ServerLocation>> GetServerLocations()
 	{
-		using var client = new VeldeTroClient(baseUri: null, authenticationProvider: null);
+		using var client = new OptimiCaptureClient(baseUri: null, authenticationProvider: null);
 		return await client.Regions.ListAsync();
 	}
 }

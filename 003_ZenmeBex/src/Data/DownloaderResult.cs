@@ -1,0 +1,4 @@
+namespace ZenmeBex.Data;
+
+/// <summary>The path of a downloaded file.</summary>
+public sealed record DownloaderResult(string Path);
