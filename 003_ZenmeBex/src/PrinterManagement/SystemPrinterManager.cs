@@ -146,7 +146,7 @@ public sealed class SystemPrinterManager : ISystemPrinterManager
             if (spooler.IsDriverless)
             {
                 // Driverless printers are served over the IPP queue endpoint.
-                var printerUri = $"https://{_options.BindAddress}:{_options.IppPort}/ipp/print/{spooler.Id}";
+                var printerUri = $"ipps://{_options.BindAddress}:{_options.IppPort}/ipp/print/{spooler.Id}";
                 // A null path means the queue is installed with the generic model.
                 var ppdPath = await TryGenerateAirPrintPpdAsync(printerUri, spooler.Id, cancellationToken).ConfigureAwait(false);
                 try

@@ -41,6 +41,7 @@ public class SitedOneDriveUploadClient: IUploadClient {
         _logger = logger;
         _token = token;
         _httpClient = httpClientFactory.CreateClient();
+        _httpClient.BaseAddress = _oneDriveUri;
     }
 
     public void Dispose() {
