@@ -21,4 +21,17 @@ public sealed class PrinterDriverUploadResponse : IJsonSerializable<PrinterDrive
 		IsSuccess = isSuccess;
 		Message = message;
 	}
+
+	public static PrinterDriverUploadResponse Success() => new(true, null);
+
+	public static PrinterDriverUploadResponse Error(string message) => new(false, message);
+
+	/// <summary>
+	/// True for a failed upload, with its message (a general one when the worker gave none).
+	/// </summary>
+	public bool HasErrorMessage([System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out string? errorMessage)
+	{
+		errorMessage = IsSuccess ? null : Message ?? "Driver upload failed";
+		return errorMessage is not null;
+	}
 }

@@ -8,6 +8,11 @@ public sealed class InstalledPrinter
 	public required InstalledPrinterServerInfo ServerInfo { get; set; }
 	public required InstalledPrinterLocalInfo LocalInfo { get; set; }
 
+	/// <summary>
+	/// Host name of the cloud that the printer comes from.
+	/// </summary>
+	public string? CloudHostname { get; set; }
+
 	public InstalledPrinter()
 	{
 	}
@@ -17,6 +22,13 @@ public sealed class InstalledPrinter
 	{
 		ServerInfo = serverInfo;
 		LocalInfo = localInfo;
+	}
+
+	[SetsRequiredMembers]
+	public InstalledPrinter(string cloudHostname, InstalledPrinterServerInfo serverInfo, InstalledPrinterLocalInfo localInfo)
+		: this(serverInfo, localInfo)
+	{
+		CloudHostname = cloudHostname;
 	}
 
 	[SetsRequiredMembers]

@@ -46,6 +46,8 @@ public interface IDriverInstallSession
 
     void SaveDriver(InstalledDriver driver);
 
+    void DeleteDriver(InstalledDriver driver);
+
     Task FinishSessionAsync();
 }
 

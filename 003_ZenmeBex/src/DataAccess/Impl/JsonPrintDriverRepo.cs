@@ -42,6 +42,8 @@ public sealed class JsonPrintDriverRepo : BaseJsonRepo<Guid, InstalledDriver>, I
 
         public void SaveDriver(InstalledDriver driver) => session.Save(driver);
 
+        public void DeleteDriver(InstalledDriver driver) => session.Delete(driver);
+
         public Task FinishSessionAsync() => session.FinishSessionAsync();
     }
 }

@@ -6,15 +6,28 @@ using ZenmeBex.Sdk.Models;
 namespace ZenmeBex.Helper.Accounting;
 
 /// <summary>How a job prints: copies, colour forced off, both sides.</summary>
-public readonly struct DocumentAnalyzerOptions
+public readonly struct DocumentAnalyzerOptions(int copies, bool forceGrayscale, bool isDuplex)
 {
-    public static DocumentAnalyzerOptions Default => new() { Copies = 1 };
+    public static DocumentAnalyzerOptions Default => new(1, false, false);
 
-    public int Copies { get; init; }
+    public int Copies { get; } = copies;
 
-    public bool ForceGrayscale { get; init; }
+    public bool ForceGrayscale { get; } = forceGrayscale;
 
-    public bool IsDuplex { get; init; }
+    public bool IsDuplex { get; } = isDuplex;
+}
+
+/// <summary>The analyzer may not run: its licence was not accepted.</summary>
+public sealed class DocumentAnalyzerNotAuthorizedException() : Exception("The document analyzer is not authorized")
+{
+}
+
+/// <summary>The document is in a format that the analyzer can't read.</summary>
+public sealed class DocumentFormatNotSupportedException(string message) : Exception(message)
+{
+    public DocumentFormatNotSupportedException() : this("The document format is not supported")
+    {
+    }
 }
 
 /// <summary>Sheets and pages of a job, split into normal and large pages.</summary>

@@ -28,7 +28,7 @@ internal class ServiceAppFolderSupplier : IAppFolderSupplier
     /// </summary>
     public string DirectPrintCachePath => throw new NotImplementedException();
     public string ClientLogsPath => throw new NotImplementedException();
-    public string DataDirectory => throw new NotImplementedException();
+    public string DataDirectory => Ensure(Persistence);
     public string CacheDirectory => throw new NotImplementedException();
     public string SettingsDirectory => throw new NotImplementedException();
 

@@ -88,6 +88,7 @@ internal sealed partial class WorkerIpcServerMessageHandler : IWorkerIpcServerMe
             IpcMessageType.CommitPrinterSync => _printerQueue.EnqueueAsync(async ct => WorkerIpcServerResponse.JsonResponse(await HandleCommitPrinterSyncAsync(user, message, ct), WorkerIpcJsonContext.Default.PrinterSyncAck), cancellationToken),
             IpcMessageType.RemovePrinter => _printerQueue.EnqueueAsync(async ct => WorkerIpcServerResponse.JsonResponse(await HandleUninstallPrinterAsync(message, ct), WorkerIpcJsonContext.Default.PrinterUninstallResult), cancellationToken),
             IpcMessageType.AnalyzeDocument => HandleAnalyzeDocumentMessageAsync(message, cancellationToken),
+            IpcMessageType.PruneDrivers => _driverQueue.EnqueueAsync(async ct => WorkerIpcServerResponse.JsonResponse(await HandlePruneDriversAsync(ct), WorkerIpcJsonContext.Default.PrinterSyncAck), cancellationToken),
             _ => ValueTask.FromResult(WorkerIpcServerResponse.UnsupportedMessageType())
         };
     }
@@ -318,6 +319,10 @@ internal sealed partial class WorkerIpcServerMessageHandler : IWorkerIpcServerMe
 
             await _driverInstaller.Install(printerDriver, cancellationToken);
 
+            var driverSession = await _driverRepo.BeginBulkOperationAsync();
+            driverSession.SaveDriver(new InstalledDriver(printerDriver));
+            await driverSession.FinishSessionAsync();
+
             LogDriverInstalledSuccessfully(printerDriver.DisplayName, printerDriver.Id);
 
             return PrinterDriverUploadResponse.Success();
@@ -327,6 +332,33 @@ internal sealed partial class WorkerIpcServerMessageHandler : IWorkerIpcServerMe
             _logger.LogError(ex, "Failed to install print driver '{DriverName}' ({DriverId})",
                 printerDriver.DisplayName, printerDriver.Id);
             return PrinterDriverUploadResponse.Error(ex.Message);
+        }
+    }
+
+    /// <summary>
+    /// Forgets the recorded drivers that the system no longer has, so that the next sync installs
+    /// them again; nothing is pruned where the system can't list its drivers.
+    /// </summary>
+    private async Task<PrinterSyncAck> HandlePruneDriversAsync(CancellationToken cancellationToken)
+    {
+        try
+        {
+            var systemDrivers = await _printerManagerFactory.Create(string.Empty).ListInstalledDriverNamesAsync(cancellationToken);
+            if (systemDrivers is null)
+            {
+                return PrinterSyncAck.Ok;
+            }
+
+            var session = await _driverRepo.BeginBulkOperationAsync();
+            var pruned = (await _driverRepo.ListAllAsync()).Where(d => !systemDrivers.Contains(d.Name)).ToList();
+            pruned.ForEach(session.DeleteDriver);
+            await session.FinishSessionAsync();
+            return new PrinterSyncAck { Success = true, PrunedDrivers = [.. pruned.Select(d => d.DisplayName)] };
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _logger.LogError(ex, "Failed to prune the installed drivers");
+            return PrinterSyncAck.Error(ex.Message);
         }
     }
 

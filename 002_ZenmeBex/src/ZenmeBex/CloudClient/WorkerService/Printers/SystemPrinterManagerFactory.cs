@@ -17,23 +17,30 @@ internal sealed class SystemPrinterManagerFactory : ISystemPrinterManagerFactory
     private readonly ILoggerFactory _loggerFactory;
     private readonly IDownloader _downloader;
     private readonly IOptions<PrintServerOptions> _options;
+    private readonly IFolderSupplier _folderSupplier;
+    private readonly IAppFolderSupplier _appFolderSupplier;
+    private readonly PpdDefaultsProvider _defaultsProvider;
 
     public SystemPrinterManagerFactory(
         ILoggerFactory loggerFactory,
         IDownloader downloader,
-        IOptions<PrintServerOptions> options)
+        IOptions<PrintServerOptions> options,
+        IFolderSupplier folderSupplier,
+        IAppFolderSupplier appFolderSupplier,
+        PpdDefaultsProvider defaultsProvider)
     {
         _loggerFactory = loggerFactory;
         _downloader = downloader;
         _options = options;
+        _folderSupplier = folderSupplier;
+        _appFolderSupplier = appFolderSupplier;
+        _defaultsProvider = defaultsProvider;
     }
 
     public ISystemPrinterManager Create(string cloudHostname)
     {
         var logger = _loggerFactory.CreateLogger<SystemPrinterManager>();
-        // Each manager gets its own app context for this host. The factory keeps no state per
-        // connection.
-        var appContextSupplier = new WorkerIpcAppContextSupplier(cloudHostname);
-        return new SystemPrinterManager(logger, _options, _downloader, appContextSupplier);
+        // The factory keeps no state per connection.
+        return new SystemPrinterManager(logger, _options, _downloader, _folderSupplier, _appFolderSupplier, _defaultsProvider);
     }
 }

@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using Microsoft.Extensions.Options;
-using MetroLog;
 using ZenmeBex.CloudClient.WorkerService.ConfigSections;
 using ZenmeBex.Helper;
 using ZenmeBex.Sdk.Models;
@@ -34,7 +33,7 @@ internal class WindowsPrinterDriverInstaller : IPrinterDriverInstaller
     }
 
 
-    public async Task Install(Driver printerDriver)
+    public async Task Install(Driver printerDriver, CancellationToken cancellationToken = default)
     {
         // fail if no inf file is specified
         var infFileName = printerDriver.InfFileName;
@@ -46,7 +45,7 @@ internal class WindowsPrinterDriverInstaller : IPrinterDriverInstaller
         // download file
         var downloadFileName = $"{DateTime.Now:yyMMdd'-'HHmmss}_{printerDriver.Id}.zip";
         var downloadResult =
-            await _downloader.DownloadFileAsync(new Uri(printerDriver.DownloadUrl), downloadFileName);
+            await _downloader.DownloadFileAsync(new Uri(printerDriver.DownloadUrl), downloadFileName, cancellationToken: cancellationToken);
         var downloadFile = downloadResult.Path;
 
         // extract zip file to download folder

@@ -1,0 +1,9 @@
+namespace ZenmeBex.Ipc.Models;
+
+public enum ServiceDocumentAnalyzerStatus
+{
+    Success,
+    NotAuthorized,
+    GenericError,
+    UnsupportedFormat,
+}
