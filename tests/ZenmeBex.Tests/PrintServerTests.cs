@@ -40,30 +40,36 @@ public class PrintServerTests
     private static readonly IOptions<PrintServerOptions> Options =
         Microsoft.Extensions.Options.Options.Create(new PrintServerOptions { BindAddress = "127.0.0.1", LpdPort = 5516, IppPort = 8632 });
 
-    internal static string WritePdf(string directory)
+    /// <summary>A PDF with one page per (width, height, content stream) in points, Helvetica as /F1.</summary>
+    internal static string WritePdf(string directory, params (int Width, int Height, string Content)[] pages)
     {
-        const string content = "BT /F1 24 Tf 72 720 Td (Hello) Tj ET";
-        string[] objects =
-        [
+        if (pages.Length == 0)
+            pages = [(595, 842, "BT /F1 24 Tf 72 720 Td (Hello) Tj ET")];
+        var objects = new List<string>
+        {
             "<< /Type /Catalog /Pages 2 0 R >>",
-            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>",
-            $"<< /Length {content.Length} >>\nstream\n{content}\nendstream",
+            $"<< /Type /Pages /Kids [{string.Join(" ", pages.Select((_, i) => $"{4 + 2 * i} 0 R"))}] /Count {pages.Length} >>",
             "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
-        ];
+        };
+        for (var i = 0; i < pages.Length; i++)
+        {
+            objects.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {pages[i].Width} {pages[i].Height}] /Contents {5 + 2 * i} 0 R /Resources << /Font << /F1 3 0 R >> >> >>");
+            objects.Add($"<< /Length {pages[i].Content.Length} >>\nstream\n{pages[i].Content}\nendstream");
+        }
+
         var pdf = new StringBuilder("%PDF-1.4\n");
         var offsets = new List<int>();
-        for (var i = 0; i < objects.Length; i++)
+        for (var i = 0; i < objects.Count; i++)
         {
             offsets.Add(pdf.Length);
             pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
         }
 
         var xref = pdf.Length;
-        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
+        pdf.Append($"xref\n0 {objects.Count + 1}\n0000000000 65535 f \n");
         offsets.ForEach(o => pdf.Append($"{o:D10} 00000 n \n"));
-        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        var path = Path.Join(directory, "report.pdf");
+        pdf.Append($"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        var path = Path.Join(directory, $"report-{Guid.NewGuid():N}.pdf");
         File.WriteAllText(path, pdf.ToString());
         return path;
     }

@@ -21,6 +21,9 @@ public sealed class WorkerFixture : IAsyncLifetime
 {
     private readonly StringBuilder _output = new();
     private Process? _process;
+    private Process? _cloud;
+
+    public const string CloudUrl = "http://127.0.0.1:5599";
 
     public string DriverStore { get; } = Directory.CreateTempSubdirectory("driver-store-").FullName;
 
@@ -48,6 +51,10 @@ public sealed class WorkerFixture : IAsyncLifetime
                 ["PATH"] = Path.GetFullPath(Path.Join(AppContext.BaseDirectory, "../../../../../stubs/DriverStore")) + ":" + Environment.GetEnvironmentVariable("PATH"),
             },
         };
+        _cloud = Process.Start(new ProcessStartInfo("dotnet", ["CloudServer.dll", "--urls", CloudUrl])
+        {
+            WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true,
+        })!;
         _process = Process.Start(startInfo)!;
         _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
         _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
@@ -62,6 +69,8 @@ public sealed class WorkerFixture : IAsyncLifetime
     {
         _process?.Kill(entireProcessTree: true);
         _process?.WaitForExit();
+        _cloud?.Kill(entireProcessTree: true);
+        _cloud?.WaitForExit();
         return Task.CompletedTask;
     }
 
