@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using ZenmeBex.Ipp;
 using ZenmeBex.Print.Ipp.Protocol;
@@ -55,7 +54,6 @@ public sealed class IppServer(IppServerConfiguration configuration, IIppPrinterC
         Directory.CreateDirectory(configuration.JobsFolder);
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
-        builder.Services.AddSingleton(loggerFactory);
         var certificate = CreateCertificate();
         builder.WebHost.ConfigureKestrel(kestrel =>
             kestrel.Listen(IPAddress.Parse(configuration.Ip), configuration.Port, listen => listen.UseHttps(certificate)));
