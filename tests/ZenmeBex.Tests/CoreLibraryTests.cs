@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using ZenmeBex.DataAccess.Impl;
@@ -84,5 +85,44 @@ public class CoreLibraryTests
         Assert.Equal("P", (await printerRepo.GetAsync(7))!.ServerInfo.Name);
         var driverSession = await new JsonPrintDriverRepo(folders, NullLoggerFactory.Instance, NullLogger<JsonPrintDriverRepo>.Instance).BeginBulkOperationAsync();
         Assert.True(driverSession.IsDriverInstalled(spooler.Driver.Id));
+    }
+
+    [Fact]
+    public async Task DownloadResumesWhereABrokenTransferStopped()
+    {
+        var content = "0123456789"u8.ToArray();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add("http://127.0.0.1:5598/");
+        listener.Start();
+        var ranges = new List<string?>();
+        var server = Task.Run(async () =>
+        {
+            for (var request = 0; request < 2; request++)
+            {
+                var context = await listener.GetContextAsync();
+                ranges.Add(context.Request.Headers["Range"]);
+                if (request == 0)
+                {
+                    // The first transfer breaks off after half of the file.
+                    context.Response.ContentLength64 = content.Length;
+                    await context.Response.OutputStream.WriteAsync(content.AsMemory(0, 5));
+                    await context.Response.OutputStream.FlushAsync();
+                    context.Response.Abort();
+                }
+                else
+                {
+                    context.Response.StatusCode = 206;
+                    await context.Response.OutputStream.WriteAsync(content.AsMemory(5));
+                    context.Response.Close();
+                }
+            }
+        });
+        var downloader = new DownloaderWithRetry(new HttpClient(), new BaseFolderSupplier(), NullLogger<DownloaderWithRetry>.Instance);
+
+        var result = await downloader.DownloadFileAsync(new Uri("http://127.0.0.1:5598/driver.zip"), $"resume-{Guid.NewGuid():N}.zip");
+
+        await server;
+        Assert.Equal(content, await File.ReadAllBytesAsync(result.Path));
+        Assert.Equal([null, "bytes=5-"], ranges);
     }
 }
