@@ -148,7 +148,7 @@ public class BaseLpd
         job.Size = new FileInfo(dataFile).Length;
         job.Name = job.ControlFile.ControlFileCommands.JobName ?? Path.GetFileName(dataFile);
 
-        var queue = Queues.getInstance().Find(queueName);
+        var queue = Queues.getInstance().DefaultQueue;
         if (queue is null)
         {
             _log.LogWarning("No print queue takes jobs for {Queue}", queueName);

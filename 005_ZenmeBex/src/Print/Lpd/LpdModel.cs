@@ -94,19 +94,14 @@ namespace ZenmeBex.Print.Lpd.Queue
         public void Add(PrintJob job) => Jobs.Add(job);
     }
 
-    /// <summary>The process-wide queues; jobs for a queue name that is not registered go to the default one.</summary>
+    /// <summary>The process-wide queues: every received job goes to the default one.</summary>
     public class Queues
     {
         private static readonly Queues Instance = new();
-        private readonly ConcurrentDictionary<string, PrintQueue> _queues = new();
 
         public static Queues getInstance() => Instance;
 
         public PrintQueue? DefaultQueue { get; set; }
-
-        public void Add(PrintQueue queue) => _queues[queue.Name] = queue;
-
-        public PrintQueue? Find(string name) => _queues.TryGetValue(name, out var queue) ? queue : DefaultQueue;
     }
 
     /// <summary>Hands the jobs of one queue to its handler, one at a time, until stopped.</summary>
