@@ -1,6 +1,6 @@
-using System.Text.Json;
 using System.Text.Json.Serialization.Metadata;
 using Microsoft.Extensions.Logging;
+using ZenmeBex.Service.Impl;
 
 namespace ZenmeBex.DataAccess;
 
@@ -23,14 +23,10 @@ public abstract class BaseJsonRepo<TKey, T> where TKey : notnull
         _logger = systemLogger;
     }
 
-    public async Task<List<T>> ListAllAsync()
-    {
-        if (!File.Exists(_filePath))
-            return new List<T>();
+    private readonly FileSerializer _serializer = new();
 
-        await using var stream = File.OpenRead(_filePath);
-        return await JsonSerializer.DeserializeAsync(stream, _typeInfo).ConfigureAwait(false) ?? new List<T>();
-    }
+    public Task<List<T>> ListAllAsync()
+        => Task.FromResult(File.Exists(_filePath) ? _serializer.DeserializeFromFile(_filePath, _typeInfo) ?? [] : new List<T>());
 
     protected async Task<Session> BeginSessionAsync()
     {
@@ -40,17 +36,12 @@ public abstract class BaseJsonRepo<TKey, T> where TKey : notnull
         return new Session(this, entries);
     }
 
-    private async Task SaveAsync(List<T> entries)
+    private Task SaveAsync(List<T> entries)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
-        var tempFile = _filePath + ".tmp";
-        await using (var stream = File.Create(tempFile))
-        {
-            await JsonSerializer.SerializeAsync(stream, entries, _typeInfo).ConfigureAwait(false);
-        }
-
-        File.Move(tempFile, _filePath, true);
+        _serializer.SerializeToFile(_filePath, entries, _typeInfo);
         _logger.LogDebug("Saved {Count} entries to {FilePath}", entries.Count, _filePath);
+        return Task.CompletedTask;
     }
 
     /// <summary>
