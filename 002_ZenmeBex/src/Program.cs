@@ -46,7 +46,6 @@ services.AddSingleton<IWorkerIpcServerMessageHandler, WorkerIpcServerMessageHand
 services.AddTransient<IWorkerIpcServerFactory, WorkerIpcServerFactory>();
 services.AddTransient<IWorkerIpcProtocolFactory, WorkerIpcProtocolFactory>();
 services.AddSingleton<WorkerIpcUserConnections>();
-services.AddHostedService<WorkerIpcHostedService>();
 
 services.AddTransient<IFileAccessRightsHelper, FileAccessRightsHelper>();
 services.AddSingleton<IPrintQueueManager, TerminalServerPrintQueue>();
@@ -55,5 +54,8 @@ services.AddSingleton<ILpdService, LpdService>();
 services.ConfigureIppServer();
 services.AddSingleton<IPrintServer, CompositePrintServer>();
 services.AddHostedService<PrintServerHostedService>();
+// Started after the print server: CUPS asks the IPP server for a driverless queue's model as soon as
+// the queue is added, and keeps a raw queue if nothing answers yet.
+services.AddHostedService<WorkerIpcHostedService>();
 
 builder.Build().Run();

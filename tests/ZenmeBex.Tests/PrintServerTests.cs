@@ -107,6 +107,7 @@ public class PrintServerTests
             Assert.Equal("root", job.JobOwner);
             Assert.EndsWith(".pdf", job.TargetFileName);
             Assert.StartsWith("%PDF", File.ReadAllText(job.InputFilePath));
+            Assert.Equal([job.InputFilePath], Directory.GetFiles(folders.LpdPath));
         }
         finally
         {
@@ -130,6 +131,11 @@ public class PrintServerTests
         try
         {
             Assert.True(installed.IsSuccess, installed.ErrorMessage);
+            // CUPS builds the driverless model from the server's attributes in the background; a raw queue has no PPD.
+            var ppd = $"/etc/cups/ppd/{installed.Printer!.NameInOs}.ppd";
+            for (var i = 0; i < 100 && !File.Exists(ppd); i++)
+                await Task.Delay(100);
+            Assert.True(File.Exists(ppd), "CUPS made no driverless model");
             Lp(installed.Printer!.NameInOs, WritePdf(folders.Root), "Lab results");
 
             Assert.True(queue.Jobs.TryTake(out var job, TimeSpan.FromSeconds(60)), "no job arrived");

@@ -71,6 +71,8 @@ public class WorkerJobTests(WorkerFixture worker)
             CloudHostname = "cloud.test", PrinterType = InstalledPrinterType.VirtualSpooler, Spooler = spooler,
         }, default);
         Assert.True(installed.IsSuccess(out var localInfo), installed.ErrorMessage);
+        var jobs = Path.Join(AppContext.BaseDirectory, "C:/ProgramData/ZenmeBex/ZalnoBex/transient/lpd-jobs");
+        var before = Directory.GetFiles(jobs);
         try
         {
             PrintServerTests.Lp(localInfo.NameInOs, PrintServerTests.WritePdf(new TestFolders().Root), "Session report");
@@ -79,6 +81,7 @@ public class WorkerJobTests(WorkerFixture worker)
             while (!worker.Output.Contains("Job Session report not handed to root") && watch.Elapsed < TimeSpan.FromSeconds(60))
                 await Task.Delay(200);
             Assert.Contains("Job Session report not handed to root", worker.Output);
+            Assert.Empty(Directory.GetFiles(jobs).Except(before));
         }
         finally
         {

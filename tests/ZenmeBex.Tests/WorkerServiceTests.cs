@@ -35,7 +35,8 @@ public sealed class WorkerFixture : IAsyncLifetime
     public async Task InitializeAsync()
     {
         var socket = WorkerIpcConfiguration.GetSocketPath(new BaseFolderSupplier());
-        File.Delete(socket);
+        if (File.Exists(socket))
+            File.Delete(socket);
         var startInfo = new ProcessStartInfo("dotnet", ["ZenmeBex.WorkerService.dll"])
         {
             WorkingDirectory = AppContext.BaseDirectory,
@@ -44,7 +45,7 @@ public sealed class WorkerFixture : IAsyncLifetime
             Environment =
             {
                 ["General__IsTerminalServer"] = "true",
-                ["General__ManagePrinters"] = "true",
+                ["General__ManagePrinters"] = "false",
                 ["PrintServer__LpdPort"] = "5517",
                 ["PrintServer__IppPort"] = "8633",
                 ["ZENMEBEX_DRIVER_STORE"] = DriverStore,
@@ -63,6 +64,9 @@ public sealed class WorkerFixture : IAsyncLifetime
         for (var i = 0; i < 300 && !File.Exists(socket); i++)
             await Task.Delay(100);
         Assert.True(File.Exists(socket), Output);
+        // The worker takes requests once its print server listens, as CUPS asks at once for a driverless queue's model.
+        using var ipp = new System.Net.Sockets.TcpClient();
+        await ipp.ConnectAsync("127.0.0.1", 8633);
     }
 
     public Task DisposeAsync()
@@ -146,6 +150,30 @@ public class WorkerServiceTests(WorkerFixture worker)
 
         Assert.True(removed.IsSuccess, removed.ErrorMessage);
         Assert.DoesNotContain(localInfo.NameInOs, Lpstat());
+    }
+
+    [Fact]
+    public async Task RequestThatFailsOnACorruptDataFileIsAnsweredWithTheFailure()
+    {
+        var drivers = Path.Join(AppContext.BaseDirectory, "C:/ProgramData/ZenmeBex/ZalnoBex/persistence/printers/drivers.json");
+        var kept = File.Exists(drivers) ? File.ReadAllText(drivers) : null;
+        Directory.CreateDirectory(Path.GetDirectoryName(drivers)!);
+        File.WriteAllText(drivers, "[{ not json");
+        try
+        {
+            await using var connection = await WorkerFixture.CreateClient(new RecordingPrintQueue()).ConnectAsync();
+
+            var sync = new WorkerIpcPrinterOperations(connection).BeginSyncAsync(default);
+
+            await Assert.ThrowsAsync<UnsupportedMessageTypeException>(() => sync.WaitAsync(TimeSpan.FromSeconds(10)));
+        }
+        finally
+        {
+            if (kept is null)
+                File.Delete(drivers);
+            else
+                File.WriteAllText(drivers, kept);
+        }
     }
 
     [Fact]

@@ -130,6 +130,8 @@ public class BaseLpd
                     Filename = path,
                     ControlFileCommands = ParseControlFile(await File.ReadAllTextAsync(path, _encoding).ConfigureAwait(false)),
                 };
+                // The job keeps the parsed commands; the file is no longer needed.
+                File.Delete(path);
             }
             else
             {

@@ -20,6 +20,7 @@ internal sealed class TerminalServerPrintQueue(
         var connection = userConnections.Find(fileInfo.JobOwner);
         if (connection is null)
         {
+            File.Delete(fileInfo.InputFilePath);
             logger.LogWarning("Job {JobName} dropped: the app of {User} is not connected", fileInfo.DisplayName, fileInfo.JobOwner);
             return;
         }
@@ -30,6 +31,7 @@ internal sealed class TerminalServerPrintQueue(
         }
         catch (FileAccessRightsException ex)
         {
+            File.Delete(fileInfo.InputFilePath);
             logger.LogError(ex, "Job {JobName} not handed to {User}", fileInfo.DisplayName, fileInfo.JobOwner);
             return;
         }

@@ -69,7 +69,7 @@ internal sealed class WorkerIpcHostedService(
         try
         {
             var settings = generalSettings.Value;
-            var config = new ServiceConfig { ManagePrinters = settings.ManagePrinters, IsTerminalServer = settings.IsTerminalServer };
+            var config = new ServiceConfig { ManagePrinters = settings.IsTerminalServer || settings.ManagePrinters, IsTerminalServer = settings.IsTerminalServer };
             await writer.WriteMessageAsync(
                 IpcMessage.SerializeJson(IpcMessageType.Config, 0, config, WorkerIpcJsonContext.Default.ServiceConfig), stoppingToken);
             userConnections.Add(userConnection);
@@ -101,7 +101,18 @@ internal sealed class WorkerIpcHostedService(
     {
         try
         {
-            var response = await messageHandler.HandleMessageAsync(user, message, cancellationToken);
+            WorkerIpcServerResponse response;
+            try
+            {
+                response = await messageHandler.HandleMessageAsync(user, message, cancellationToken);
+            }
+            catch (Exception ex)
+            {
+                logger.LogError(ex, "IPC request {RequestId} ({MessageType}) failed", message.RequestId, message.Type);
+                // The app waits for an answer under the request's id: the failure is that answer.
+                response = new WorkerIpcServerResponse(IpcMessageType.Error, []);
+            }
+
             if (response.ShouldSendResponse(out var payload))
             {
                 await writer.WriteMessageAsync(new IpcMessage(response.Type, message.RequestId, payload), cancellationToken);
