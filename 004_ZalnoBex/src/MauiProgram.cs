@@ -33,6 +33,7 @@ using ZalnoBex.Views;
 using ZalnoBex.Views.Popups;
 using ZenmeBex.Logging;
 using ZenmeBex.Print;
+using ZenmeBex.Print.Lpd.Handler;
 using ZenmeBex.PrintServer;
 using ZenmeBex.Ipp;
 using ZenmeBex.ConfigSections;
@@ -41,7 +42,6 @@ using ZenmeBex.Service.Impl;
 using ZenmeBex.Service.Supplier;
 using ZenmeBex.Services;
 using ZenmeBex.Sdk.Models;
-using ZenmeBex.Sdk.Models.Impl;
 using ZalnoBex.WinUI;
 using PInvoke;
 using ISettingsService = ZalnoBex.Services.ISettingsService;
@@ -105,7 +105,7 @@ public class MauiProgram {
 
         IServiceCollection services = builder.Services;
         services.AddHttpClient();
-        services.AddHttpClient<IDownloader>().AddExponentialBackoffHttpErrorPolicy();
+        services.AddHttpClient<IDownloader, DownloaderWithRetry>().AddExponentialBackoffHttpErrorPolicy();
         ConfigureCloudNodeHttpClient(services);
 
         services.AddTransient<ZenmeBex.Event.IEventBus, ZalnoBex.Event.Impl.EventBus>();
@@ -117,13 +117,12 @@ public class MauiProgram {
         services.AddTransient<IOpenWebPageService, WindowsOpenWebPageService>();
         services.AddTransient<ITerminateAppService, WindowsTerminateAppService>();
         services.AddTransient<IUpdateService, WindowsUpdateService>();
-        services.AddTransient<IMessageService, TrayService>();
-        services.AddTransient<IDownloader, DownloaderWithRetry>();
+        services.AddSingleton<IMessageService>(sp => (TrayService)sp.GetRequiredService<ITrayService>());
 
         ConfigureSdk(services);
         ConfigureIpc(services);
         ConfigureAccounting(services);
-        ConfigurePrintServer(services);
+        ConfigurePrintServer(services, configuration);
         ConfigureExternalAuth(services);
         ConfigureSettings(services, builder.Configuration);
         
@@ -168,6 +167,7 @@ public class MauiProgram {
         services.AddTransient<ICallback<StartEvent>, SetupCredentialManagerCallback<StartEvent>>();
         services.AddTransient<ICallback<StartEvent>, SetupSyncHelperCallback<StartEvent>>();
         services.AddTransient<ICallback<StartEvent>, SetupTrayCallback<StartEvent>>();
+        services.AddTransient<ICallback<StartEvent>, InitializeServiceConnectionCallback>();
 
         services.AddTransient<ICallback<AfterStartEvent>, ResolveLoginCallback<AfterStartEvent>>();
         services.AddTransient<ICallback<AfterStartEvent>, LogInfoCallback<AfterStartEvent>>();
@@ -247,6 +247,7 @@ public class MauiProgram {
         services.AddTransient<IAuthorizedTrayMenuSupplier, AuthorizedTrayMenuSupplier>();
 
         services.AddSingleton<IAppFolderSupplier>(appFolderSupplier);
+        services.AddSingleton<IDataFolderProvider>(appFolderSupplier);
         services.AddTransient<IFolderSupplier, BaseFolderSupplier>();
 
         services.AddSingleton<IPreferences, CustomPreferences>();
@@ -279,8 +280,10 @@ public class MauiProgram {
         services.AddTransient<IJobAttributesHelper, JobAttributesHelper>();
     }
 
-    private static void ConfigurePrintServer(IServiceCollection services)
+    private static void ConfigurePrintServer(IServiceCollection services, IConfiguration configuration)
     {
+        services.Configure<PrintServerOptions>(configuration.GetSection("PrintServer"));
+        services.AddTransient<PpdDefaultsProvider>();
         services.AddSingleton<IPrintQueueManager, PrintQueueManager>();
         services.AddTransient<IFileDeliveryHandler, FileDeliveryHandler>();
         services.AddTransient<IPrintJobNotifier, PrintJobNotifier>();

@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Text.Json;
 
 var builder = WebApplication.CreateSlimBuilder(args);
+builder.WebHost.UseKestrelHttpsConfiguration();
 var app = builder.Build();
 var data = JsonSerializer.Deserialize<CloudData>(File.ReadAllText(Path.Join(AppContext.BaseDirectory, "data.json")),
     new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
@@ -27,6 +28,13 @@ app.MapGet("/api/drivers/{id:guid}/package", (Guid id) =>
 
     return Results.File(zip.ToArray(), "application/zip", $"{driver.Name}.zip");
 });
+
+app.MapAppRoutes();
+app.MapPrinterRoutes();
+app.MapScanRoutes();
+app.MapPrintRoutes();
+app.MapGraphRoutes();
+app.MapSignInRoutes();
 
 app.Run();
 

@@ -3,7 +3,7 @@ namespace ZenmeBex.Sdk;
 
 using ZenmeBex.Sdk.Api;
 
-public class OptimiCaptureClient : IDisposable
+public partial class OptimiCaptureClient : IDisposable
 {
     public OptimiCaptureClient(OptimiCaptureService service)
     {
@@ -11,6 +11,7 @@ public class OptimiCaptureClient : IDisposable
         PersonalDestToken = new PersonalDestTokenApi(service);
         UserInfo = new UserInfoApi(service);
         PrintSpooler = new PrintSpoolerApi(service);
+        ClientVersion = new ClientVersionApi(service);
     }
 
     public OptimiCaptureClient(Uri? baseUri, IAuthenticationProvider? authenticationProvider = null)
@@ -31,6 +32,8 @@ public class OptimiCaptureClient : IDisposable
     public UserInfoApi UserInfo { get; }
 
     public PrintSpoolerApi PrintSpooler { get; }
+
+    public ClientVersionApi ClientVersion { get; }
 
     public void Dispose() => Service.Dispose();
 }

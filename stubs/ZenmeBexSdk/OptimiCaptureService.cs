@@ -5,7 +5,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using ZenmeBex.Sdk.Exc;
 
-public class OptimiCaptureService : IDisposable
+public partial class OptimiCaptureService : IDisposable
 {
     internal static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
@@ -28,10 +28,10 @@ public class OptimiCaptureService : IDisposable
 
     public IAuthenticationProvider? AuthenticationProvider { get; set; }
 
-    internal async Task<T?> GetAsync<T>(string route)
+    internal async Task<T?> GetAsync<T>(string route, CancellationToken cancellationToken = default)
     {
-        using var response = await SendAsync(new HttpRequestMessage(HttpMethod.Get, route)).ConfigureAwait(false);
-        return await response.Content.ReadFromJsonAsync<T>(Json).ConfigureAwait(false);
+        using var response = await SendAsync(new HttpRequestMessage(HttpMethod.Get, route), cancellationToken).ConfigureAwait(false);
+        return await response.Content.ReadFromJsonAsync<T>(Json, cancellationToken).ConfigureAwait(false);
     }
 
     internal async Task<TResponse?> PostAsync<TRequest, TResponse>(string route, TRequest body)
@@ -45,7 +45,7 @@ public class OptimiCaptureService : IDisposable
             : await response.Content.ReadFromJsonAsync<TResponse>(Json).ConfigureAwait(false);
     }
 
-    internal async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request)
+    internal async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken = default)
     {
         using (request)
         {
@@ -53,7 +53,7 @@ public class OptimiCaptureService : IDisposable
             if (AuthenticationProvider is not null)
                 await AuthenticationProvider.AuthenticateRequestAsync(request).ConfigureAwait(false);
 
-            var response = await _httpClient.SendAsync(request).ConfigureAwait(false);
+            var response = await _httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
             if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
             {
                 response.Dispose();

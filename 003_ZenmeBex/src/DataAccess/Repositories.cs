@@ -57,4 +57,9 @@ public interface IDriverInstallSession
 public interface IFailedAccessRepo
 {
     Task<List<FileUploadInfo>> ListAllAsync();
+
+    /// <summary>Adds the job, or replaces the one with its input file.</summary>
+    Task SaveAsync(FileUploadInfo info);
+
+    Task DeleteAsync(FileUploadInfo info);
 }

@@ -76,7 +76,7 @@ public class FileDeliveryHandler : IFileDeliveryHandler
             Path = uploadResult.FilePath,
             DisplayName = fileInfo.DisplayName,
             FileSize = fileInfo.JobFileSize,
-            PageCountData = await _documentAnalyzerFactory.GetVirtualSpoolerInfoAsync(fileInfo, _logger)
+            PageCountData = await _documentAnalyzerFactory.GetVirtualSpoolerInfoAsync(fileInfo, _jobAttributesHelper, _logger)
                 .ConfigureAwait(false)
         };
 

@@ -10,6 +10,12 @@ public interface IPrintSessionInfo
     FileUploadInfo FileInfo { get; }
 
     InstalledPrinterServerInfo PrinterServerInfo { get; }
+
+    /// <summary>The job's file was kept aside to be retried later.</summary>
+    bool IsStashed { get; }
+
+    /// <summary>A failure is retried later without asking the user again.</summary>
+    bool RetrySilently { get; }
 }
 
 public interface IFileDeliveryHandler

@@ -3,6 +3,7 @@ using Microsoft.UI.Windowing;
 using ZalnoBex.Services;
 using ZalnoBex.Views;
 using PInvoke;
+using ServiceProvider = ZalnoBex.Services.ServiceProvider;
 
 namespace ZalnoBex.Helpers;
 

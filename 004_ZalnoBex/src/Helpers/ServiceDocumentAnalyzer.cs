@@ -13,26 +13,28 @@ namespace ZalnoBex.Helpers
 {
     /// <summary>
     /// Runs document analysis in the worker service over IPC and supplies a cloud authorization
-    /// token only after the worker reports the request as not authorized.
+    /// token only after the worker reports the request as not authorized. Each analysis holds a
+    /// worker connection for as long as it runs and then releases it.
     /// </summary>
     internal sealed class ServiceDocumentAnalyzer : IDocumentAnalyzer
     {
-        private readonly IWorkerIpcConnection _connection;
+        private readonly IWorkerIpcConnectionFactory _connectionFactory;
 
-        public ServiceDocumentAnalyzer(IWorkerIpcConnection connection)
+        public ServiceDocumentAnalyzer(IWorkerIpcConnectionFactory connectionFactory)
         {
-            _connection = connection;
+            _connectionFactory = connectionFactory;
         }
 
         public async ValueTask<DocumentAnalysisResult> AnalyzeDocumentAsync(string filePath, DocumentAnalyzerOptions options, CancellationToken cancellationToken = default)
         {
             var request = new ServiceDocumentAnalyzerRequest(filePath, in options);
-            return await SendServiceRequestAsync(request, cancellationToken).ConfigureAwait(false);
+            await using var connection = await _connectionFactory.ConnectAsync(cancellationToken).ConfigureAwait(false);
+            return await SendServiceRequestAsync(connection, request, cancellationToken).ConfigureAwait(false);
         }
 
-        private async Task<DocumentAnalysisResult> SendServiceRequestAsync(ServiceDocumentAnalyzerRequest request, CancellationToken cancellationToken)
+        private async Task<DocumentAnalysisResult> SendServiceRequestAsync(IWorkerIpcConnection connection, ServiceDocumentAnalyzerRequest request, CancellationToken cancellationToken)
         {
-            var response = await _connection.FetchJsonAsync<ServiceDocumentAnalyzerRequest, ServiceDocumentAnalyzerResponse>(
+            var response = await connection.FetchJsonAsync<ServiceDocumentAnalyzerRequest, ServiceDocumentAnalyzerResponse>(
                 IpcMessageType.ServiceDocumentAnalyzerRequest,
                 request,
                 WorkerIpcJsonContext.Default.ServiceDocumentAnalyzerRequest,
@@ -68,7 +70,7 @@ namespace ZalnoBex.Helpers
                     }
 
                     request.AuthorizationToken = authorizationToken;
-                    return await SendServiceRequestAsync(request, cancellationToken).ConfigureAwait(false);
+                    return await SendServiceRequestAsync(connection, request, cancellationToken).ConfigureAwait(false);
                 }
 
                 throw new ServiceException("Failed to authorize document analyzer");

@@ -17,16 +17,13 @@ namespace ZalnoBex.Helpers
         }
 
         /// <summary>
-        /// Opens a new worker connection for each analyzer, so every analyzer owns its own
-        /// connection.
+        /// The analyzer takes a worker connection per analysis (the factory shares one connection
+        /// among its users) and releases it afterwards; a failed connect surfaces there.
         /// </summary>
-        public async ValueTask<IDocumentAnalyzer> CreateAnalyzerAsync(CancellationToken cancellationToken)
+        public ValueTask<IDocumentAnalyzer> CreateAnalyzerAsync(CancellationToken cancellationToken)
         {
             var connectionFactory = _serviceProvider.GetRequiredService<IWorkerIpcConnectionFactory>();
-            // Returns the analyzer only after the worker connection has been established; a failed
-            // or cancelled connect propagates to the caller.
-            var connection = await connectionFactory.ConnectAsync(cancellationToken);
-            return new ServiceDocumentAnalyzer(connection);
+            return ValueTask.FromResult<IDocumentAnalyzer>(new ServiceDocumentAnalyzer(connectionFactory));
         }
     }
 }

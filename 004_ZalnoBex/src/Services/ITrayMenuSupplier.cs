@@ -18,3 +18,13 @@ public interface ITrayMenuSupplier
     /// </summary>
     TrayMenuItem[] GetMenuItems();
 }
+
+/// <summary>The menu shown before sign-in.</summary>
+public interface IPreAuthTrayMenuSupplier : ITrayMenuSupplier
+{
+}
+
+/// <summary>The menu shown to a signed-in user.</summary>
+public interface IAuthorizedTrayMenuSupplier : ITrayMenuSupplier
+{
+}

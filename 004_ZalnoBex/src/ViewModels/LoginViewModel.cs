@@ -211,12 +211,12 @@ public sealed partial class LoginViewModel : ObservableObject, IQueryAttributabl
                 popupOpen = true;
             }
 
-            // The browser-opened phase swaps the cancellable progress popup for a plain activity
-            // indicator. Any later phase is ignored, and popupOpen stays true so that the finally
+            // The server sign-in phase (the browser has handed the sign-in back) swaps the cancellable
+            // progress popup for a plain activity indicator. Any later phase is ignored, and popupOpen stays true so that the finally
             // block closes whichever popup is showing.
             var progress = new Progress<ExternalAuthPhase>(phase =>
             {
-                if (phase != ExternalAuthPhase.BrowserOpened)
+                if (phase != ExternalAuthPhase.ServerSignIn)
                 {
                     return;
                 }
@@ -292,7 +292,7 @@ public sealed partial class LoginViewModel : ObservableObject, IQueryAttributabl
                 }
                 else
                 {
-                    await _dialogService.ShowAlertAsync("Authentication failed", "You must select a datacenter for web authentication");
+                    await _dialogService.ShowAlertAsync("Authentication failed", "You must select a datacenter for web authentication", "OK");
                     // An empty list tells both callers to stop without trying to sign in.
                     return [];
                 }

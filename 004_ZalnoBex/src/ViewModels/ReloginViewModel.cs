@@ -73,7 +73,7 @@ public partial class ReloginViewModel : ObservableObject
             {
                 switch (phase)
                 {
-                    case ExternalAuthPhase.WaitingForRedirect:
+                    case ExternalAuthPhase.ServerSignIn:
                         // Only one popup is kept open: the progress popup is closed before the
                         // activity indicator replaces it.
                         if (popupOpen)

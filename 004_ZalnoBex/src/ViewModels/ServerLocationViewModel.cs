@@ -3,7 +3,6 @@ using CommunityToolkit.Maui.Views;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using ZenmeBex.Net;
 using ZenmeBex.Sdk.Models;
 using ZenmeBex.Services;
 using System.Diagnostics.CodeAnalysis;

@@ -136,9 +136,9 @@ public sealed partial class SystemAccountAuthViewModel : ObservableObject, IQuer
         {
             ErrorMessage = null;
 
-            // forceReauth is always true here, so every attempt goes back to the service rather
-            // than reusing a prior result for the hostname.
-            ExternalAuthResult result = await _authService.ExecuteAuthAsync(forceReauth: true, SelectedServerHostname);
+            // allowInteractiveLogin is always true here: the user is on the page, so the provider
+            // may ask them to sign in.
+            ExternalAuthResult result = await _authService.ExecuteAuthAsync(allowInteractiveLogin: true, SelectedServerHostname);
             if (result.IsError)
             {
                 ErrorMessage = result.Message;

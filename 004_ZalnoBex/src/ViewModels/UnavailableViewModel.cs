@@ -21,20 +21,14 @@ namespace ZalnoBex.ViewModels
         private sealed class PrinterCache(InstalledPrinterWrapper[] printers)
         {
             private readonly InstalledPrinterWrapper[] _printers = printers;
-            /// <summary>
-            /// Exactly one entry is removed when the excluded id is found, so the cache holds one
-            /// slot fewer than the full list.
-            /// </summary>
-            private readonly InstalledPrinterWrapper[] _cache = new InstalledPrinterWrapper[printers.Length - 1];
         
             /// <summary>
-            /// Returns the full array when no printer has excludedId. Otherwise it returns the
-            /// shared _cache array, which the next call overwrites in place.
+            /// Returns the full array when no printer has excludedId. Otherwise it returns a new
+            /// array without that printer, so the bound list sees a new value.
             /// </summary>
             public IReadOnlyList<InstalledPrinterWrapper> GetPrinters(int excludedId)
             {
                 ReadOnlySpan<InstalledPrinterWrapper> printers = _printers;
-                Span<InstalledPrinterWrapper> cache = _cache;
 
                 int excludedIndex = -1;
                 for (int i = 0; i < printers.Length; i++)
@@ -52,6 +46,10 @@ namespace ZalnoBex.ViewModels
                     return _printers;
                 }
 
+                // Exactly one entry is removed, so the result holds one slot fewer than the list.
+                var result = new InstalledPrinterWrapper[printers.Length - 1];
+                Span<InstalledPrinterWrapper> cache = result;
+
                 // Example: for ids [A, B, C] with B excluded, the index is 1. A is copied to slot
                 // 0 and C to slot 1, giving [A, C].
                 if (excludedIndex > 0)
@@ -62,7 +60,7 @@ namespace ZalnoBex.ViewModels
                 {
                     printers[(excludedIndex + 1)..].CopyTo(cache[excludedIndex..]);
                 }
-                return _cache;
+                return result;
             }
         }
 
@@ -179,7 +177,7 @@ namespace ZalnoBex.ViewModels
         {
             if (newValue == UnavailablePageOption.Redirect)
             {
-                if (SelectedPrinter is null)
+                if (SelectedPrinter is null && Printers.Count > 0)
                 {
                     SelectedPrinter = Printers[0];
                 }
@@ -223,7 +221,9 @@ namespace ZalnoBex.ViewModels
                 }
                 else
                 {
-                    // With nothing left to resolve, the app returns to the tray.
+                    // With nothing left to resolve, the app returns to the tray. The next queue
+                    // reads the installed printers anew.
+                    _printerCache = null;
                     _eventBus.Event(new ToTrayEvent());
                 }
             }
@@ -257,7 +257,7 @@ namespace ZalnoBex.ViewModels
                     break;
 
                 case UnavailablePageOption.Redirect:
-                    var printer = SelectedPrinter!.Printer;
+                    var printer = SelectedPrinter?.Printer ?? throw new InvalidOperationException("No printer to redirect to");
                     await resolver.RedirectAsync(printer);
                     break;
                     

@@ -19,6 +19,9 @@ using System.Runtime.Versioning;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Command = Microsoft.Maui.Controls.Command;
+using MenuFlyout = Microsoft.UI.Xaml.Controls.MenuFlyout;
+using MenuFlyoutItem = Microsoft.UI.Xaml.Controls.MenuFlyoutItem;
+using MenuFlyoutSeparator = Microsoft.UI.Xaml.Controls.MenuFlyoutSeparator;
 using ICommand = System.Windows.Input.ICommand;
 using WeakEventManager = Microsoft.Maui.WeakEventManager;
 

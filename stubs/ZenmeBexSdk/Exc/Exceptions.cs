@@ -13,7 +13,7 @@ namespace ZenmeBex.Sdk.Exc
 namespace ZenmeBex.Sdk
 {
     /// <summary>The token could not be had or renewed.</summary>
-    public class OAuth2Exception(string message) : Exception(message)
+    public partial class OAuth2Exception(string message) : Exception(message)
     {
     }
 }

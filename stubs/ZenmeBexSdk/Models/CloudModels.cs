@@ -54,3 +54,12 @@ namespace ZenmeBex.Sdk.Models.DestinationTokens
         Scope DestinationType { get; }
     }
 }
+
+namespace ZenmeBex.Sdk.Models
+{
+    /// <summary>The newest client version the cloud offers.</summary>
+    public sealed class ClientVersionInfo
+    {
+        public string? Version { get; set; }
+    }
+}

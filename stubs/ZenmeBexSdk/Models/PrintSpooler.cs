@@ -3,7 +3,7 @@ namespace ZenmeBex.Sdk.Models;
 
 using ZenmeBex.Sdk.Enum;
 
-public class PrintSpooler
+public partial class PrintSpooler
 {
     public int Id { get; set; }
     public string Name { get; set; } = "";

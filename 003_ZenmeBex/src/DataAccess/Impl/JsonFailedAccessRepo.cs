@@ -31,4 +31,18 @@ public sealed class JsonFailedAccessRepo : BaseJsonRepo<string, FileUploadInfo>,
         // uploads of one file share one entry.
         _ILoggerFactory = iLoggerFactory ?? throw new ArgumentNullException(nameof(iLoggerFactory));
     }
+
+    public async Task SaveAsync(FileUploadInfo info)
+    {
+        var session = await BeginSessionAsync().ConfigureAwait(false);
+        session.Save(info);
+        await session.FinishSessionAsync().ConfigureAwait(false);
+    }
+
+    public async Task DeleteAsync(FileUploadInfo info)
+    {
+        var session = await BeginSessionAsync().ConfigureAwait(false);
+        session.Delete(info);
+        await session.FinishSessionAsync().ConfigureAwait(false);
+    }
 }

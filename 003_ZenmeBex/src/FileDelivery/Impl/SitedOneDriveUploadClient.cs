@@ -50,8 +50,8 @@ public class SitedOneDriveUploadClient: IUploadClient {
 
     public async Task<FileUploadResult> UploadFileAsync(string targetDirectory, FileUploadInfo fileInfo) {
         var siteSubroute = await ResolveSiteSubroute();
-        await PostFileChunkedQuery(fileInfo, targetDirectory, siteSubroute);
-        return new FileUploadResult(null, targetDirectory, fileInfo.TargetFileName);
+        var fileId = await PostFileChunkedQuery(fileInfo, targetDirectory, siteSubroute);
+        return new FileUploadResult(fileId, targetDirectory, fileInfo.TargetFileName);
     }
 
     /// <summary>
@@ -152,7 +152,8 @@ public class SitedOneDriveUploadClient: IUploadClient {
 
     
 
-    private async Task PostFileChunkedQuery(FileUploadInfo fileInfo, string uploadDirectoryPath, string siteSubroute) {
+    /// <returns>The id of the uploaded item, which Graph sends with its answer to the last chunk.</returns>
+    private async Task<string?> PostFileChunkedQuery(FileUploadInfo fileInfo, string uploadDirectoryPath, string siteSubroute) {
         // The pool may hand out a larger array. Reads are capped at ChunkSize, so the extra space
         // is never sent.
         var buffer = ArrayPool<byte>.Shared.Rent(ChunkSize);
@@ -168,21 +169,23 @@ public class SitedOneDriveUploadClient: IUploadClient {
             var endpoint = CreatePostFileChunkedUrl(uploadDirectoryPath, fileName, siteSubroute);
             var response = await this.PostQuery<UploadSessionRequest, UploadSessionResponse>(endpoint, request);
             var uploadUri = new Uri(response.UploadUrl!);
+            string? fileId = null;
 
             // For an empty file this loop never runs, so no chunk is sent after the session is
             // opened.
             for (var position = 0L; position < fileSize; position += ChunkSize) {
                 var byteCount = await source.ReadAsync(buffer, 0, ChunkSize);
                 _logger.LogDebug("Position: {ByteCount:#,0} ({Position:#,0})", byteCount, position);
-                await PutChunkQuery(uploadUri, buffer, byteCount, position, fileSize);
+                fileId = await PutChunkQuery(uploadUri, buffer, byteCount, position, fileSize);
             }
+            return fileId;
         } finally {
             source.Dispose();
             ArrayPool<byte>.Shared.Return(buffer);
         }
     }
 
-    private async Task PutChunkQuery(Uri uploadUri, byte[] chunk, Int32 chunkLength, Int64 position, Int64 totalLength) {
+    private async Task<string?> PutChunkQuery(Uri uploadUri, byte[] chunk, Int32 chunkLength, Int64 position, Int64 totalLength) {
         var uploadTries = 0;
         var trackedExceptions = new List<Exception>();
         Exception lastException;
@@ -205,7 +208,10 @@ public class SitedOneDriveUploadClient: IUploadClient {
             try {
                 using var responseMessage = await _httpClient.SendAsync(requestMessage);
                 if (responseMessage.IsSuccessStatusCode) {
-                    return;
+                    // 202 Accepted asks for the next chunk; the last one is answered with the item.
+                    return responseMessage.StatusCode == HttpStatusCode.Accepted
+                        ? null
+                        : (await responseMessage.Content.ReadFromJsonAsync(DriveFileResponse.TypeInfo))?.Id;
                 }
 
                 throw await CreateExceptionAsync(responseMessage);

@@ -64,15 +64,19 @@ public static class DocumentAnalyzerFactoryExtensions
 {
     /// <summary>
     /// The page counts that the cloud keeps for a job printed to a virtual spooler; null when the
-    /// document can't be analysed, so that the job is still delivered.
+    /// document can't be analysed, so that the job is still delivered. Copies, sides and colour
+    /// come from the job's IPP attributes when it has any.
     /// </summary>
     public static async Task<PageCountData?> GetVirtualSpoolerInfoAsync(this IDocumentAnalyzerFactory factory,
-        FileUploadInfo fileInfo, ILogger logger)
+        FileUploadInfo fileInfo, IJobAttributesHelper jobAttributesHelper, ILogger logger)
     {
         try
         {
             var analyzer = await factory.CreateAnalyzerAsync().ConfigureAwait(false);
-            var result = await analyzer.AnalyzeDocumentAsync(fileInfo.InputFilePath, DocumentAnalyzerOptions.Default)
+            var options = fileInfo.IppAttributes is { } attributes
+                ? jobAttributesHelper.GetJobAnalyzerOptions(attributes)
+                : DocumentAnalyzerOptions.Default;
+            var result = await analyzer.AnalyzeDocumentAsync(fileInfo.InputFilePath, options)
                 .ConfigureAwait(false);
             return new PageCountData
             {

@@ -11,11 +11,12 @@ public class DocumentDownloaderTask : ScheduledTask
     
 
     /// <summary>
-    /// Raises a DownloadDocumentsEvent every minute; the work itself runs in the event handler.
+    /// Raises a DownloadDocumentsEvent at start and then every minute; the work itself runs in the
+    /// event handler.
     /// </summary>
     public DocumentDownloaderTask(IEventBus eventBus) : base(
         () => eventBus.Event(new DownloadDocumentsEvent()), TimeSpan.FromMinutes(1), 
-        nameof(DocumentDownloaderTask), false)
+        nameof(DocumentDownloaderTask), true)
     {
     }
 }

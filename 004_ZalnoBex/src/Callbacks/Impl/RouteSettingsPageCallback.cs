@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Logging;
 using ZenmeBex.Event;
 using ZalnoBex.Services;
 using ZalnoBex.Views;
@@ -8,23 +9,32 @@ namespace ZalnoBex.Callbacks.Impl
     {
         private readonly IRouterService _routerService;
         private readonly ISettingsService _settingsService;
+        private readonly ILogger<RouteSettingsPageCallback<T>> _logger;
 
-        public RouteSettingsPageCallback(IRouterService routerService, ISettingsService settingsService)
+        public RouteSettingsPageCallback(IRouterService routerService, ISettingsService settingsService, ILogger<RouteSettingsPageCallback<T>> logger)
         {
             _routerService = routerService;
             _settingsService = settingsService;
+            _logger = logger;
         }
 
         /// <summary>
         /// The settings page is initialised, flows refreshed and the run button updated before
         /// navigating, so the page shows current state when it appears.
         /// </summary>
-        public void Callback(T t)
+        public async void Callback(T t)
         {
-            _settingsService.InitSettingsPage();
-            _settingsService.RefreshFlows();
-            _settingsService.UpdateRunButton();
-            _routerService.Route<SettingsPage>();
+            try
+            {
+                await _settingsService.InitSettingsPage();
+                await _settingsService.RefreshFlows();
+                _settingsService.UpdateRunButton();
+                await _routerService.Route<SettingsPage>();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Opening the settings page failed.");
+            }
         }
     }
 }

@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Logging;
 using ZenmeBex.Event;
 using ZalnoBex.Services;
 
@@ -11,17 +12,26 @@ namespace ZalnoBex.Callbacks.Impl
     {
         private readonly ILifeCycleService _lifeCycleService;
         private readonly ISettingsService _settingsService;
+        private readonly ILogger<SetupConfigManagerCallback<T>> _logger;
 
-        public SetupConfigManagerCallback(ILifeCycleService lifeCycleService, ISettingsService settingsService)
+        public SetupConfigManagerCallback(ILifeCycleService lifeCycleService, ISettingsService settingsService, ILogger<SetupConfigManagerCallback<T>> logger)
         {
             _lifeCycleService = lifeCycleService;
             _settingsService = settingsService;
+            _logger = logger;
         }
 
-        public void Callback(T t)
+        public async void Callback(T t)
         {
-            _lifeCycleService?.SetupConfigManager();
-            _settingsService.InitSettingsPage();
+            try
+            {
+                _lifeCycleService?.SetupConfigManager();
+                await _settingsService.InitSettingsPage();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Setting up the configuration failed.");
+            }
         }
     }
 }

@@ -28,7 +28,7 @@ namespace ZalnoBex.Callbacks.Impl
             {
                 try
                 {
-                    await _printerSyncManager.UninstallPrintersAsync(isUserInitiated: true);
+                    await _printerSyncManager.UninstallPrintersAsync(isSigningOut: true);
                 }
                 catch (Exception ex)
                 {

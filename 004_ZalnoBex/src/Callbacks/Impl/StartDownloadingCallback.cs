@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Logging;
 using ZenmeBex.Event;
 using ZalnoBex.Services;
 
@@ -9,15 +10,24 @@ namespace ZalnoBex.Callbacks.Impl
     public class StartDownloadingCallback<T> : ICallback<T> where T : IEvent
     {
         private readonly ISettingsService _settingsService;
+        private readonly ILogger<StartDownloadingCallback<T>> _logger;
 
-        public StartDownloadingCallback(ISettingsService settingsService)
+        public StartDownloadingCallback(ISettingsService settingsService, ILogger<StartDownloadingCallback<T>> logger)
         {
             _settingsService = settingsService;
+            _logger = logger;
         }
 
-        public void Callback(T t)
+        public async void Callback(T t)
         {
-            _settingsService?.StartDownloading();
+            try
+            {
+                await _settingsService.StartDownloading();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Starting or stopping the download failed.");
+            }
         }
     }
 }

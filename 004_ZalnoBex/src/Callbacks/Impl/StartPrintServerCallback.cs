@@ -1,6 +1,7 @@
 using System;
 using Microsoft.Extensions.Logging;
 using ZenmeBex.Event;
+using ZenmeBex.Ipc.Models;
 using ZenmeBex.PrintServer;
 using ZalnoBex.Event.Impl;
 using ZalnoBex.Ipc;
@@ -35,7 +36,8 @@ namespace ZalnoBex.Callbacks.Impl
                 {
                     // Polls once per second until the service connection has supplied a config;
                     // this never ends if no connection is made.
-                    while (_ipcConnectionFactory.CurrentServiceConfig is not { } serviceConfig)
+                    ServiceConfig? serviceConfig;
+                    while ((serviceConfig = _ipcConnectionFactory.CurrentServiceConfig) is null)
                     {
                         await Task.Delay(1000);
                     }

@@ -103,7 +103,7 @@ internal sealed class ExternalAuthDiscoveryClient(
             _logger.LogDebug("Saving token for server {ServerUri}", serverUri);
             return true;
         }
-        catch (OAuth2Exception ex) when (ex.Error == OAuth2Error.user_unknown)
+        catch (OAuth2Exception ex) when (ex.Error == OAuth2Error.UserUnknown)
         {
             // User not found on this server - not an error, just means user doesn't exist here
             return false;

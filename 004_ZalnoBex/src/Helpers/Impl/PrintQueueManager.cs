@@ -8,6 +8,7 @@ using ZenmeBex.Model.Persistent;
 using ZenmeBex.Print;
 using ZenmeBex.PrinterManagement;
 using ZenmeBex.Service;
+using FileUploadInfo = ZenmeBex.PrinterManagement.FileUploadInfo;
 
 
 namespace ZalnoBex.Helpers.Impl;

@@ -14,11 +14,7 @@ using ZenmeBex.Model.Persistent;
 using ZenmeBex.Print;
 using ZenmeBex.Sdk;
 using ZenmeBex.Sdk.Enum;
-using ZenmeBex.Sdk.Event;
-using ZenmeBex.Sdk.Jobs;
 using ZenmeBex.Service;
-using ZalnoBex.Common;
-using ZalnoBex.Common.Config;
 using ZalnoBex.Helpers;
 using SQLite;
 using static System.Environment;
@@ -35,7 +31,7 @@ internal sealed class LegacyDatabaseMigrator(
 {
 	private readonly ILogger<LegacyDatabaseMigrator> _logger = logger;
 
-	private readonly string _dirPath = folderSupplier.PersistencePath;
+	private readonly IFolderSupplier _folderSupplier = folderSupplier;
 
 	private readonly IPrintDriverRepo _driverRepo = driverRepo;
 
@@ -43,7 +39,16 @@ internal sealed class LegacyDatabaseMigrator(
 
 	public async ValueTask ExecuteMigrationAsync()
 	{
-		var databaseFilePath = Path.Join(_dirPath, "OptimiCaptureClient.db3");
+		string databaseFilePath;
+		try
+		{
+			databaseFilePath = Path.Join(_folderSupplier.PersistencePath, "OptimiCaptureClient.db3");
+		}
+		catch (UnauthorizedAccessException)
+		{
+			// A machine-wide folder that the app may not even create holds no legacy database.
+			return;
+		}
 
 		if (!File.Exists(databaseFilePath))
 			return;
@@ -179,10 +184,11 @@ internal sealed class LegacyDatabaseMigrator(
 				Address = aggregate.Address,
 				Name = GetSpoolerName(aggregate.Name)
 			};
-			// Public scope maps to the follow-me type; every other scope becomes direct.
+			// Public scope maps to the legacy follow-me type, now a virtual spooler; every other scope
+			// was direct printing, now a network device.
 			var printerType = aggregate.Scope == Scope.Public
-				? InstalledPrinterType.ZenmeBexFollowMe
-				: InstalledPrinterType.ZenmeBexDirect;
+				? InstalledPrinterType.VirtualSpooler
+				: InstalledPrinterType.NetworkDevice;
 
 			var localInfo = new InstalledPrinterLocalInfo(Guid.Parse(aggregate.DriverId), aggregate.DriverName, aggregate.PortName, aggregate.Name, printerType, aggregate.IsConfigured, null);
 			var installed = new InstalledPrinter(CredentialManager.BaseUri.Host, serverInfo, localInfo);

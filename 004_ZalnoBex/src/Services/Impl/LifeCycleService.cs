@@ -16,14 +16,16 @@ namespace ZalnoBex.Services.Impl
         private readonly IScheduledService _scheduledService;
         private readonly IRouterService _routerService;
         private readonly IAuthenticationService _authenticationService;
+        private readonly ITrayService _trayService;
 
-        public LifeCycleService(IEventBus eventBus, IAppFolderSupplier folderSupplier, IScheduledService scheduledService, IRouterService routerService, IAuthenticationService authenticationService)
+        public LifeCycleService(IEventBus eventBus, IAppFolderSupplier folderSupplier, IScheduledService scheduledService, IRouterService routerService, IAuthenticationService authenticationService, ITrayService trayService)
         {
             _eventBus = eventBus;
             _folderSupplier = folderSupplier;
             _scheduledService = scheduledService;
             _routerService = routerService;
             _authenticationService = authenticationService;
+            _trayService = trayService;
         }
 
         public async Task FinishSyncManagerAsync()
@@ -35,6 +37,7 @@ namespace ZalnoBex.Services.Impl
 
         public void FinishTray()
         {
+            _trayService.Dispose();
         }
 
         

@@ -89,22 +89,20 @@ internal sealed class LocalPrinterInstallScope : IPrinterInstallScope
 
         InstalledPrinterServerInfo server = new InstalledPrinterServerInfo(printer);
 
+        // The app's print server serves the printer under its provisional OS name from before the
+        // install, in process or elevated (a driverless queue is set up from its IPP description);
+        // terminal servers never touch the IPP cache.
+        if (!_serviceConfig.IsTerminalServer)
+        {
+            _ippPrinterCache.AddTemporaryPrinter(_baseUri.Host, printer.Name + " - ZenmeBex", server);
+        }
+
         PrinterInstallResult result;
         // Elevated route is taken when the service manages printers or the system manager says the
         // current state needs elevation; otherwise the install or update runs in this process.
         if (_serviceConfig.ManagePrinters ||
             _systemPrinterManager.NeedsElevatedPermissions(server, installedPrinter))
         {
-            // Terminal servers never touch the IPP cache, here or after a successful install.
-            if (!_serviceConfig.IsTerminalServer)
-            {
-                string printerNameInOs = printer.Name + " - ZenmeBex";
-                // Registered under the provisional OS name before the elevated call; on success
-                // the name returned by the elevated side is added.
-                _ippPrinterCache.AddTemporaryPrinter(_baseUri.Host, printerNameInOs, server);
-            }
-
-
             PrintInstallRequest request = new PrintInstallRequest
             {
                 CloudHostname = _baseUri.Host,
@@ -125,11 +123,6 @@ internal sealed class LocalPrinterInstallScope : IPrinterInstallScope
             else if (response.IsSuccess(out InstalledPrinterLocalInfo? localInfo))
             {
                 _logger.LogInformation("Successfully updated printer {PrinterName}", server.Name);
-                if (!_serviceConfig.IsTerminalServer)
-                {
-                    _ippPrinterCache.AddPrinter(_baseUri.Host, localInfo.NameInOs, server);
-                }
-
                 result = new PrinterInstallResult(localInfo);
             }
             else
@@ -157,6 +150,11 @@ internal sealed class LocalPrinterInstallScope : IPrinterInstallScope
         {
             // Default is set before saving, so this runs even if the save later fails.
             await _systemPrinterManager.SetAsDefaultPrinterAsync(result.Printer.NameInOs);
+        }
+
+        if (!_serviceConfig.IsTerminalServer)
+        {
+            _ippPrinterCache.AddPrinter(_baseUri.Host, result.Printer.NameInOs, server);
         }
 
         _printerSession.SavePrinter(new InstalledPrinter(_baseUri.Host, server, result.Printer));
@@ -206,7 +204,8 @@ internal sealed class LocalPrinterInstallScope : IPrinterInstallScope
     /// <inheritdoc />
     public async ValueTask DisposeAsync()
     {
-        // Finishes the printer session whether or not CommitAsync ran.
+        // Finishes both sessions whether or not CommitAsync ran.
+        await _driverSession.FinishSessionAsync();
         await _printerSession.FinishSessionAsync();
     }
 

@@ -1,6 +1,5 @@
 using ZenmeBex.Event;
 using ZenmeBex.Event.Impl;
-using ZenmeBex.Utility;
 using ZalnoBex.Event.Impl;
 using ZalnoBex.Views;
 

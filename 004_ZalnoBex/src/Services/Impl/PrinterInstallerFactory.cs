@@ -41,7 +41,7 @@ internal sealed class PrinterInstallerFactory : IPrinterInstallerFactory
 
         if (connection.ServiceConfig.ManagePrinters)
         {
-            return new ServicePrinterInstaller(connection, _systemPrinterManager, _progressHandler, baseUri, _logger);
+            return new ServicePrinterInstaller(connection, _systemPrinterManager, _ippPrinterCache, _printerRepo, _progressHandler, baseUri, _logger);
         }
 
         return new LocalPrinterInstaller(connection, _systemPrinterManager,

@@ -11,9 +11,9 @@ using ZenmeBex.Sdk;
 using ZenmeBex.Sdk.Enum;
 using ZenmeBex.Sdk.Exc;
 using ZenmeBex.Sdk.Models;
-using ZenmeBex.Sdk.Services;
 using ZenmeBex.Service;
 using ZenmeBex.Service.Exc;
+using ZenmeBex.Service.Impl;
 using ZenmeBex.Model;
 using ZenmeBex.Model.Persistent;
 using ZenmeBex.PrinterManagement;
@@ -73,7 +73,7 @@ internal sealed class PrinterSyncManager : IPrinterSyncManager
   /// </summary>
   private bool _shouldRetrySync;
 
-  public PrinterSyncManager(IEventBus eventBus, IPrinterSynchronizationLock syncLock, IPlatformContext platformContext, ILogoutService logoutService, ILogger<PrinterSyncManager> logger, IWorkerIpcConnectionFactory connectionFactory, ISystemPrinterManager systemPrinterManager, IPrinterSyncProgressHandler progressHandler, IFailedAccessInfoDAO failedAccessInfoDAO, IPrinterInstallerFactory installerFactory, ILegacyDataMigrator legacyDataMigrator, IPrinterIppDataFileRepo ippDataFileRepo, IDownloader downloader, IPrinterSyncRetryScheduler retryScheduler, IOptionsMonitor<NotificationsConfigSection> optionsMonitor)
+  public PrinterSyncManager(IEventBus eventBus, IPrinterSynchronizationLock syncLock, IPlatformContext platformContext, ILogoutService logoutService, ILogger<PrinterSyncManager> logger, IWorkerIpcConnectionFactory connectionFactory, ISystemPrinterManager systemPrinterManager, IPrinterSyncProgressHandler progressHandler, IFailedAccessInfoDAO failedAccessInfoDAO, IPrinterInstallerFactory installerFactory, ILegacyDataMigrator legacyDataMigrator, IPrinterIppDataFileRepo ippDataFileRepo, HttpClient httpClient, IFolderSupplier folderSupplier, IAppFolderSupplier appFolderSupplier, ILogger<DownloaderWithRetry> downloaderLogger, IPrinterSyncRetryScheduler retryScheduler, IOptionsMonitor<NotificationsConfigSection> optionsMonitor)
   {
     _eventBus = eventBus;
     _syncLock = syncLock;
@@ -87,7 +87,9 @@ internal sealed class PrinterSyncManager : IPrinterSyncManager
     _installerFactory = installerFactory;
     _legacyDataMigrator = legacyDataMigrator;
     _ippDataFileRepo = ippDataFileRepo;
-    _downloader = downloader;
+    // Downloads land in the app's IPP data file folder: the app, unlike the worker service, may not
+    // write the machine-wide driver folder.
+    _downloader = new DownloaderWithRetry(httpClient, new IppDataFileDownloadFolders(folderSupplier, appFolderSupplier), downloaderLogger);
     _retryScheduler = retryScheduler;
     _optionsMonitor = optionsMonitor;
 
@@ -204,11 +206,13 @@ internal sealed class PrinterSyncManager : IPrinterSyncManager
           }
         }
 
+        // Migrated before the scope copies the repos, so that saving the scope keeps the migrated
+        // printers.
+        await _legacyDataMigrator.ExecuteMigrationAsync();
         var installScope = await _installerFactory.Create(printerConnection)
           .BeginAsync(syncCancellation);
         try
         {
-          await _legacyDataMigrator.ExecuteMigrationAsync();
           _logger.LogInformation(" ----- Install phase -----");
           // Install runs before commit; CommitAsync is the step logged as removal, so printers the
           // scope did not install or retain are presumably dropped there.
@@ -376,6 +380,13 @@ internal sealed class PrinterSyncManager : IPrinterSyncManager
       status = Volatile.Read(ref _status);
       if (status is STATUS_DISABLED or STATUS_RESET)
       {
+        // The page is already shown: a reset refused while signed out says so there; a reset
+        // already underway reports itself.
+        if (status == STATUS_DISABLED)
+        {
+          _progressHandler.OnSyncStarted("Resetting all printers for current user\n");
+          _progressHandler.OnSyncAborted("Printer synchronization is disabled, sign in first");
+        }
         return;
       }
 
@@ -504,7 +515,7 @@ internal sealed class PrinterSyncManager : IPrinterSyncManager
   {
     foreach (var printer in printersList.VirtualSpoolers)
     {
-      await InstallSpoolerAsync(printer, InstalledPrinterType.Virtual, scope, cancellationToken);
+      await InstallSpoolerAsync(printer, InstalledPrinterType.VirtualSpooler, scope, cancellationToken);
     }
     foreach (var printer in printersList.NetworkDevices)
     {
@@ -520,7 +531,7 @@ internal sealed class PrinterSyncManager : IPrinterSyncManager
       return;
     }
 
-    if (printer.IsDriverless && type == InstalledPrinterType.Virtual)
+    if (printer.IsDriverless && type == InstalledPrinterType.VirtualSpooler)
     {
       if (!await TryUpdateIppDataFile(printer, cancellationToken))
       {

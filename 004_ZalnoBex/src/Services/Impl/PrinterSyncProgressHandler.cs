@@ -52,11 +52,11 @@ namespace ZalnoBex.Services.Impl
         }
 
         /// <summary>
-        /// Only clears the running flag; title and log keep whatever the completed or aborted
-        /// callback last set.
+        /// Ends a run that had nothing to do; the log keeps what was written.
         /// </summary>
         public void OnSyncFinished()
         {
+            SetTitle("Finished");
             SetSyncRunning(false);
         }
 

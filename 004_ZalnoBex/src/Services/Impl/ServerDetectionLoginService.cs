@@ -85,7 +85,10 @@ namespace ZalnoBex.Services.Impl
                     var serverUri = new Uri(Commons.EnsureHttps(hostname));
                     // checkUserExists makes a server that does not know the user return false
                     // without prompting for a code, so the search continues.
-                    loginSuccess = await TryLogin(serverUri, userEmail, checkUserExists: true);
+                    var result = await TryLogin(serverUri, userEmail, checkUserExists: true);
+                    if (result is null) // the user cancelled the code view: no other server, no message
+                        return;
+                    loginSuccess = result.Value;
 
                     if (loginSuccess) // stop searching when a valid server is found
                         break;
@@ -121,7 +124,7 @@ namespace ZalnoBex.Services.Impl
             try
             {
                 var serverUri = GetServerUri();
-                if (await TryLogin(serverUri, Email, false))
+                if (await TryLogin(serverUri, Email, false) == true)
                 {
                     _eventBus.Event(new LoginSuccessEvent());
                     _eventBus.Event(new SynchronizePrintersEvent(manualTrigger: true));
@@ -135,7 +138,10 @@ namespace ZalnoBex.Services.Impl
             }
         }
 
-        private async Task<bool> TryLogin(Uri serverUri, string username, bool checkUserExists)
+        /// <summary>
+        /// False when the server does not know the user, null when the user cancelled the code view.
+        /// </summary>
+        private async Task<bool?> TryLogin(Uri serverUri, string username, bool checkUserExists)
         {
             using var client = new OptimiCaptureClient(serverUri, null);
             var deviceIdentifier = CredentialManager.DeviceIdentifier ?? _deviceIdentityProvider.GetDeviceIdentifier();
@@ -157,11 +163,11 @@ namespace ZalnoBex.Services.Impl
                 {
                     var codeResult = await ShowCodeView(codeLength);
 
-                    // The popup yields a bool when cancelled, which ends the login as a failure
+                    // The popup yields a bool when cancelled, which ends the login as cancelled
                     // instead of looping.
                     if (codeResult is bool)
                     {
-                        return false;
+                        return null;
                     }
 
                     // A code of the wrong length is rejected locally without contacting the

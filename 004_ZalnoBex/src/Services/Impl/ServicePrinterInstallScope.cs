@@ -1,5 +1,7 @@
 using Microsoft.Extensions.Logging;
+using ZenmeBex.DataAccess;
 using ZenmeBex.Ipc.Models;
+using ZenmeBex.Ipp;
 using ZenmeBex.Model.Impl;
 using ZenmeBex.Model.Persistent;
 using ZenmeBex.PrinterManagement;
@@ -25,6 +27,9 @@ internal sealed class ServicePrinterInstallScope : IPrinterInstallScope, IAsyncD
 	/// </summary>
 	private readonly IElevatedPrinterOperations _elevatedOps;
 	private readonly ISystemPrinterManager _systemPrinterManager;
+	private readonly IIppPrinterCache _ippPrinterCache;
+	private readonly IPrinterInstallSession _printerSession;
+	private readonly ServiceConfig _serviceConfig;
 	private readonly IPrinterSyncProgressHandler _progressHandler;
 	private readonly Uri _baseUri;
 	private readonly ILogger _logger;
@@ -38,6 +43,9 @@ internal sealed class ServicePrinterInstallScope : IPrinterInstallScope, IAsyncD
 	public ServicePrinterInstallScope(
 		IElevatedPrinterOperations elevatedOps,
 		ISystemPrinterManager systemPrinterManager,
+		IIppPrinterCache ippPrinterCache,
+		IPrinterInstallSession printerSession,
+		ServiceConfig serviceConfig,
 		IPrinterSyncProgressHandler progressHandler,
 		List<Guid> installedDriverIds,
 		Uri baseUri,
@@ -45,6 +53,9 @@ internal sealed class ServicePrinterInstallScope : IPrinterInstallScope, IAsyncD
 	{
 		_elevatedOps = elevatedOps;
 		_systemPrinterManager = systemPrinterManager;
+		_ippPrinterCache = ippPrinterCache;
+		_printerSession = printerSession;
+		_serviceConfig = serviceConfig;
 		_progressHandler = progressHandler;
 		_baseUri = baseUri;
 		_logger = logger;
@@ -83,6 +94,12 @@ internal sealed class ServicePrinterInstallScope : IPrinterInstallScope, IAsyncD
 			if (driverError != null) return PrinterInstallOutcome.Failure(driverError);
 		}
 
+		// The app's print server serves the printer under its provisional OS name before the worker
+		// installs it (a driverless queue is set up from its IPP description); terminal servers
+		// never touch the IPP cache.
+		var server = new InstalledPrinterServerInfo(printer);
+		if (!_serviceConfig.IsTerminalServer) _ippPrinterCache.AddTemporaryPrinter(_baseUri.Host, printer.Name + " - ZenmeBex", server);
+
 		var request = new PrintInstallRequest
 		{
 			CloudHostname = _baseUri.Host,
@@ -103,6 +120,8 @@ internal sealed class ServicePrinterInstallScope : IPrinterInstallScope, IAsyncD
 		// cloud name.
 		if (printer.SetAsDefault) await _systemPrinterManager.SetAsDefaultPrinterAsync(info.NameInOs);
 
+		if (!_serviceConfig.IsTerminalServer) _ippPrinterCache.AddPrinter(_baseUri.Host, info.NameInOs, server);
+		_printerSession.SavePrinter(new InstalledPrinter(_baseUri.Host, server, info));
 		return PrinterInstallOutcome.Success;
 	}
 
@@ -125,9 +144,19 @@ internal sealed class ServicePrinterInstallScope : IPrinterInstallScope, IAsyncD
 		{
 			_progressHandler.LogSuccess("Printer: " + removed + " was removed.");
 		}
+
+		// The app forgets the printers it no longer keeps, as the worker does.
+		foreach (var printerId in _printerSession.GetInstalledPrinterIds())
+		{
+			if (!_kept.Contains(printerId) && _printerSession.GetInstalledPrinter(printerId) is { } printer)
+			{
+				_printerSession.DeletePrinter(printer);
+			}
+		}
 	}
 
-	public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+	/// <summary>Saves the app's record of its printers, whether or not CommitAsync ran.</summary>
+	public ValueTask DisposeAsync() => new(_printerSession.FinishSessionAsync());
 
 	/// <summary>
 	/// Installs the given printer's driver. Native drivers are resolved by the

@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
+using ZenmeBex.DataAccess;
+using ZenmeBex.Ipc.Models;
+using ZenmeBex.Ipp;
 using ZenmeBex.JobSync.Core;
-using ZenmeBex.Printer;
 using ZenmeBex.PrinterManagement;
 using ZenmeBex.Service.Exc;
 using ZenmeBex.Services.Impl;
@@ -20,19 +22,27 @@ namespace ZalnoBex.Services.Impl
     {
         private readonly IElevatedPrinterOperations _elevatedOps;
         private readonly ISystemPrinterManager _systemPrinterManager;
+        private readonly IIppPrinterCache _ippPrinterCache;
+        private readonly IPrinterRepo _printerRepo;
         private readonly IPrinterSyncProgressHandler _progressHandler;
+        private readonly ServiceConfig _serviceConfig;
         private readonly Uri _baseUri;
         private readonly ILogger _logger;
 
         public ServicePrinterInstaller(
             IWorkerIpcConnection connection,
             ISystemPrinterManager systemPrinterManager,
+            IIppPrinterCache ippPrinterCache,
+            IPrinterRepo printerRepo,
             IPrinterSyncProgressHandler progressHandler,
             Uri baseUri,
             ILogger logger)
         {
             _elevatedOps = new WorkerIpcPrinterOperations(connection);
+            _serviceConfig = connection.ServiceConfig;
             _systemPrinterManager = systemPrinterManager;
+            _ippPrinterCache = ippPrinterCache;
+            _printerRepo = printerRepo;
             _progressHandler = progressHandler;
             _baseUri = baseUri;
             _logger = logger;
@@ -51,10 +61,14 @@ namespace ZalnoBex.Services.Impl
             }
 
             // Passes the driver ids the worker reports as installed, so the scope knows which
-            // drivers are already present.
+            // drivers are already present. The app's own record of its printers, which its print
+            // server and print queue read, follows what the worker installs and removes.
             return new ServicePrinterInstallScope(
                 _elevatedOps,
                 _systemPrinterManager,
+                _ippPrinterCache,
+                await _printerRepo.BeginBulkOperationAsync(),
+                _serviceConfig,
                 _progressHandler,
                 ack.InstalledDriverIds,
                 _baseUri,
@@ -87,6 +101,17 @@ namespace ZalnoBex.Services.Impl
             {
                 _progressHandler.LogSuccess("Printer: " + removedPrinter + " was removed.");
             }
+
+            // The app forgets its printers as the worker does.
+            var session = await _printerRepo.BeginBulkOperationAsync();
+            foreach (var printerId in session.GetInstalledPrinterIds())
+            {
+                if (session.GetInstalledPrinter(printerId) is { } printer)
+                {
+                    session.DeletePrinter(printer);
+                }
+            }
+            await session.FinishSessionAsync();
 
             // Per-printer errors are returned rather than thrown, so removing some printers still
             // succeeds when others fail.

@@ -188,6 +188,12 @@ public class SettingsService : ISettingsService
 	/// </summary>
 	public async Task StartDownloading()
 	{
+		if (!CreateConfigFolder())
+		{
+			_eventBus.Event(new SaveConfigFailedEvent());
+			return;
+		}
+
 		try
 		{
 			if (!_scheduledService.IsRunning("DocumentDownloaderTask"))

@@ -51,15 +51,15 @@ public class SingletonStore<T> : ISingletonStore<T> where T : new()
             return JsonSerializer.Deserialize<T>(JsonSerializer.Serialize(_current))!;
         }
 
-        // The first read returns the cached instance itself, not a copy; on an empty or missing
-        // value it returns a new T.
+        // The first read fills the cache from the preferences (a new T when the value is empty or
+        // missing) and also returns a copy.
         var json = _preferences.Get(_keyFunction(_defaultT), string.Empty);
 
         _current = string.IsNullOrEmpty(json)
             ? new T()
             : JsonSerializer.Deserialize<T>(json)!;
 
-        return _current;
+        return JsonSerializer.Deserialize<T>(JsonSerializer.Serialize(_current))!;
     }
 }
 

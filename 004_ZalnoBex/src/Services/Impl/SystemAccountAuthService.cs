@@ -35,8 +35,9 @@ internal sealed class SystemAccountAuthService(
         lock (_lock)
         {
             // Parameters from later callers are ignored while a task is running; they receive the
-            // first caller's task.
-            return _currentTask ??= ExecuteAuthCoreAsync(allowInteractiveLogin, serverLocation);
+            // first caller's task. A finished task is never handed out again, even when it finished
+            // before it was stored.
+            return _currentTask is { IsCompleted: false } ? _currentTask : _currentTask = ExecuteAuthCoreAsync(allowInteractiveLogin, serverLocation);
         }
     }
 

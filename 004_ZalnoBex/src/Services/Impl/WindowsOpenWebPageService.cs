@@ -1,4 +1,3 @@
-using ZenmeBex.PrinterManagement;
 using ZenmeBex.Utils;
 
 namespace ZalnoBex.Services.Impl

@@ -1,6 +1,7 @@
 using ZenmeBex.Event;
 using ZenmeBex.Model.Persistent;
 using ZenmeBex.PrinterManagement;
+using FileUploadInfo = ZenmeBex.PrinterManagement.FileUploadInfo;
 
 namespace ZenmeBex.Event.Impl;
 

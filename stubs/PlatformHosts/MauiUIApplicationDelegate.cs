@@ -1,0 +1,28 @@
+// Stand-in for Microsoft.Maui.MauiUIApplicationDelegate (iOS / Mac Catalyst): when launched it builds the app
+// through CreateMauiApp, becomes the platform application and hands over to the host, which creates the
+// Application and its first window.
+using Microsoft.Maui.Hosting;
+using PlatformHosts;
+
+namespace Microsoft.Maui;
+
+public abstract class MauiUIApplicationDelegate : IPlatformApplication
+{
+    private IServiceProvider? _services;
+    private IApplication? _application;
+
+    public IServiceProvider Services => _services ?? throw new InvalidOperationException("The app has not been launched yet.");
+
+    public IApplication Application => _application ?? throw new InvalidOperationException("The app has not been launched yet.");
+
+    protected abstract MauiApp CreateMauiApp();
+
+    internal void FinishedLaunching(MainLoop loop, string[] args)
+    {
+        var mauiApp = CreateMauiApp();
+        _services = mauiApp.Services;
+        IPlatformApplication.Current = this;
+        var host = new HostApplication(loop, mauiApp.Services);
+        _application = host.Launch(args);
+    }
+}
