@@ -20,7 +20,6 @@ internal sealed class HostApplication
     private readonly IServiceProvider _services;
     private readonly List<MauiWinUIWindow> _windows = [];
     private IApplication? _application;
-    private MauiContext? _context;
 
     public HostApplication(MainLoop loop, IServiceProvider services)
     {
@@ -36,24 +35,22 @@ internal sealed class HostApplication
         get { lock (_windows) return [.. _windows]; }
     }
 
-    public IApplication Launch(string[] args)
+    public void Launch(IApplication application, string[] args)
     {
         Current = this;
-        _context = new MauiContext(_services);
         foreach (var service in _services.GetServices<IMauiInitializeScopedService>())
         {
             service.Initialize(_services);
         }
 
-        _application = _services.GetRequiredService<IApplication>();
+        _application = application;
         var handler = new HostApplicationHandler(this);
-        handler.SetMauiContext(_context);
-        _application.Handler = handler;
+        handler.SetMauiContext(new MauiContext(_services));
+        application.Handler = handler;
 
         TextScreen.Start(this, _loop);
         OpenWindow(null);
         InvokeLifecycle<WindowsLifecycle.OnLaunched>(d => d(MauiWinUIApplication.Current, new LaunchActivatedEventArgs(string.Join(' ', args))));
-        return _application;
     }
 
     public void OpenWindow(IPersistedState? state)
@@ -194,29 +191,30 @@ internal sealed class HostApplication
     }
 }
 
-/// <summary>The application's platform handler: MAUI's Application reaches the platform through these commands.</summary>
-internal sealed class HostApplicationHandler : ElementHandler<IApplication, HostApplication>
+/// <summary>The application's platform handler: MAUI's Application reaches the platform through these commands
+/// (Application.OpenWindow, CloseWindow, ActivateWindow, and Quit as "Terminate").</summary>
+internal sealed class HostApplicationHandler : ElementHandler<IApplication, MauiWinUIApplication>
 {
     private static readonly PropertyMapper<IApplication, HostApplicationHandler> Mapper = new(ElementMapper);
 
     private static readonly CommandMapper<IApplication, HostApplicationHandler> Commands = new(ElementCommandMapper)
     {
-        [nameof(IApplication.OpenWindow)] = (h, _, arg) => h.PlatformView.OpenWindow((arg as OpenWindowRequest)?.State),
+        [nameof(IApplication.OpenWindow)] = (h, _, arg) => h._host.OpenWindow((arg as OpenWindowRequest)?.State),
         [nameof(IApplication.CloseWindow)] = (h, _, arg) =>
         {
             if (arg is IWindow window)
             {
-                h.PlatformView.CloseWindow(window);
+                h._host.CloseWindow(window);
             }
         },
-        [nameof(IApplication.ActivateWindow)] = (h, _, arg) =>
+        [nameof(IApplication.ActivateWindow)] = (_, _, arg) =>
         {
             if ((arg as IWindow)?.Handler?.PlatformView is MauiWinUIWindow window)
             {
                 window.AppWindow.Show();
             }
         },
-        ["Terminate"] = (h, _, _) => h.PlatformView.Terminate(),
+        ["Terminate"] = (h, _, _) => h._host.Terminate(),
     };
 
     private readonly HostApplication _host;
@@ -226,24 +224,26 @@ internal sealed class HostApplicationHandler : ElementHandler<IApplication, Host
         _host = host;
     }
 
-    protected override HostApplication CreatePlatformElement() => _host;
+    protected override MauiWinUIApplication CreatePlatformElement() => MauiWinUIApplication.Current;
 }
 
-/// <summary>A window's platform handler: shows the popups and the folder dialog the toolkit asks for.</summary>
+/// <summary>A window's platform handler: shows the popups and the folder dialog that stubs/CommunityToolkit.Maui asks
+/// for through the commands ShowPopup, ClosePopup (argument: the popup) and PickFolder (argument: the initial path
+/// and the answer to complete).</summary>
 internal sealed class HostWindowHandler : ElementHandler<IWindow, MauiWinUIWindow>
 {
     private static readonly PropertyMapper<IWindow, HostWindowHandler> Mapper = new(ElementMapper);
 
     private static readonly CommandMapper<IWindow, HostWindowHandler> Commands = new(ElementCommandMapper)
     {
-        ["ShowPopup"] = (h, _, arg) => h.PlatformView.Show(arg!),
-        ["ClosePopup"] = (h, _, arg) => h.PlatformView.Remove(arg!),
+        ["ShowPopup"] = (h, _, arg) => h._platformWindow.Show(arg!),
+        ["ClosePopup"] = (h, _, arg) => h._platformWindow.Remove(arg!),
         ["PickFolder"] = (h, _, arg) =>
         {
             var (initialPath, answer) = ((string?, TaskCompletionSource<string?>))arg!;
             var dialog = new FolderDialog(initialPath, answer);
-            h.PlatformView.Show(dialog);
-            answer.Task.ContinueWith(_ => h.PlatformView.Remove(dialog), TaskScheduler.Default);
+            h._platformWindow.Show(dialog);
+            answer.Task.ContinueWith(_ => h._platformWindow.Remove(dialog), TaskScheduler.Default);
         },
     };
 
@@ -274,7 +274,8 @@ internal sealed class HostWindowHandler : ElementHandler<IWindow, MauiWinUIWindo
 /// <summary>An open folder dialog: the person answers with a folder, or cancels.</summary>
 internal sealed record FolderDialog(string? InitialPath, TaskCompletionSource<string?> Answer);
 
-/// <summary>The platform view of a window's content (its root page); the screen draws nothing, so it maps nothing.</summary>
+/// <summary>The platform view of a window's root page and of the page it shows (MAUI shows alerts only on pages that
+/// have one); the screen draws nothing, so it maps nothing.</summary>
 internal sealed class HostPageHandler : ViewHandler<IView, object>
 {
     private static readonly PropertyMapper<IView, HostPageHandler> Mapper = new();

@@ -1,6 +1,7 @@
 // Stand-in for Microsoft.Maui.MauiUIApplicationDelegate (iOS / Mac Catalyst): when launched it builds the app
 // through CreateMauiApp, becomes the platform application and hands over to the host, which creates the
 // Application and its first window.
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Hosting;
 using PlatformHosts;
 
@@ -19,10 +20,9 @@ public abstract class MauiUIApplicationDelegate : IPlatformApplication
 
     internal void FinishedLaunching(MainLoop loop, string[] args)
     {
-        var mauiApp = CreateMauiApp();
-        _services = mauiApp.Services;
+        _services = CreateMauiApp().Services;
         IPlatformApplication.Current = this;
-        var host = new HostApplication(loop, mauiApp.Services);
-        _application = host.Launch(args);
+        _application = _services.GetRequiredService<IApplication>();
+        new HostApplication(loop, _services).Launch(_application, args);
     }
 }

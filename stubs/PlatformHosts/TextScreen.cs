@@ -15,7 +15,6 @@
 //   N M        choose item M of picker N / list N        x          tap outside the open popup (closes it)
 //   folder PATH  answer the open folder dialog ("folder" alone cancels)
 //   p          print everything again                    ?          this help
-using System.Collections;
 using System.Runtime.CompilerServices;
 using System.Text;
 using CommunityToolkit.Maui.Views;
@@ -145,7 +144,7 @@ internal static class TextScreen
             return;
         }
 
-        PrintIfSettled(TrayKey, RenderTray(), ref _printedTray, force, "[tray icon removed]");
+        RefreshTray(force);
 
         var controls = new List<object>();
         foreach (var window in _host.Windows)
@@ -158,7 +157,7 @@ internal static class TextScreen
             }
             catch (InvalidOperationException)
             {
-                continue; // a collection changed while it was read: try again on the next tick
+                return; // a collection changed while it was read: try again on the next tick
             }
 
             lock (Gate)
@@ -186,23 +185,22 @@ internal static class TextScreen
         _controls = controls;
     }
 
-    private static void PrintIfSettled(object key, string? text, ref string? printed, bool force, string goneText)
+    private static void RefreshTray(bool force)
     {
+        var text = RenderTray();
         lock (Gate)
         {
-            var settled = Seen.TryGetValue(key, out var seen) && seen == text;
-            Seen[key] = text;
-            if (text == printed || !(settled || force))
-            {
-                return;
-            }
+            var settled = Seen.TryGetValue(TrayKey, out var seen) && seen == text;
+            Seen[TrayKey] = text;
             if (text is null)
             {
-                printed = null;
-                return; // TrayRemoved said so already
+                _printedTray = null; // no icon (TrayRemoved said so)
             }
-            printed = text;
-            Print(text);
+            else if (text != _printedTray && (settled || force))
+            {
+                _printedTray = text;
+                Print(text);
+            }
         }
     }
 
@@ -253,7 +251,6 @@ internal static class TextScreen
         var page = root switch
         {
             Shell shell => ShellPage(shell),
-            NavigationPage navigation => navigation.CurrentPage,
             _ => root,
         };
         if (platformWindow.VirtualWindow?.Handler?.MauiContext is { } context)
@@ -568,14 +565,15 @@ internal static class TextScreen
             Print("? there is no tray icon");
             return;
         }
-        if (tray.Click(mouseEvent))
+        if (!tray.Click(mouseEvent))
         {
-            lock (Gate)
-            {
-                _printedTray = null;
-            }
-            Refresh(force: true);
+            return;
         }
+        lock (Gate)
+        {
+            _printedTray = null;
+        }
+        Refresh(force: true);
     }
 
     private static void ClickTrayItem(int number)

@@ -45,7 +45,7 @@ public class Popup : ContentView
     public event EventHandler? Opened;
 
     /// <summary>Whether the popup is shown.</summary>
-    public bool IsOpen
+    internal bool IsOpen
     {
         get { lock (_gate) return _result is not null; }
     }

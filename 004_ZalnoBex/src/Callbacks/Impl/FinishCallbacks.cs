@@ -27,7 +27,8 @@ namespace ZalnoBex.Callbacks.Impl
             {
                 try
                 {
-                    _scheduledService.StopAsync(task.Key).GetAwaiter().GetResult();
+                    // Off the UI thread, whose loop this wait holds, so the stop can complete.
+                    Task.Run(() => _scheduledService.StopAsync(task.Key)).GetAwaiter().GetResult();
                 }
                 catch (Exception ex)
                 {
@@ -51,7 +52,7 @@ namespace ZalnoBex.Callbacks.Impl
 
         public void Callback(T t)
         {
-            _lifeCycleService.FinishSyncManagerAsync().GetAwaiter().GetResult();
+            Task.Run(_lifeCycleService.FinishSyncManagerAsync).GetAwaiter().GetResult();
         }
     }
 

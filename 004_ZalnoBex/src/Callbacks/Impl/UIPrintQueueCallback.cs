@@ -17,11 +17,12 @@ namespace ZalnoBex.Callbacks.Impl
         }
 
         /// <summary>
-        /// SignOutEvent here is the ZalnoBex.Event.Impl type named in the base interface.
+        /// SignOutEvent here is the ZalnoBex.Event.Impl type named in the base interface. Sign-out
+        /// ends on a background task, and the window is closed on the main thread.
         /// </summary>
         public void Callback(SignOutEvent t)
         {
-            _printQueueService.HidePrintQueue();
+            MainThread.BeginInvokeOnMainThread(_printQueueService.HidePrintQueue);
         }
     }
 

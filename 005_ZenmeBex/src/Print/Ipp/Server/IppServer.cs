@@ -68,8 +68,12 @@ public sealed class IppServer(IppServerConfiguration configuration, IIppPrinterC
     {
         var app = Interlocked.Exchange(ref _app, null);
         if (app is null) return;
-        app.StopAsync().GetAwaiter().GetResult();
-        app.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        // Off the caller's thread: a UI thread that waits here would hold the continuations.
+        Task.Run(async () =>
+        {
+            await app.StopAsync().ConfigureAwait(false);
+            await app.DisposeAsync().ConfigureAwait(false);
+        }).GetAwaiter().GetResult();
     }
 
     private async Task HandleAsync(HttpContext context, string printerIdText)

@@ -1,0 +1,119 @@
+using System.Diagnostics;
+using System.Text;
+using System.Text.Json;
+
+namespace ZenmeBex.Tests;
+
+/// <summary>
+/// The desktop app as a person runs it (README): its screen in text on standard output, a typed line on
+/// standard input; its own home folder, so its data and preferences are its own.
+/// </summary>
+internal sealed class AppRun : IAsyncDisposable
+{
+    private static readonly string Root = Path.GetFullPath(Path.Join(AppContext.BaseDirectory, "../../../../.."));
+    private readonly StringBuilder _output = new();
+    private readonly Process _process;
+    private int _seen;
+
+    private AppRun(string home)
+    {
+        Home = home;
+        _process = Process.Start(new ProcessStartInfo(Path.Join(Root, "004_ZalnoBex/bin/Debug/net10.0/ZalnoBex"))
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            Environment =
+            {
+                ["HOME"] = home,
+                ["XDG_CONFIG_HOME"] = Path.Join(home, ".config"),
+                ["XDG_DATA_HOME"] = Path.Join(home, ".local/share"),
+                ["PATH"] = Path.Join(Root, "stubs/WindowsShell") + ":" + Environment.GetEnvironmentVariable("PATH"),
+            },
+        })!;
+        _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
+        _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+    }
+
+    public string Home { get; }
+
+    /// <summary>The app's data folder, as its AppFolderSupplier names it.</summary>
+    public static string DataDirectory(string home) =>
+        Directory.CreateDirectory(Path.Join(home, ".config", "ZenmeBex\\A0A39C0F-52D0-4016-ABF1-655562ECA60F\\Data")).FullName;
+
+    public string Output
+    {
+        get { lock (_output) return _output.ToString(); }
+    }
+
+    public bool HasExited => _process.HasExited;
+
+    /// <summary>Starts the app in a new home folder, or in the given one (a later start of the same user).</summary>
+    public static AppRun Start(string? home = null) =>
+        new(home ?? Directory.CreateTempSubdirectory("zalnobex-home-").FullName);
+
+    /// <summary>A home folder whose app has signed in to the cloud at that address before.</summary>
+    public static string SignedInHome(string cloudUrl, string accessToken)
+    {
+        var home = Directory.CreateTempSubdirectory("zalnobex-home-").FullName;
+        File.WriteAllText(Path.Join(DataDirectory(home), "credentials.json"), JsonSerializer.Serialize(new
+        {
+            BaseUri = cloudUrl,
+            Token = new { AccessToken = accessToken, ExpiresAt = DateTimeOffset.UtcNow.AddDays(1) },
+            DeviceIdentifier = "test-device",
+        }));
+        return home;
+    }
+
+    public void Type(string line)
+    {
+        _process.StandardInput.WriteLine(line);
+        _process.StandardInput.Flush();
+    }
+
+    /// <summary>Waits until the output after what was waited for last holds the text; returns that output.</summary>
+    public async Task<string> WaitForAsync(string text, int seconds = 30)
+    {
+        for (var i = 0; i < seconds * 10; i++)
+        {
+            lock (_output)
+            {
+                var index = _output.ToString(_seen, _output.Length - _seen).IndexOf(text, StringComparison.Ordinal);
+                if (index >= 0)
+                {
+                    var seen = _output.ToString(_seen, index + text.Length);
+                    _seen += index + text.Length;
+                    return seen;
+                }
+            }
+            await Task.Delay(100);
+        }
+        throw new TimeoutException($"'{text}' not shown:\n{Output}");
+    }
+
+    public async Task<bool> WaitForExitAsync(int seconds = 30)
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(seconds));
+        try
+        {
+            await _process.WaitForExitAsync(timeout.Token);
+            return true;
+        }
+        catch (OperationCanceledException)
+        {
+            return false;
+        }
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        if (!_process.HasExited)
+        {
+            _process.Kill(entireProcessTree: true);
+            await _process.WaitForExitAsync();
+        }
+        _process.Dispose();
+    }
+}
