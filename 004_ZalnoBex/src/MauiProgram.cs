@@ -260,6 +260,7 @@ public class MauiProgram {
         services.AddSingleton<ISingletonStore<EmailDTO>, SingletonStore<EmailDTO>>();
         services.AddSingleton<ISingletonStore<UpdateStatus>, SingletonStore<UpdateStatus>>();
         services.AddTransient<IFailedAccessInfoDAO, FailedAccessInfoDAO>();
+        services.AddTransient<IPrinterIppDataFileRepo, PrinterIppDataFileRepo>();
         services.AddTransient<IServerLocationsSupplier, ServerLocationsSupplier>();
         services.AddTransient<IAppContextSupplier, AppContextSupplier>();
         services.AddTransientPopup<AuthProgressPopup, AuthProgressViewModel>();

@@ -75,8 +75,8 @@ internal static class PrinterRoutes
     private static PrintData Load() => JsonSerializer.Deserialize<PrintData>(File.ReadAllText(DataFile), Json)!;
 
     /// <summary>
-    /// A request signed in with a token that data.json's "tokens" does not revoke. Until sign-in
-    /// keeps its tokens there, any bearer token passes.
+    /// A request signed in with a token that sign-in issued (data.json's "tokens"), not revoked and
+    /// not expired, as the sign-in routes check it.
     /// </summary>
     private static bool IsSignedIn(HttpRequest request, PrintData data)
     {
@@ -85,7 +85,8 @@ internal static class PrinterRoutes
             return false;
 
         var token = authorization[7..];
-        return data.Tokens?.FirstOrDefault(t => t.AccessToken == token) is not { Revoked: true };
+        return data.Tokens?.FirstOrDefault(t => t.AccessToken == token) is { Revoked: false } issued
+               && issued.ExpiresAt > DateTimeOffset.UtcNow;
     }
 
     private static object ToSpooler(PrinterData printer, PrintData data, string baseUrl)
@@ -154,7 +155,7 @@ internal sealed record DriverSettingsData(Guid DriverId, string SettingsId, stri
 
 internal sealed record PrintDriverData(Guid Id, string Name, string DisplayName, string? InfFileName);
 
-internal sealed record TokenData(string AccessToken, bool Revoked);
+internal sealed record TokenData(string AccessToken, bool Revoked, DateTimeOffset ExpiresAt);
 
 internal sealed record PrintData(List<PrintDriverData> Drivers, List<PrinterData> Printers, List<IppDataFileData> IppDataFiles,
     List<DriverSettingsData> DriverSettings, List<TokenData>? Tokens);
