@@ -28,7 +28,7 @@ internal sealed class AppRun : IAsyncDisposable
                 ["HOME"] = home,
                 ["XDG_CONFIG_HOME"] = Path.Join(home, ".config"),
                 ["XDG_DATA_HOME"] = Path.Join(home, ".local/share"),
-                ["PATH"] = Path.Join(Root, "stubs/WindowsShell") + ":" + Environment.GetEnvironmentVariable("PATH"),
+                ["PATH"] = $"{Root}/stubs/Browser:{Root}/stubs/WindowsShell:{Environment.GetEnvironmentVariable("PATH")}",
             },
         })!;
         _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
@@ -51,8 +51,13 @@ internal sealed class AppRun : IAsyncDisposable
     public bool HasExited => _process.HasExited;
 
     /// <summary>Starts the app in a new home folder, or in the given one (a later start of the same user).</summary>
-    public static AppRun Start(string? home = null) =>
-        new(home ?? Directory.CreateTempSubdirectory("zalnobex-home-").FullName);
+    public static AppRun Start(string? home = null)
+    {
+        home ??= Directory.CreateTempSubdirectory("zalnobex-home-").FullName;
+        Directory.CreateDirectory(Path.Join(home, ".config"));
+        Directory.CreateDirectory(Path.Join(home, ".local/share"));
+        return new AppRun(home);
+    }
 
     /// <summary>A home folder whose app has signed in to the cloud at that address before.</summary>
     public static string SignedInHome(string cloudUrl, string accessToken)
@@ -66,6 +71,23 @@ internal sealed class AppRun : IAsyncDisposable
         }));
         return home;
     }
+
+    /// <summary>The number that the screen printed last for the tray item or control with this text ("t3", "2").</summary>
+    public string Number(string text)
+    {
+        var lines = Output.Split('\n');
+        for (var i = lines.Length - 1; i >= 0; i--)
+        {
+            var line = lines[i].Trim();
+            var space = line.IndexOf(' ');
+            if (space > 0 && line[(space + 1)..].StartsWith(text, StringComparison.Ordinal) && (char.IsDigit(line[0]) || line[0] == 't'))
+                return line[..space];
+        }
+        throw new InvalidOperationException($"'{text}' not shown:\n{Output}");
+    }
+
+    /// <summary>Clicks the tray item or control with this text.</summary>
+    public void Click(string text) => Type(Number(text));
 
     public void Type(string line)
     {

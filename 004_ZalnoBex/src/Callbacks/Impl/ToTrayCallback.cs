@@ -21,7 +21,8 @@ namespace ZalnoBex.Callbacks.Impl
         {
             try
             {
-                await Platforms.ToTrayAsync();
+                // The window belongs to the UI thread; events may come from any thread.
+                await MainThread.InvokeOnMainThreadAsync(Platforms.ToTrayAsync);
             }
             catch (Exception ex)
             {
