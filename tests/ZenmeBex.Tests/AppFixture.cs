@@ -92,8 +92,13 @@ public sealed class AppFixture : IAsyncLifetime
     }
 
     /// <summary>The code the cloud stand-in issued last for this e-mail, from its log.</summary>
-    public string LastCode(string email) =>
-        Regex.Matches(CloudOutput, $@"the code for {Regex.Escape(email)} is (\d+)").Last().Groups[1].Value;
+    public async Task<string> LastCodeAsync(string email)
+    {
+        var pattern = $@"the code for {Regex.Escape(email)} is (\d+)";
+        for (var i = 0; i < 100 && !Regex.IsMatch(CloudOutput, pattern); i++)
+            await Task.Delay(100);
+        return Regex.Matches(CloudOutput, pattern).Last().Groups[1].Value;
+    }
 
     /// <summary>A token for the user, through the cloud's sign-in page and token route, as a web sign-in gets it.</summary>
     public async Task<string> SignInAsync(string email)

@@ -86,6 +86,15 @@ internal sealed class AppRun : IAsyncDisposable
         throw new InvalidOperationException($"'{text}' not shown:\n{Output}");
     }
 
+    /// <summary>The number of the control printed last right after the label with this text.</summary>
+    public string NumberAfter(string label)
+    {
+        var lines = Output.Split('\n').Select(l => l.Trim()).ToArray();
+        var at = Array.FindLastIndex(lines, l => l == label);
+        var control = lines.Skip(at + 1).First(l => char.IsDigit(l[0]));
+        return control[..control.IndexOf(' ')];
+    }
+
     /// <summary>Clicks the tray item or control with this text.</summary>
     public void Click(string text) => Type(Number(text));
 

@@ -130,7 +130,7 @@ public class AppTests(AppFixture cloud)
         await app.WaitForAsync("button: LOGIN\n");
         app.Click("button: LOGIN");
         await app.WaitForAsync("CodeView over LoginPage");
-        app.Type(app.Number("entry:") + " " + cloud.LastCode(Anna));
+        app.Type(app.Number("entry:") + " " + await cloud.LastCodeAsync(Anna));
         app.Click("button: OK");
 
         await app.WaitForAsync("Sign out (anna@zenmebex.test)");
@@ -244,7 +244,7 @@ public class AppTests(AppFixture cloud)
         await app.WaitForAsync("SettingsPage");
         await app.WaitForAsync("button: SAVE");
 
-        app.Type(app.Number("entry:") + " " + folder);
+        app.Type(app.NumberAfter("Folder") + " " + folder);
         await app.WaitForAsync("2) Invoices");
         app.Type(app.Number("picker:") + " 2");
         await app.WaitForAsync("picker: Invoices");
