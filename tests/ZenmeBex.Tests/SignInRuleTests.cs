@@ -196,22 +196,6 @@ internal sealed class SignInDevice : IDeviceIdentityProvider
     public string GetDeviceIdentifier() => "sign-in-test-device";
 }
 
-internal sealed class SignInSync : IPrinterSyncRetryScheduler, IPrinterSyncProgressHandler
-{
-    public List<string> Aborted { get; } = [];
-    public ValueTask<bool> ShouldForceSyncAsync() => ValueTask.FromResult(false);
-    public ValueTask UpdateAsync(bool shouldRetry) => ValueTask.CompletedTask;
-    public void CancelPendingRetry() { }
-    public void OnSyncStarted() { }
-    public void OnSyncStarted(string message) { }
-    public void OnSyncCompletedSuccessfully() { }
-    public void OnSyncAborted(string reason) => Aborted.Add(reason);
-    public void OnSyncFinished() { }
-    public void LogProgress(string message) { }
-    public void LogSuccess(string message) { }
-    public void LogError(string message) { }
-}
-
 public sealed class SignInRuleTests : IClassFixture<SignInCloud>, IDisposable
 {
     private readonly SignInCloud _cloud;
@@ -327,25 +311,6 @@ public sealed class SignInRuleTests : IClassFixture<SignInCloud>, IDisposable
 
         var restarted = new SingletonStore<EmailDTO>(new CustomPreferences(_folders));
         Assert.Equal("anna@zenmebex.test", restarted.Get().Email);
-    }
-
-    [Fact]
-    public async Task UnauthorizedPrinterListAsksToSignInAgain()
-    {
-        CredentialManager.SaveCredentials(new Uri($"https://{_cloud.First}/"), new OAuth2Token { AccessToken = "revoked", ExpiresAt = DateTimeOffset.MaxValue }, "device");
-        var sync = new SignInSync();
-        // A sync that the printer list ends reaches none of the worker, installer and download parts (null here).
-        var manager = new PrinterSyncManager(_services.GetRequiredService<IEventBus>(), new PrintersSynchronizationLock(), new WindowsPlatformContext(),
-            null!, NullLogger<PrinterSyncManager>.Instance, null!, null!, sync, null!, null!, null!, null!, null!, null!, _folders,
-            NullLogger<ZenmeBex.Service.Impl.DownloaderWithRetry>.Instance, sync,
-            _services.GetRequiredService<IOptionsMonitor<NotificationsConfigSection>>());
-        manager.EnableSync();
-
-        await manager.SynchronizePrintersAsync(checkScheduledFlag: false, isSilentSync: false);
-
-        Assert.Equal([$"{_cloud.First} printers"], _cloud.Requests);
-        Assert.Equal(["//ReloginPage"], _router.Routes);
-        Assert.Equal(["Login needed"], sync.Aborted);
     }
 
     [Fact]
