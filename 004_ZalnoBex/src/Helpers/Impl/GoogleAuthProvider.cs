@@ -59,49 +59,12 @@ internal sealed class GoogleAuthProvider : IExternalAuthProvider
             using var client = _httpClientFactory.CreateClient();
             var signIn = await OidcCodeFlow.SignInAsync(_authenticator, client, settings, RedirectUriString, Scope,
                 loginHint, "select_account", cancellationToken).ConfigureAwait(false);
-            if (signIn.Tokens is null)
-            {
-                return HandleErrorResponse(signIn.Error, signIn.ErrorDescription);
-            }
-
-            var email = OidcCodeFlow.ReadIdTokenClaim(signIn.Tokens.IdToken, "email");
-            if (string.IsNullOrEmpty(email))
-            {
-                _logger.LogError("The ID token names no e-mail address");
-                return ExternalAuthResult.Failure("Failed to fetch user info");
-            }
-
-            _logger.LogDebug("Detected signed-in user {UserName}", email);
-
-            // signal that we are authenticated with the external provider
-            progress.Report(ExternalAuthPhase.ServerSignIn);
-
-            return await _discoveryClient.SignInExternalAsync(targetServerLocations, email, "google",
-                signIn.Tokens.IdToken!).ConfigureAwait(false);
+            return await OidcCodeFlow.CompleteAsync(signIn, _logger, "Google", "email", tokens => tokens.IdToken,
+                _discoveryClient, "google", targetServerLocations, progress).ConfigureAwait(false);
         }
         catch (TaskCanceledException)
         {
             return ExternalAuthResult.Canceled();
         }
-    }
-
-    private ExternalAuthResult HandleErrorResponse(string? error, string? errorDesc)
-    {
-        // The user declining is a cancellation, not a failure.
-        if (error == "access_denied")
-        {
-            return ExternalAuthResult.Canceled();
-        }
-
-        if (string.IsNullOrEmpty(errorDesc))
-        {
-            _logger.LogError("An unexpected error occurred during Google authorization - {Error}", error);
-        }
-        else
-        {
-            _logger.LogError("An unexpected error occurred during Google authorization - {Error} - {ErrorDescription}", error, errorDesc);
-        }
-
-        return ExternalAuthResult.Failure("An unexpected error occurred - " + error);
     }
 }

@@ -3,8 +3,10 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Microsoft.Extensions.Logging;
 using Microsoft.Maui.Authentication;
 using ZenmeBex.ConfigSections;
+using ZenmeBex.Sdk.Models;
 
 namespace ZalnoBex.Helpers.Impl;
 
@@ -115,6 +117,51 @@ internal static class OidcCodeFlow
         {
             return null;
         }
+    }
+
+    /// <summary>
+    /// Ends a provider's sign-in: a refusal becomes the result (the user declining is a
+    /// cancellation); else the user that the ID token's claim names signs in to the service with the
+    /// provider's token.
+    /// </summary>
+    public static async Task<ExternalAuthResult> CompleteAsync(OidcSignIn signIn, ILogger logger, string providerName,
+        string userClaim, Func<TokenEndpointResponse, string?> providerToken, IExternalAuthDiscoveryClient discoveryClient,
+        string provider, List<ServerLocation> targetServerLocations, IProgress<ExternalAuthPhase> progress)
+    {
+        if (signIn.Tokens is null)
+        {
+            if (signIn.Error == "access_denied")
+            {
+                return ExternalAuthResult.Canceled();
+            }
+
+            if (string.IsNullOrEmpty(signIn.ErrorDescription))
+            {
+                logger.LogError("An unexpected error occurred during {Provider} authorization - {Error}", providerName, signIn.Error);
+            }
+            else
+            {
+                logger.LogError("An unexpected error occurred during {Provider} authorization - {Error} - {ErrorDescription}",
+                    providerName, signIn.Error, signIn.ErrorDescription);
+            }
+
+            return ExternalAuthResult.Failure("An unexpected error occurred - " + signIn.Error);
+        }
+
+        var username = ReadIdTokenClaim(signIn.Tokens.IdToken, userClaim);
+        if (string.IsNullOrEmpty(username))
+        {
+            logger.LogError("The ID token names no {Claim}", userClaim);
+            return ExternalAuthResult.Failure("Failed to fetch user info");
+        }
+
+        logger.LogDebug("Detected signed-in user {UserName}", username);
+
+        // signal that we are authenticated with the external provider
+        progress.Report(ExternalAuthPhase.ServerSignIn);
+
+        return await discoveryClient.SignInExternalAsync(targetServerLocations, username, provider,
+            providerToken(signIn.Tokens)!).ConfigureAwait(false);
     }
 
     public static bool IsInteractionRequired(string? error) => error is not null && InteractionErrors.Contains(error);

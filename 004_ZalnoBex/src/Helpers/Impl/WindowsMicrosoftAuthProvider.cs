@@ -102,47 +102,8 @@ internal sealed class WindowsMicrosoftAuthProvider : IExternalAuthProvider
             loginHint, prompt, cancellationToken);
     }
 
-    private async Task<ExternalAuthResult> CompleteAsync(OidcSignIn signIn, List<ServerLocation> targetServerLocations, IProgress<ExternalAuthPhase> progress)
-    {
-        if (signIn.Tokens is null)
-        {
-            return HandleErrorResponse(signIn.Error, signIn.ErrorDescription);
-        }
-
+    private Task<ExternalAuthResult> CompleteAsync(OidcSignIn signIn, List<ServerLocation> targetServerLocations, IProgress<ExternalAuthPhase> progress)
         // The user principal name identifies the user on the service.
-        var username = OidcCodeFlow.ReadIdTokenClaim(signIn.Tokens.IdToken, "preferred_username");
-        if (string.IsNullOrEmpty(username))
-        {
-            _logger.LogError("Failed to fetch user info");
-            return ExternalAuthResult.Failure("Failed to fetch user info");
-        }
-
-        _logger.LogDebug("Detected signed-in user {UserName}", username);
-
-        // signal that we are authenticated with the external provider
-        progress.Report(ExternalAuthPhase.ServerSignIn);
-
-        return await _discoveryClient.SignInExternalAsync(targetServerLocations, username, "microsoft",
-            signIn.Tokens.AccessToken!).ConfigureAwait(false);
-    }
-
-    private ExternalAuthResult HandleErrorResponse(string? error, string? errorDesc)
-    {
-        // The user declining consent is treated as cancellation rather than failure.
-        if (error == "access_denied")
-        {
-            return ExternalAuthResult.Canceled();
-        }
-
-        if (string.IsNullOrEmpty(errorDesc))
-        {
-            _logger.LogError("An unexpected error occurred during Microsoft authorization - {Error}", error);
-        }
-        else
-        {
-            _logger.LogError("An unexpected error occurred during Microsoft authorization - {Error} - {ErrorDescription}", error, errorDesc);
-        }
-
-        return ExternalAuthResult.Failure("An unexpected error occurred - " + error);
-    }
+        => OidcCodeFlow.CompleteAsync(signIn, _logger, "Microsoft", "preferred_username", tokens => tokens.AccessToken,
+            _discoveryClient, "microsoft", targetServerLocations, progress);
 }
