@@ -128,10 +128,10 @@ public sealed class AppFixture : IAsyncLifetime
         File.WriteAllText(file, change(File.ReadAllText(file)));
     }
 
-    /// <summary>The app's printers in CUPS with their addresses.</summary>
-    public static string Printers()
+    /// <summary>The app's printers in CUPS with their addresses, or what lpstat tells with these options.</summary>
+    public static string Printers(params string[] options)
     {
-        using var process = Process.Start(new ProcessStartInfo("lpstat", ["-v"]) { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        using var process = Process.Start(new ProcessStartInfo("lpstat", options.Length > 0 ? options : ["-v"]) { RedirectStandardOutput = true, RedirectStandardError = true })!;
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
         return output;

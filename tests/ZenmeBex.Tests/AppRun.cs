@@ -124,6 +124,23 @@ internal sealed class AppRun : IAsyncDisposable
         throw new TimeoutException($"'{text}' not shown:\n{Output}");
     }
 
+    /// <summary>Waits until the app's log file (AppFolderSupplier.ClientLogsPath) holds the text.</summary>
+    public async Task WaitForLogAsync(string text)
+    {
+        var log = Path.Join(Home, ".local/share", "ZenmeBex\\A0A39C0F-52D0-4016-ABF1-655562ECA60F\\Cache", "MetroLogs", "Client log.log");
+        for (var i = 0; i < 600; i++)
+        {
+            if (File.Exists(log))
+            {
+                using var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+                if ((await reader.ReadToEndAsync()).Contains(text, StringComparison.Ordinal))
+                    return;
+            }
+            await Task.Delay(100);
+        }
+        throw new TimeoutException($"'{text}' not logged:\n{Output}");
+    }
+
     public async Task<bool> WaitForExitAsync(int seconds = 30)
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(seconds));

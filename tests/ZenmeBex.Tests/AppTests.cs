@@ -123,6 +123,7 @@ public class AppTests(AppFixture cloud)
     [Fact]
     public async Task SignInWithEmailAndTheCodeTheCloudSent()
     {
+        AppFixture.RemovePrinters();
         await using var app = AppRun.Start();
         await app.WaitForAsync("[window 1: LoginPage]");
 
@@ -135,6 +136,10 @@ public class AppTests(AppFixture cloud)
 
         await app.WaitForAsync("Sign out (anna@zenmebex.test)");
         Assert.Contains("AccessToken", File.ReadAllText(Path.Join(AppRun.DataDirectory(app.Home), "credentials.json")));
+        // The sync that follows installs the driverless printers from the app's print server, which listens by then.
+        await AppFixture.WaitForPrinterAsync("ipps://127.0.0.1:8631/ipp/print/7104");
+        Assert.True(await AppFixture.ListensAsync(5515) && await AppFixture.ListensAsync(8631), app.Output);
+        Assert.Contains("Interface:", AppFixture.Printers("-l", "-p", "zenmebex-cloud-client_VS-7102"));
     }
 
     [Fact]
@@ -154,6 +159,7 @@ public class AppTests(AppFixture cloud)
         var token = await cloud.SignInAsync(Anna);
         await using var app = AppRun.Start(AppRun.SignedInHome(AppFixture.DataCenter, token));
         await app.WaitForAsync("Open ZenmeBex Portal");
+        await app.WaitForLogAsync("Printer synchronization ended");
         await cloud.RevokeAsync(token);
 
         app.Click("Synchronize printers");

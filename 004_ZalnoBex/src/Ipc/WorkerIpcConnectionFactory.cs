@@ -285,7 +285,8 @@ internal sealed class WorkerIpcConnectionFactory : IWorkerIpcConnectionFactory
     }
 
     /// <summary>
-    /// Disposes the current shared connection and resets the cache and lease count. 
+    /// Disposes the current shared connection and resets the cache and lease count. The service
+    /// config is kept: the print server start reads it after the last handle is gone.
     /// This must be called under <see cref="_semaphore"/> to prevent race conditions with other calls.
     /// </summary>
     private async Task DisposeCurrentConnectionAsync()
@@ -293,7 +294,6 @@ internal sealed class WorkerIpcConnectionFactory : IWorkerIpcConnectionFactory
         // The caller must ensure a connection is cached, or this throws NullReferenceException.
         await _cachedConnection!.Stream.DisposeAsync().ConfigureAwait(false);
         _cachedConnection = null;
-        CurrentServiceConfig = null;
         _leaseCount = 0;
     }
 

@@ -30,7 +30,7 @@ namespace ZalnoBex.Callbacks.Impl
 
         public void Callback(LoginSuccessEvent t)
         {
-            _ = Task.Run(async () =>
+            var start = Task.Run(async () =>
             {
                 try
                 {
@@ -53,6 +53,12 @@ namespace ZalnoBex.Callbacks.Impl
                     _logger.LogError(ex, "Failed to start print server");
                 }
             });
+            // With the config known the start is waited for, so the server listens before the sync
+            // that the sign-in publishes next installs printers that point at it.
+            if (_ipcConnectionFactory.CurrentServiceConfig is not null)
+            {
+                start.Wait();
+            }
         }
     }
 }
