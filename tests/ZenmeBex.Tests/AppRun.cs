@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace ZenmeBex.Tests;
 
@@ -124,21 +125,41 @@ internal sealed class AppRun : IAsyncDisposable
         throw new TimeoutException($"'{text}' not shown:\n{Output}");
     }
 
-    /// <summary>Waits until the app's log file (AppFolderSupplier.ClientLogsPath) holds the text.</summary>
-    public async Task WaitForLogAsync(string text)
+    /// <summary>The app's log file (AppFolderSupplier.ClientLogsPath) so far.</summary>
+    private string Log()
     {
         var log = Path.Join(Home, ".local/share", "ZenmeBex\\A0A39C0F-52D0-4016-ABF1-655562ECA60F\\Cache", "MetroLogs", "Client log.log");
-        for (var i = 0; i < 600; i++)
-        {
-            if (File.Exists(log))
-            {
-                using var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
-                if ((await reader.ReadToEndAsync()).Contains(text, StringComparison.Ordinal))
-                    return;
-            }
+        if (!File.Exists(log))
+            return "";
+        using var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+        return reader.ReadToEnd();
+    }
+
+    /// <summary>Waits until the app's log holds the text.</summary>
+    public async Task WaitForLogAsync(string text)
+    {
+        for (var i = 0; i < 600 && !Log().Contains(text, StringComparison.Ordinal); i++)
             await Task.Delay(100);
+        Assert.True(Log().Contains(text, StringComparison.Ordinal), $"'{text}' not logged:\n{Output}");
+    }
+
+    /// <summary>
+    /// Waits until a running sync has ended and CUPS has made the model of each driverless queue that this app's
+    /// sync set up: CUPS asks the app's print server for it after the queue is added or changed, and a queue
+    /// removed, or a print server ended, before that stays raw or takes CUPS down. False when one is missing.
+    /// </summary>
+    public async Task<bool> WaitForDriverlessModelsAsync()
+    {
+        bool Missing()
+        {
+            var log = Log();
+            return log.Split("synchronization started").Length > log.Split("synchronization ended").Length
+                   || log.Contains("Install phase") && Regex.Matches(AppFixture.Printers(), @"device for (\S+): ipps://")
+                       .Any(m => File.GetLastWriteTime($"/etc/cups/ppd/{m.Groups[1].Value}.ppd") < _process.StartTime);
         }
-        throw new TimeoutException($"'{text}' not logged:\n{Output}");
+        for (var i = 0; i < 100 && Missing(); i++)
+            await Task.Delay(200);
+        return !Missing();
     }
 
     public async Task<bool> WaitForExitAsync(int seconds = 30)
@@ -159,6 +180,7 @@ internal sealed class AppRun : IAsyncDisposable
     {
         if (!_process.HasExited)
         {
+            await WaitForDriverlessModelsAsync();
             _process.Kill(entireProcessTree: true);
             await _process.WaitForExitAsync();
         }

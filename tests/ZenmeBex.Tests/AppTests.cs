@@ -139,7 +139,7 @@ public class AppTests(AppFixture cloud)
         // The sync that follows installs the driverless printers from the app's print server, which listens by then.
         await AppFixture.WaitForPrinterAsync("ipps://127.0.0.1:8631/ipp/print/7104");
         Assert.True(await AppFixture.ListensAsync(5515) && await AppFixture.ListensAsync(8631), app.Output);
-        Assert.Contains("Interface:", AppFixture.Printers("-l", "-p", "zenmebex-cloud-client_VS-7102"));
+        Assert.True(await app.WaitForDriverlessModelsAsync(), AppFixture.Printers("-l"));
     }
 
     [Fact]
@@ -184,6 +184,8 @@ public class AppTests(AppFixture cloud)
     {
         await using var app = await StartSignedInAsync();
         await AppFixture.WaitForPrinterAsync("ipps://127.0.0.1:8631/ipp/print/7104");
+        await app.WaitForLogAsync("Printer synchronization ended");
+        await app.WaitForDriverlessModelsAsync();
 
         app.Click("Reset printers");
 
@@ -197,6 +199,8 @@ public class AppTests(AppFixture cloud)
     {
         await using var app = await StartSignedInAsync();
         await AppFixture.WaitForPrinterAsync("ipps://127.0.0.1:8631/ipp/print/7104");
+        await app.WaitForLogAsync("Printer synchronization ended");
+        await app.WaitForDriverlessModelsAsync();
 
         app.Click("Sign out");
 
