@@ -26,7 +26,7 @@ internal static class PrintRoutes
     public static void MapPrintRoutes(this WebApplication app)
     {
         var cloud = app.MapGroup("").AddEndpointFilter(async (context, next) =>
-            IsSignedIn(context.HttpContext.Request, Load()) ? await next(context) : Results.Unauthorized());
+            SignInRoutes.IsSignedIn(context.HttpContext.Request) ? await next(context) : Results.Unauthorized());
 
         // The access to a printer's personal destination; JSON null for a printer without one
         // (its jobs go to the cloud's node). The token names the printer's scope, as the app checks.
@@ -114,17 +114,6 @@ internal static class PrintRoutes
         lock (Sync)
             return JsonSerializer.Deserialize<DeliveryData>(File.ReadAllText(DataFile), Json)!;
     }
-
-    /// <summary>A bearer token that data.json's "tokens" does not revoke, as the printer routes check it.</summary>
-    private static bool IsSignedIn(HttpRequest request, DeliveryData data)
-    {
-        var authorization = request.Headers.Authorization.ToString();
-        if (!authorization.StartsWith("Bearer ", StringComparison.Ordinal) || authorization.Length == 7)
-            return false;
-
-        var token = authorization[7..];
-        return data.Tokens?.FirstOrDefault(t => t.AccessToken == token) is not { Revoked: true };
-    }
 }
 
 /// <summary>The access to a printer's drive: Graph's token, and the site or user whose drive it is (else the token's own).</summary>
@@ -132,4 +121,4 @@ internal sealed record DestinationData(int PrinterId, string TokenType, string A
 
 internal sealed record DeliveryPrinterData(int Id, PrinterScope Scope);
 
-internal sealed record DeliveryData(List<DeliveryPrinterData> Printers, List<DestinationData>? Destinations, List<TokenData>? Tokens);
+internal sealed record DeliveryData(List<DeliveryPrinterData> Printers, List<DestinationData>? Destinations);

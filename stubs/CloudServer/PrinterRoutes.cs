@@ -24,7 +24,7 @@ internal static class PrinterRoutes
         app.MapGet("/api/printers", (HttpRequest request, string workstation, string user, bool checkScheduled) =>
         {
             var data = Load();
-            if (!IsSignedIn(request, data))
+            if (!SignInRoutes.IsSignedIn(request))
                 return Results.Unauthorized();
 
             var baseUrl = $"{request.Scheme}://{request.Host}";
@@ -52,7 +52,7 @@ internal static class PrinterRoutes
         app.MapGet("/mobile/IppDataFile/{id:int}/Download", (HttpRequest request, int id) =>
         {
             var data = Load();
-            if (!IsSignedIn(request, data))
+            if (!SignInRoutes.IsSignedIn(request))
                 return Results.Unauthorized();
 
             var file = data.IppDataFiles.FirstOrDefault(f => f.Id == id);
@@ -73,21 +73,6 @@ internal static class PrinterRoutes
     }
 
     private static PrintData Load() => JsonSerializer.Deserialize<PrintData>(File.ReadAllText(DataFile), Json)!;
-
-    /// <summary>
-    /// A request signed in with a token that sign-in issued (data.json's "tokens"), not revoked and
-    /// not expired, as the sign-in routes check it.
-    /// </summary>
-    private static bool IsSignedIn(HttpRequest request, PrintData data)
-    {
-        var authorization = request.Headers.Authorization.ToString();
-        if (!authorization.StartsWith("Bearer ", StringComparison.Ordinal) || authorization.Length == 7)
-            return false;
-
-        var token = authorization[7..];
-        return data.Tokens?.FirstOrDefault(t => t.AccessToken == token) is { Revoked: false } issued
-               && issued.ExpiresAt > DateTimeOffset.UtcNow;
-    }
 
     private static object ToSpooler(PrinterData printer, PrintData data, string baseUrl)
     {
@@ -155,9 +140,8 @@ internal sealed record DriverSettingsData(Guid DriverId, string SettingsId, stri
 
 internal sealed record PrintDriverData(Guid Id, string Name, string DisplayName, string? InfFileName);
 
-internal sealed record TokenData(string AccessToken, bool Revoked, DateTimeOffset ExpiresAt);
 
 internal sealed record PrintData(List<PrintDriverData> Drivers, List<PrinterData> Printers, List<IppDataFileData> IppDataFiles,
-    List<DriverSettingsData> DriverSettings, List<TokenData>? Tokens);
+    List<DriverSettingsData> DriverSettings);
 
 internal sealed record PrintersListData(bool ShouldSkipSync, List<object> VirtualSpoolers, List<object> NetworkDevices);

@@ -15,7 +15,7 @@ internal static class ScanRoutes
     public static void MapScanRoutes(this WebApplication app)
     {
         var scans = app.MapGroup("/api").AddEndpointFilter(async (context, next) =>
-            IsSignedIn(context.HttpContext.Request) ? await next(context) : Results.Unauthorized());
+            SignInRoutes.IsSignedIn(context.HttpContext.Request) ? await next(context) : Results.Unauthorized());
 
         // The workflows without a password and those the password opens; a password that opens
         // none is refused (403), not answered as a sign-in failure (401).
@@ -80,19 +80,6 @@ internal static class ScanRoutes
     {
         lock (Sync)
             return JsonSerializer.Deserialize<ScanData>(File.ReadAllText(DataFile), Json)!;
-    }
-
-    /// <summary>A bearer token that data.json's "tokens" does not revoke, as the printer routes check it.</summary>
-    private static bool IsSignedIn(HttpRequest request)
-    {
-        var authorization = request.Headers.Authorization.ToString();
-        if (!authorization.StartsWith("Bearer ", StringComparison.Ordinal) || authorization.Length == 7)
-            return false;
-
-        var token = authorization[7..];
-        using var data = JsonDocument.Parse(File.ReadAllText(Path.Join(AppContext.BaseDirectory, "data.json")));
-        return !(data.RootElement.TryGetProperty("tokens", out var tokens) && tokens.EnumerateArray().Any(t =>
-            t.GetProperty("accessToken").GetString() == token && t.TryGetProperty("revoked", out var revoked) && revoked.ValueKind == JsonValueKind.True));
     }
 
     private static bool IsOpen(ScanWorkflowData workflow, HttpRequest request)

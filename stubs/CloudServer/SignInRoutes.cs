@@ -5,8 +5,9 @@
 // for a person to type; the authorize page signs in the user of the login hint (else
 // "signIn.defaultUser") and sends the browser back to the app with a code; the token route trades
 // an e-mail code, an authorize code or an identity provider's token (IdentityProviderRoutes) for a
-// token. The tokens issued are kept in data.json's "tokens" (read by the other routes), where
-// "revoked": true (or the revoke route, the sign-out) makes the cloud answer them with 401.
+// token. The tokens issued are kept in data.json's "tokens"; every signed-in route (IsSignedIn)
+// answers 401 to any other token, to an expired one, and to one where "revoked": true (or the
+// revoke route, the sign-out) is set.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -163,6 +164,9 @@ internal static class SignInRoutes
 
         app.MapIdentityProviderRoutes();
     }
+
+    /// <summary>Whether the request carries a token that sign-in issued, not revoked and not expired: the check of every signed-in route.</summary>
+    internal static bool IsSignedIn(HttpRequest request) => SignedInToken(request, Load()) is not null;
 
     /// <summary>The issued token, not revoked and not expired, that the request carries; else null.</summary>
     private static IssuedToken? SignedInToken(HttpRequest request, SignInData data)

@@ -11,7 +11,6 @@ namespace GdPicture14;
 public enum GdPictureStatus
 {
     OK = 0,
-    GenericError = 1,
     InvalidParameter = 2,
     FileNotFound = 10,
     BAD_FILE_FORMAT = 14,
@@ -22,14 +21,11 @@ public enum GdPictureStatus
 
 public enum PdfMeasurementUnit
 {
-    PdfMeasurementUnitPoint = 0,
     PdfMeasurementUnitInch = 3,
 }
 
 public enum DocumentFormat
 {
-    DocumentFormatUNKNOWN = 0,
-    DocumentFormatPDF = 1,
     DocumentFormatPS = 2,
 }
 

@@ -228,8 +228,8 @@ internal sealed class HostApplicationHandler : ElementHandler<IApplication, Maui
 }
 
 /// <summary>A window's platform handler: shows the popups and the folder dialog that stubs/CommunityToolkit.Maui asks
-/// for through the commands ShowPopup, ClosePopup (argument: the popup) and PickFolder (argument: the initial path
-/// and the answer to complete).</summary>
+/// for through the commands ShowPopup, ClosePopup (argument: the popup) and PickFolder (argument: the answer to
+/// complete).</summary>
 internal sealed class HostWindowHandler : ElementHandler<IWindow, MauiWinUIWindow>
 {
     private static readonly PropertyMapper<IWindow, HostWindowHandler> Mapper = new(ElementMapper);
@@ -240,8 +240,8 @@ internal sealed class HostWindowHandler : ElementHandler<IWindow, MauiWinUIWindo
         ["ClosePopup"] = (h, _, arg) => h._platformWindow.Remove(arg!),
         ["PickFolder"] = (h, _, arg) =>
         {
-            var (initialPath, answer) = ((string?, TaskCompletionSource<string?>))arg!;
-            var dialog = new FolderDialog(initialPath, answer);
+            var answer = (TaskCompletionSource<string?>)arg!;
+            var dialog = new FolderDialog(answer);
             h._platformWindow.Show(dialog);
             answer.Task.ContinueWith(_ => h._platformWindow.Remove(dialog), TaskScheduler.Default);
         },
@@ -272,7 +272,7 @@ internal sealed class HostWindowHandler : ElementHandler<IWindow, MauiWinUIWindo
 }
 
 /// <summary>An open folder dialog: the person answers with a folder, or cancels.</summary>
-internal sealed record FolderDialog(string? InitialPath, TaskCompletionSource<string?> Answer);
+internal sealed record FolderDialog(TaskCompletionSource<string?> Answer);
 
 /// <summary>The platform view of a window's root page and of the page it shows (MAUI shows alerts only on pages that
 /// have one); the screen draws nothing, so it maps nothing.</summary>

@@ -321,13 +321,9 @@ internal static class TextScreen
                     Line(text, 0, Number(controls, new AlertChoice(alert, false)), $"button: {alert.Cancel}");
                 }
                 break;
-            case FolderDialog dialog:
+            case FolderDialog:
                 text.Append($"[window {window.Number}: folder dialog over {pageName}]");
                 Line(text, 0, null, "type: folder PATH   (or: folder   to cancel)");
-                if (!string.IsNullOrEmpty(dialog.InitialPath))
-                {
-                    Line(text, 0, null, $"starting at {dialog.InitialPath}");
-                }
                 break;
             default:
                 text.Append($"[window {window.Number}: {pageName}]");

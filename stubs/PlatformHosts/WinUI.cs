@@ -208,7 +208,6 @@ namespace Microsoft.UI.Windowing
 
     public enum OverlappedPresenterState
     {
-        Maximized,
         Minimized,
         Restored,
     }

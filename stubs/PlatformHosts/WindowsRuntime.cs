@@ -6,8 +6,6 @@ namespace Windows.System.Profile
     public enum SystemIdentificationSource
     {
         None,
-        Tpm,
-        Uefi,
         Registry,
     }
 

@@ -479,6 +479,8 @@ public sealed class SettingsRuleCloud : IAsyncLifetime
 
     public Uri BaseUri => new($"http://127.0.0.1:{Port}/");
 
+    public const string Token = "settings-rule-token";
+
     public async Task InitializeAsync()
     {
         foreach (var file in System.IO.Directory.GetFiles(AppContext.BaseDirectory, "CloudServer.*").Append(Path.Join(AppContext.BaseDirectory, "data.json")))
@@ -487,6 +489,13 @@ public sealed class SettingsRuleCloud : IAsyncLifetime
         foreach (var file in System.IO.Directory.GetFiles(Path.Join(AppContext.BaseDirectory, "scans")))
             File.Copy(file, Path.Join(Directory, "scans", Path.GetFileName(file)));
         ResetScans();
+        // The token the tests are signed in with, kept as the cloud keeps the tokens its sign-in issues.
+        var data = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Join(Directory, "data.json")))!;
+        data["tokens"] = new System.Text.Json.Nodes.JsonArray(new System.Text.Json.Nodes.JsonObject
+        {
+            ["accessToken"] = Token, ["email"] = "anna@zenmebex.test", ["dataCenter"] = "localhost:5443", ["expiresAt"] = DateTimeOffset.UtcNow.AddDays(1),
+        });
+        File.WriteAllText(Path.Join(Directory, "data.json"), data.ToJsonString());
 
         Port = Enumerable.Range(5700, 100).OrderBy(_ => Random.Shared.Next()).First(IsFree);
         _cloud = Process.Start(new ProcessStartInfo("dotnet", ["CloudServer.dll", "--urls", BaseUri.ToString()])
@@ -562,7 +571,7 @@ public class SettingsRuleCloudTests : IClassFixture<SettingsRuleCloud>
         // As LifeCycleService does at the app's start, on the app's data folder.
         CredentialManager.Init(_folders.DataDirectory);
         SyncHelper.SetConfigDir(_folders.DataDirectory, false);
-        CredentialManager.SaveCredentials(cloud.BaseUri, new OAuth2Token { AccessToken = "settings-rule-token", ExpiresAt = DateTimeOffset.UtcNow.AddHours(1) }, null);
+        CredentialManager.SaveCredentials(cloud.BaseUri, new OAuth2Token { AccessToken = SettingsRuleCloud.Token, ExpiresAt = DateTimeOffset.UtcNow.AddHours(1) }, null);
         var scheduled = new PrintRuleFakes.Scheduled();
         _vm = new SettingsViewModel(NullLogger<SettingsViewModel>.Instance, _bus, new PrintRuleFakes.NoPicker(), scheduled);
         _service = new SettingsService(PrintRuleFakes.Page(_vm), _vm, _bus, NullLogger<SettingsService>.Instance, scheduled);

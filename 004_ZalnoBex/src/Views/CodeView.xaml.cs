@@ -14,8 +14,15 @@ namespace ZalnoBex.Views
 
         private void OnOpen(object? sender, EventArgs e)
         {
-            // Moves focus to the code entry when the view opens, so typing can start immediately.
+            // Focus is requested again once the popup is shown.
             CodeEntry.Focus();
+
+            if (CodeEntry.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.Control nativeControl)
+            {
+                // WinUI's native TextBox has default padding; zeroing it keeps the centred code
+                // from being clipped in the fixed-width middle column.
+                nativeControl.Padding = new Microsoft.UI.Xaml.Thickness(0);
+            }
         }
     }
 }

@@ -1,4 +1,4 @@
 // Stand-in for CommunityToolkit.Maui.Core.Primitives.Folder: a folder the picker returns.
 namespace CommunityToolkit.Maui.Core.Primitives;
 
-public record Folder(string Path, string Name);
+public record Folder(string Path);

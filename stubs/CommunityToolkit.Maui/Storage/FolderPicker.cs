@@ -1,7 +1,7 @@
 // Stand-in for CommunityToolkit.Maui.Storage's folder picker. The folder dialog belongs to the host: the
-// picker asks the application's first window (handler command "PickFolder", argument
-// (string? InitialPath, TaskCompletionSource<string?> Answer)) and the window answers with a folder, or
-// null when the person cancels.
+// picker asks the application's first window (handler command "PickFolder", argument the
+// TaskCompletionSource<string?> to answer) and the window answers with a folder, or null when the person
+// cancels.
 using CommunityToolkit.Maui.Core.Primitives;
 using Microsoft.Maui.Controls;
 
@@ -10,8 +10,6 @@ namespace CommunityToolkit.Maui.Storage;
 public interface IFolderPicker
 {
     Task<FolderPickerResult> PickAsync(CancellationToken cancellationToken = default);
-
-    Task<FolderPickerResult> PickAsync(string initialPath, CancellationToken cancellationToken = default);
 }
 
 public static class FolderPicker
@@ -25,26 +23,13 @@ public static class FolderPicker
 public record FolderPickerResult(Folder? Folder, Exception? Exception)
 {
     public bool IsSuccessful => Exception is null;
-
-    public void EnsureSuccess()
-    {
-        if (Exception is not null)
-        {
-            throw Exception;
-        }
-    }
 }
 
 internal sealed class FolderPickerImplementation : IFolderPicker
 {
     internal const string PickFolderCommand = "PickFolder";
 
-    public Task<FolderPickerResult> PickAsync(CancellationToken cancellationToken = default) => Pick(null, cancellationToken);
-
-    public Task<FolderPickerResult> PickAsync(string initialPath, CancellationToken cancellationToken = default)
-        => Pick(initialPath, cancellationToken);
-
-    private static async Task<FolderPickerResult> Pick(string? initialPath, CancellationToken cancellationToken)
+    public async Task<FolderPickerResult> PickAsync(CancellationToken cancellationToken = default)
     {
         try
         {
@@ -52,11 +37,10 @@ internal sealed class FolderPickerImplementation : IFolderPicker
                 ?? throw new InvalidOperationException("The application has no window to own the folder dialog.");
             var answer = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
             using var registration = cancellationToken.Register(() => answer.TrySetCanceled(cancellationToken));
-            window.Handler!.Invoke(PickFolderCommand, (initialPath, answer));
+            window.Handler!.Invoke(PickFolderCommand, answer);
             var path = await answer.Task.ConfigureAwait(false)
                 ?? throw new OperationCanceledException("The folder dialog was cancelled.");
-            var name = Path.GetFileName(Path.TrimEndingDirectorySeparator(path));
-            return new FolderPickerResult(new Folder(path, string.IsNullOrEmpty(name) ? path : name), null);
+            return new FolderPickerResult(new Folder(path), null);
         }
         catch (Exception e)
         {
