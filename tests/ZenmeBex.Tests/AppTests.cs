@@ -139,7 +139,7 @@ public class AppTests(AppFixture cloud)
         // The sync that follows installs the driverless printers from the app's print server, which listens by then.
         await AppFixture.WaitForPrinterAsync("ipps://127.0.0.1:8631/ipp/print/7104");
         Assert.True(await AppFixture.ListensAsync(5515) && await AppFixture.ListensAsync(8631), app.Output);
-        Assert.True(await app.WaitForDriverlessModelsAsync(), AppFixture.Printers("-l"));
+        Assert.True(await app.WaitForDriverlessModelsAsync(), AppFixture.Printers("-l", "-p"));
     }
 
     [Fact]
