@@ -108,6 +108,9 @@ public class WorkerServiceTests(WorkerFixture worker)
 
         Assert.True(connection.ServiceConfig.IsTerminalServer);
         Assert.True(connection.ServiceConfig.ManagePrinters);
+        // Only the service may put a socket in its folder.
+        var folder = WorkerIpcConfiguration.GetSocketDirectory(new BaseFolderSupplier());
+        Assert.Equal(UnixFileMode.None, File.GetUnixFileMode(folder) & (UnixFileMode.GroupWrite | UnixFileMode.OtherWrite));
     }
 
     [Fact]

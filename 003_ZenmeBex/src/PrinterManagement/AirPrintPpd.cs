@@ -62,14 +62,14 @@ public static partial class AirPrintPpd
 
 	/// <summary>
 	/// Defaults each finishing option to its first choice, then to the value of
-	/// any mapping whose enum is in the device's finishings-supported list.
+	/// any mapping whose enum is in the queue's finishings-default list.
 	/// </summary>
 	private static Dictionary<string, string> ResolveFinishings(
 		string ppd,
 		IReadOnlyCollection<int> finishings)
 	{
 		// The first pass sets every mapped option to its first listed choice. The second
-		// overwrites it with supported mappings; if several mappings of one option are supported,
+		// overwrites it with default mappings; if several mappings of one option are defaults,
 		// the last one in the file wins.
 		var choices = new Dictionary<string, string>();
 		var mappings = FinishingsMappingRegex.Matches(ppd);

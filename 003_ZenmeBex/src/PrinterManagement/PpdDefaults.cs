@@ -4,7 +4,7 @@ namespace ZenmeBex.PrinterManagement;
 
 /// <summary>
 /// Option defaults for an AirPrint device PPD, derived from a printer profile:
-/// its finishings-supported list and any overrides of PPD option defaults.
+/// its finishings-default list and any overrides of PPD option defaults.
 /// </summary>
 public sealed class PpdDefaults
 {
@@ -27,7 +27,7 @@ public sealed class PpdDefaults
 	public required Dictionary<string, string> Overrides { get; init; }
 
 	/// <summary>
-	/// The device's <c>finishings-supported</c> IPP enum list.
+	/// The queue's <c>finishings-default</c> IPP enum list.
 	/// </summary>
 	public required IReadOnlyCollection<int> Finishings { get; init; }
 }

@@ -156,7 +156,7 @@ internal class IppHelper
         {
             try
             {
-                var requestStream = request.EndGetRequestStream(result);
+                using var requestStream = request.EndGetRequestStream(result);
 
                 var bytes = ipp.Request();
                 requestStream.Write(bytes, 0, bytes.Length);
@@ -259,7 +259,7 @@ internal class IppHelper
         {
             try
             {
-                var requestStream = request.EndGetRequestStream(result);
+                using var requestStream = request.EndGetRequestStream(result);
 
                 var bytes = ipp.Request();
                 requestStream.Write(bytes, 0, bytes.Length);

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Net.Sockets;
+using Microsoft.Extensions.Logging;
 using ZenmeBex.Print.Entities;
 using ZenmeBex.Print.Pdl;
 
@@ -8,6 +9,7 @@ namespace ZenmeBex.Print;
 internal class JetDirectPrintClient(PrintTask task) : IPrintClient
 {
     private const int BufferLength = 1024 * 64;
+    private static readonly ILogger<JetDirectPrintClient> _log = LogManager.CreateLogger<JetDirectPrintClient>();
 
     public bool Deliver(int maxAttempts = 3)
     {
@@ -23,22 +25,30 @@ internal class JetDirectPrintClient(PrintTask task) : IPrintClient
 
         try
         {
-            var client = new TcpClient(task.PrinterIp, 9100);
-            using var networkStream = client.GetStream();
-            using var fileStream =
-                new BinaryReader(File.Open(data, FileMode.Open));
-            var buffer = new byte[BufferLength];
-            var length = fileStream.Read(buffer, 0, BufferLength);
-            while (length != 0)
+            // Each attempt sends the whole job again over a new connection.
+            for (var attempt = 1; !result && attempt <= maxAttempts; attempt++)
             {
-                networkStream.Write(buffer, 0, length);
-                length = fileStream.Read(buffer, 0, BufferLength);
-            }
+                try
+                {
+                    var client = new TcpClient(task.PrinterIp, 9100);
+                    using var networkStream = client.GetStream();
+                    using var fileStream =
+                        new BinaryReader(File.Open(data, FileMode.Open));
+                    var buffer = new byte[BufferLength];
+                    var length = fileStream.Read(buffer, 0, BufferLength);
+                    while (length != 0)
+                    {
+                        networkStream.Write(buffer, 0, length);
+                        length = fileStream.Read(buffer, 0, BufferLength);
+                    }
 
-            result = true;
-        }
-        catch
-        {
+                    result = true;
+                }
+                catch (Exception ex)
+                {
+                    _log.LogWarning(ex, "Delivery attempt {Attempt} of {MaxAttempts} to {PrinterIp} failed", attempt, maxAttempts, task.PrinterIp);
+                }
+            }
         }
         finally
         {

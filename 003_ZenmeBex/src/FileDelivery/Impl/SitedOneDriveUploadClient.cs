@@ -101,9 +101,11 @@ public class SitedOneDriveUploadClient: IUploadClient {
             }
 
             var startIndex = sb.Length;
-            sb.Append(directoryPath);
+            // Each name is escaped for the URL; only its separators stay as they are.
+            var escapedPath = Uri.EscapeDataString(directoryPath).Replace("%2F", "/").Replace("%5C", "\\");
+            sb.Append(escapedPath);
             // Only the appended directory is rewritten, so siteSubroute is left untouched.
-            sb.Replace('\\', '/', startIndex, directoryPath.Length);
+            sb.Replace('\\', '/', startIndex, escapedPath.Length);
 
             // A path that already ends in '/' gets no second separator. For example, "Reports\Q1"
             // with "a.pdf" and "me" gives
@@ -113,7 +115,7 @@ public class SitedOneDriveUploadClient: IUploadClient {
             }
         }
 
-        sb.Append(fileName).Append(":/createUploadSession");
+        sb.Append(Uri.EscapeDataString(fileName)).Append(":/createUploadSession");
         return sb.ToString();
     }
 

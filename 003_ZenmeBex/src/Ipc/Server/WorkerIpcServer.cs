@@ -32,10 +32,11 @@ public sealed class WorkerIpcServer : IWorkerIpcServer
         // bound inside it.
         Directory.CreateDirectory(socketDir);
 
-        // Allow everyone to access the directory.
+        // Allow everyone to reach the socket in the directory; only the service may add or remove
+        // files there, so no other user can put their own socket in its place.
         File.SetUnixFileMode(socketDir,
-            UnixFileMode.GroupExecute | UnixFileMode.GroupRead | UnixFileMode.GroupWrite
-            | UnixFileMode.OtherExecute | UnixFileMode.OtherRead | UnixFileMode.OtherWrite
+            UnixFileMode.GroupExecute | UnixFileMode.GroupRead
+            | UnixFileMode.OtherExecute | UnixFileMode.OtherRead
             | UnixFileMode.UserExecute | UnixFileMode.UserRead | UnixFileMode.UserWrite);
 
         // Binding fails if a file is already at the path, so a socket left by an earlier run is

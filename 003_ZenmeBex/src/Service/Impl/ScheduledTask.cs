@@ -29,17 +29,17 @@ public class ScheduledTask : IScheduledTask
 		// Calling Start while running has no effect.
 		if (_task != null) return;
 		_cts = new CancellationTokenSource();
-		_task = DoWorkAsync();
+		_task = DoWorkAsync(_cts.Token);
 	}
 
-	private async Task DoWorkAsync()
+	private async Task DoWorkAsync(CancellationToken cancellationToken)
 	{
 		try
 		{
 			// With runImmediately the first run happens at once instead of after one full period.
 			if (_runImmediately) _action();
 
-			while (await _timer.WaitForNextTickAsync(_cts!.Token))
+			while (await _timer.WaitForNextTickAsync(cancellationToken))
 			{
 				_thread = Thread.CurrentThread;
 				_action();

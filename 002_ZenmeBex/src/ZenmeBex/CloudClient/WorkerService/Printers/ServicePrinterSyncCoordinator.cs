@@ -44,12 +44,11 @@ internal sealed class ServicePrinterSyncCoordinator : IServicePrinterSyncCoordin
 
     public void RecordInstalled(ConnectedUserInfo user, InstalledPrinter printer)
     {
-        // The pending list may be reached from several calls at once, so adds lock the list
-        // itself. If Begin was skipped, a new list is created here.
-        var list = _pending.GetOrAdd(Key(user), _ => new List<InstalledPrinter>());
-        lock (list)
+        // The pending lists may be reached from several calls at once, so adds and the commit's
+        // take-out share one lock. If Begin was skipped, a new list is created here.
+        lock (_pending)
         {
-            list.Add(printer);
+            _pending.GetOrAdd(Key(user), _ => new List<InstalledPrinter>()).Add(printer);
         }
     }
 
@@ -58,7 +57,11 @@ internal sealed class ServicePrinterSyncCoordinator : IServicePrinterSyncCoordin
         var ownerSid = Key(user);
         // The pending set is taken out before the lock is acquired, so records made after this
         // point go to a later commit.
-        _pending.TryRemove(ownerSid, out var installed);
+        List<InstalledPrinter>? installed;
+        lock (_pending)
+        {
+            _pending.TryRemove(ownerSid, out installed);
+        }
         installed ??= [];
 
         var orphaned = new List<InstalledPrinter>();
