@@ -1,3 +1,6 @@
+using System.Buffers.Text;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Web;
@@ -55,12 +58,20 @@ internal sealed class MacOsMicrosoftAuthProvider : IExternalAuthProvider
         {
 
             var encodedRedirect = HttpUtility.UrlEncode(RedirectUriString);
+            // The state ties the answer to this request; with PKCE (S256) only the holder of the
+            // verifier can redeem the code.
+            var state = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+            var codeVerifier = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
+            var codeChallenge = Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(codeVerifier)));
             var requestUrl = "https://login.microsoftonline.com/common/oauth2/v2.0/authorize" +
                 $"?client_id={ClientId}" +
                 $"&response_type=code" +
                 $"&redirect_uri={encodedRedirect}" +
                 $"&response_mode=query" +
-                $"&scope=openid%20User.Read";
+                $"&scope=openid%20User.Read" +
+                $"&state={state}" +
+                $"&code_challenge={codeChallenge}" +
+                $"&code_challenge_method=S256";
 
             var webAuthenticatorOptions = new WebAuthenticatorOptions
             {
@@ -72,11 +83,15 @@ internal sealed class MacOsMicrosoftAuthProvider : IExternalAuthProvider
             // cancellation.
             var result = await _authenticator.AuthenticateAsync(webAuthenticatorOptions, cancellationToken).ConfigureAwait(false);
             var responseProperties = result.Properties;
+            if (responseProperties.GetValueOrDefault("state") != state)
+            {
+                return HandleErrorResponse("invalid_state", "The answer does not belong to this sign-in");
+            }
 
             // try to read the authCode
             if (responseProperties.GetValueOrDefault("code") is { } authCode)
             {
-                return await RedeemAuthCodeAsync(targetServerLocations, authCode, progress, cancellationToken).ConfigureAwait(false);
+                return await RedeemAuthCodeAsync(targetServerLocations, authCode, codeVerifier, progress, cancellationToken).ConfigureAwait(false);
             }
 
             var error = responseProperties.GetValueOrDefault("error");
@@ -99,7 +114,7 @@ internal sealed class MacOsMicrosoftAuthProvider : IExternalAuthProvider
         }
     }
 
-    private async Task<ExternalAuthResult> RedeemAuthCodeAsync(List<ServerLocation> targetServerLocations, string authCode, IProgress<ExternalAuthPhase> progress, CancellationToken cancellationToken)
+    private async Task<ExternalAuthResult> RedeemAuthCodeAsync(List<ServerLocation> targetServerLocations, string authCode, string codeVerifier, IProgress<ExternalAuthPhase> progress, CancellationToken cancellationToken)
     {
         var httpClientFactory = _httpClientFactory;
         var discoveryClient = _discoveryClient;
@@ -111,7 +126,8 @@ internal sealed class MacOsMicrosoftAuthProvider : IExternalAuthProvider
             new KeyValuePair<string, string>("grant_type", "authorization_code"),
             new KeyValuePair<string, string>("redirect_uri", RedirectUriString),
             new KeyValuePair<string, string>("scope", "openid User.Read"),
-            new KeyValuePair<string, string>("code", authCode)
+            new KeyValuePair<string, string>("code", authCode),
+            new KeyValuePair<string, string>("code_verifier", codeVerifier)
         ]);
 
         using var client = httpClientFactory.CreateClient();

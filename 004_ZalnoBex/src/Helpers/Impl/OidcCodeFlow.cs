@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
@@ -39,6 +40,9 @@ internal static class OidcCodeFlow
     {
         // The state ties the answer to this request, so an answer meant for another sign-in is refused.
         var state = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+        // PKCE (S256): only the holder of the verifier can redeem the code.
+        var codeVerifier = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
+        var codeChallenge = Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(codeVerifier)));
         var query = new StringBuilder()
             .Append("client_id=").Append(Uri.EscapeDataString(settings.ClientId!))
             .Append("&response_type=code")
@@ -46,6 +50,8 @@ internal static class OidcCodeFlow
             .Append("&response_mode=query")
             .Append("&scope=").Append(Uri.EscapeDataString(scope))
             .Append("&state=").Append(state)
+            .Append("&code_challenge=").Append(codeChallenge)
+            .Append("&code_challenge_method=S256")
             .Append("&prompt=").Append(prompt);
         if (!string.IsNullOrEmpty(loginHint))
         {
@@ -76,7 +82,8 @@ internal static class OidcCodeFlow
             new KeyValuePair<string, string>("grant_type", "authorization_code"),
             new KeyValuePair<string, string>("redirect_uri", redirectUri),
             new KeyValuePair<string, string>("scope", scope),
-            new KeyValuePair<string, string>("code", code)
+            new KeyValuePair<string, string>("code", code),
+            new KeyValuePair<string, string>("code_verifier", codeVerifier)
         ]);
         using var response = await httpClient.PostAsync(settings.TokenUri, requestBody, cancellationToken).ConfigureAwait(false);
 
