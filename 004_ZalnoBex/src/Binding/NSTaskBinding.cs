@@ -7,6 +7,7 @@ namespace ZalnoBex.Binding;
 public class NSTaskBinding : NSObject
 {
     public static readonly Selector AllocSelector = new("alloc");
+    public static readonly Selector InitSelector = new("init");
     public static readonly Selector LaunchSelector = new("launch");
     public static readonly Selector SetArgumentsSelector = new("setArguments:");
     public static readonly Selector SetLaunchPathSelector = new("setLaunchPath:");
@@ -22,6 +23,8 @@ public class NSTaskBinding : NSObject
     public NSTaskBinding() : base(Class.GetHandle("NSTask"))
     {
         Handle = Bindings.IntPtr_objc_msgSend(Handle, AllocSelector.Handle);
+        // init may return a different object than alloc did, so Handle takes the returned pointer.
+        Handle = Bindings.IntPtr_objc_msgSend(Handle, InitSelector.Handle);
     }
 
     public NSString? LaunchPath
