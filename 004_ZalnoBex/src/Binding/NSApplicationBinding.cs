@@ -80,9 +80,9 @@ internal class NSApplicationBinding : NSObject, INSObjectFactory, INativeObject
         return Bindings.Bool_objc_msgSend_IntPtr(Handle, SetActivationPolicySelector.Handle, activationPolicy);
     }
 
-    public virtual void ActivateIgnoringOtherApps(NSObject source)
+    public virtual void ActivateIgnoringOtherApps(bool flag)
     {
-        Bindings.Void_objc_msgSend_IntPtr(Handle, new Selector("activateIgnoringOtherApps:").Handle, source.Handle);
+        Bindings.Void_objc_msgSend_bool(Handle, new Selector("activateIgnoringOtherApps:").Handle, flag);
     }
 
     public static readonly Selector ActivateIgnoringOtherAppsSelector = new Selector("activateIgnoringOtherApps:");

@@ -142,7 +142,7 @@ internal class NSCallbackBinding : NSObject
         // The policy is switched before Unhide and activation. Hide sets it back to 1.
         shared.SetActivationPolicy(0);
         shared.Unhide();
-        shared.ActivateIgnoringOtherApps(NSObject.FromObject(false));
+        shared.ActivateIgnoringOtherApps(false);
     }
 
     /// <summary>
