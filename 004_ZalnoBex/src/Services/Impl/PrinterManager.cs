@@ -50,8 +50,7 @@ internal sealed class PrinterManager : IPrinterManager
 
     private readonly string _retryInfoPath;
     /// <summary>
-    /// Once set to true, this flag is never reset in the code shown, so after one failure every
-    /// later run of this instance counts as failed.
+    /// Set when a step of the current run failed; cleared as each run starts.
     /// </summary>
     private bool _shouldRetrySync;
 
@@ -96,6 +95,7 @@ internal sealed class PrinterManager : IPrinterManager
         await _syncLock.Lock();
 
         PrinterSyncRetryInfo? retryInfo = null;
+        _shouldRetrySync = false;
 
         try
         {
@@ -200,6 +200,7 @@ internal sealed class PrinterManager : IPrinterManager
         }
         catch (Exception exception)
         {
+            _shouldRetrySync = true;
             _logger.LogError(exception, "Printer synchronization failed");
             NotifySyncAborted(exception.Message);
         }
