@@ -1,10 +1,11 @@
 using Foundation;
+using Microsoft.Extensions.Logging;
 using ZenmeBex.Service;
 using UserNotifications;
 
 namespace ZalnoBex.Services.Impl;
 
-public class MacCatalystMessageService : IMessageService
+public class MacCatalystMessageService(ILogger<MacCatalystMessageService> logger) : IMessageService
 {
     /// <summary>
     /// No title is passed, so the notification gets no subtitle.
@@ -40,9 +41,9 @@ public class MacCatalystMessageService : IMessageService
                         content.Subtitle = title;
                     }
 
-                    // The interruption level is set only for high-priority messages on macOS 14 or
-                    // later. Other cases keep the default level.
-                    if (isHighPriority && OperatingSystem.IsMacOSVersionAtLeast(14, 0))
+                    // The interruption level is set only for high-priority messages on macOS 14 (Mac
+                    // Catalyst 17) or later. Other cases keep the default level.
+                    if (isHighPriority && (OperatingSystem.IsMacOSVersionAtLeast(14, 0) || OperatingSystem.IsMacCatalystVersionAtLeast(17, 0)))
                     {
                         /*
                            Some info about interruption level: (info from Google)
@@ -70,7 +71,8 @@ public class MacCatalystMessageService : IMessageService
                            </tr>
                            </tbody></table>
                         */
-                        content.InterruptionLevel = UNNotificationInterruptionLevel.Active;
+                        // TimeSensitive2 is the native time-sensitive level; the binding's TimeSensitive has critical's value.
+                        content.InterruptionLevel = UNNotificationInterruptionLevel.TimeSensitive2;
                     }
 
                     //fire immediately
@@ -84,11 +86,11 @@ public class MacCatalystMessageService : IMessageService
                     UNUserNotificationCenter.Current.AddNotificationRequest(request,
                         (NSError? error) =>
                         {
-                            // This runs asynchronously after scheduling, so the exception is
-                            // raised in this callback, not to the caller of SendMessage.
+                            // This runs asynchronously after scheduling, in a native callback where an
+                            // exception would end the app, so the failure is logged.
                             if (error != null)
                             {
-                                throw new Exception($"Failed to schedule notification: {error}.");
+                                logger.LogError("Failed to schedule notification: {Error}", error);
                             }
                         });
                 });
