@@ -87,6 +87,12 @@ public sealed class WindowsPrinterManager(ILogger<WindowsPrinterManager> logger,
                     localInfo.ConfiguredSettingsId = driver.SettingsId;
                 }
             }
+            else if (!string.IsNullOrEmpty(settingsUrl))
+            {
+                // The settings imported before are still the current ones.
+                localInfo.IsConfigured = true;
+                localInfo.ConfiguredSettingsId = driver.SettingsId;
+            }
 
             // update printer name
             if (installedPrinter != null)
