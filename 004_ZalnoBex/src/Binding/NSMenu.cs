@@ -12,6 +12,7 @@ public class NSMenu : NSObject
     /// The alloc selector
     /// </summary>
     public static readonly Selector AllocSelector = new("alloc");
+    public static readonly Selector InitSelector = new("init");
     
     /// <summary>
     /// constructor of NSMenu
@@ -26,9 +27,10 @@ public class NSMenu : NSObject
     /// </summary>
     public NSMenu() : base(Class.GetHandle("NSMenu"))
     {
-        // Alloc is sent to the class handle, and the returned object replaces Handle. Only alloc
-        // is sent here.
+        // Alloc is sent to the class handle, and the returned object replaces Handle.
         Handle = Bindings.IntPtr_objc_msgSend(Handle, AllocSelector.Handle);
+        // init may return a different object than alloc did, so Handle takes the returned pointer.
+        Handle = Bindings.IntPtr_objc_msgSend(Handle, InitSelector.Handle);
     }
     
     /// <summary>

@@ -7,6 +7,7 @@ namespace ZalnoBex.Binding;
 public class NSMenuBinding : NSObject
 {
     public static readonly Selector AllocSelector = new("alloc");
+    public static readonly Selector InitSelector = new("init");
     public static readonly Selector AddItemSelector = new("addItem:");
     
 #pragma warning disable CS8618, CA1707
@@ -18,6 +19,8 @@ public class NSMenuBinding : NSObject
     public NSMenuBinding() : base(Class.GetHandle("NSMenu"))
     {
         Handle = Bindings.IntPtr_objc_msgSend(Handle, AllocSelector.Handle);
+        // init may return a different object than alloc did, so Handle takes the returned pointer.
+        Handle = Bindings.IntPtr_objc_msgSend(Handle, InitSelector.Handle);
     }
 
     [Export("addItem:")]

@@ -20,15 +20,17 @@ public class NSMenuItem : NSObject
     /// The alloc selector
     /// </summary>
     public static readonly Selector AllocSelector = new Selector("alloc");
+    public static readonly Selector InitSelector = new Selector("init");
     
     /// <summary>
     /// The default NSMenuItem constructor
     /// </summary>
     public NSMenuItem() : base(Class.GetHandle("NSMenuItem"))
     {
-        // Alloc is sent to the class handle, and the returned object replaces Handle. Only alloc
-        // is sent here.
+        // Alloc is sent to the class handle, and the returned object replaces Handle.
         Handle = Bindings.IntPtr_objc_msgSend(Handle, AllocSelector.Handle);
+        // init may return a different object than alloc did, so Handle takes the returned pointer.
+        Handle = Bindings.IntPtr_objc_msgSend(Handle, InitSelector.Handle);
     }
 
     /// <summary>

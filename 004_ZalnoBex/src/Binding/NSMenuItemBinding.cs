@@ -7,6 +7,7 @@ namespace ZalnoBex.Binding;
 public class NSMenuItemBinding : NSObject
 {
     public static readonly Selector AllocSelector = new("alloc");
+    public static readonly Selector InitSelector = new("init");
     public static readonly Selector GetSeparatorItemSelector = new("separatorItem");
     public static readonly Selector SetActionSelector = new("setAction:");
     public static readonly Selector SetTargetSelector = new("setTarget:");
@@ -21,6 +22,8 @@ public class NSMenuItemBinding : NSObject
     public NSMenuItemBinding() : base(Class.GetHandle("NSMenuItem"))
     {
         Handle = Bindings.IntPtr_objc_msgSend(Handle, AllocSelector.Handle);
+        // init may return a different object than alloc did, so Handle takes the returned pointer.
+        Handle = Bindings.IntPtr_objc_msgSend(Handle, InitSelector.Handle);
     }
 
     public static NSMenuItemBinding SeparatorItem
