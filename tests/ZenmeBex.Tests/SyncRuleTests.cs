@@ -267,9 +267,9 @@ public sealed class SyncManagerRuleTests : IDisposable
         }
     }
 
-    private async Task SyncAsync(bool checkScheduledFlag = true)
+    private async Task SyncAsync(bool checkScheduledFlag = true, IPrinterSyncManager? manager = null)
     {
-        var manager = _services.GetRequiredService<IPrinterSyncManager>();
+        manager ??= _services.GetRequiredService<IPrinterSyncManager>();
         manager.EnableSync();
         await manager.SynchronizePrintersAsync(checkScheduledFlag, isSilentSync: false).WaitAsync(TimeSpan.FromSeconds(10));
     }
@@ -288,20 +288,23 @@ public sealed class SyncManagerRuleTests : IDisposable
         Assert.Equal(new[] { 1 }, await SyncFakes.IdsAsync(repo));
     }
 
-    [Fact]
-    public async Task AFailedSyncStoresARetryThatForcesTheNextSyncUntilOneSucceeds()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)] // one manager runs both syncs
+    public async Task AFailedSyncStoresARetryThatForcesTheNextSyncUntilOneSucceeds(bool sameManager)
     {
         var store = _services.GetRequiredService<IPrinterSyncRetryStore>();
+        var manager = sameManager ? _services.GetRequiredService<IPrinterSyncManager>() : null;
         _worker.WorkerUp = false;
 
-        await SyncAsync();
+        await SyncAsync(manager: manager);
 
         Assert.Equal("Aborted", _page.SynchronizationTitle);
         Assert.Contains("Worker service is not running", _page.SynchronizationLog);
         Assert.True(store.Exists);
 
         _worker.WorkerUp = true;
-        await SyncAsync(checkScheduledFlag: true);
+        await SyncAsync(checkScheduledFlag: true, manager);
 
         Assert.Equal("Finished", _page.SynchronizationTitle);
         Assert.Equal(["checkScheduled=True", "checkScheduled=False"], _queries.Select(q => q.Split('&').Last()));

@@ -68,8 +68,8 @@ internal sealed class PrinterSyncManager : IPrinterSyncManager
   private static int _openCancelWindows;
 
   /// <summary>
-  /// Instance field that is never cleared here, so once set it keeps asking for a retry on every
-  /// later sync of this instance.
+  /// Set when a run fails in a way that a later run may mend; cleared at the start of each run, so
+  /// it asks for a retry only after the run that set it.
   /// </summary>
   private bool _shouldRetrySync;
 
@@ -137,6 +137,8 @@ internal sealed class PrinterSyncManager : IPrinterSyncManager
     await _syncLock.Lock();
     try
     {
+      _shouldRetrySync = false;
+
       // A sign-out may have disabled sync while this call waited for the lock.
       if (Volatile.Read(ref _status) == STATUS_DISABLED)
       {
@@ -293,7 +295,7 @@ internal sealed class PrinterSyncManager : IPrinterSyncManager
     _logoutService.Text("Preparing to uninstall printers...");
 
     // Check if synchronization is running
-    if (Volatile.Read(ref _status) != STATUS_IDLE)
+    if (Volatile.Read(ref _status) == STATUS_RUNNING)
     {
       _logger.LogInformation(" ----- cancelling in-progress sync -----");
       _logoutService.Text("Printer sync is currently running, cancelling it...");
