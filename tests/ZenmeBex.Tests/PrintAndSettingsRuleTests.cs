@@ -267,21 +267,25 @@ public class PrintRuleQueueTests
     }
 }
 
-/// <summary>The unavailable page when no other printer is there to redirect to.</summary>
+/// <summary>The unavailable page's own rules: no other printer to redirect to, and several jobs in turn.</summary>
 public class PrintRuleUnavailablePageTests
 {
+    private static UnavailableViewModel Page(PrintRuleFakes.Printers repo) => new(NullLogger<UnavailableViewModel>.Instance,
+        new PrintRuleFakes.Bus(), new TestFolders(),
+        new JsonFailedAccessRepo(new TestFolders(), NullLoggerFactory.Instance, NullLogger<JsonFailedAccessRepo>.Instance), repo);
+
+    private static PrintQueueItem Job(InstalledPrinter printer) =>
+        new(1, printer, PrintRuleFakes.Job(new TestFolders().LpdPath, printer.ServerInfo.Id), false);
+
     [Theory]
     [InlineData(false)] // the job's printer was removed since
     [InlineData(true)] // the job's printer is the only one installed
     public async Task WithoutAnotherPrinterRedirectIsNotOffered(bool jobPrinterInstalled)
     {
         var printer = PrintRuleFakes.Printer(1);
-        var repo = jobPrinterInstalled ? new PrintRuleFakes.Printers(printer) : new PrintRuleFakes.Printers();
-        var vm = new UnavailableViewModel(NullLogger<UnavailableViewModel>.Instance, new PrintRuleFakes.Bus(), new TestFolders(),
-            new JsonFailedAccessRepo(new TestFolders(), NullLoggerFactory.Instance, NullLogger<JsonFailedAccessRepo>.Instance), repo);
-        var job = new PrintQueueItem(1, printer, PrintRuleFakes.Job(new TestFolders().LpdPath, 1), false);
+        var vm = Page(jobPrinterInstalled ? new PrintRuleFakes.Printers(printer) : new PrintRuleFakes.Printers());
 
-        await vm.EnqueueJobAsync(job, new NoResolver());
+        await vm.EnqueueJobAsync(Job(printer), new Resolver());
         vm.SelectedOption = UnavailablePageOption.Redirect;
 
         Assert.Empty(vm.Printers);
@@ -290,12 +294,67 @@ public class PrintRuleUnavailablePageTests
         Assert.Equal("Printer 1 is not available.", vm.UnavailableString);
     }
 
-    private sealed class NoResolver : IUnavailableJobResolver
+    [Fact]
+    public async Task TheNextJobStartsAtPreserveAfterARedirectToItsPrinter()
     {
+        var (one, two) = (PrintRuleFakes.Printer(1), PrintRuleFakes.Printer(2));
+        var vm = Page(new PrintRuleFakes.Printers(one, two));
+        var first = new Resolver();
+        await vm.EnqueueJobAsync(Job(one), first);
+        await vm.EnqueueJobAsync(Job(two), new Resolver());
+
+        vm.SelectedOption = UnavailablePageOption.Redirect;
+        await vm.SubmitCommand.ExecuteAsync(null);
+
+        Assert.Same(two, first.RedirectedTo);
+        Assert.Equal("Printer 2 is not available.", vm.UnavailableString);
+        Assert.Equal(UnavailablePageOption.Preserve, vm.SelectedOption);
+        Assert.Null(vm.SelectedPrinter);
+    }
+
+    [Fact]
+    public async Task AJobThatFailsToResolveStaysShownAndIsTheOneResolvedNext()
+    {
+        var (one, two) = (PrintRuleFakes.Printer(1), PrintRuleFakes.Printer(2));
+        var vm = Page(new PrintRuleFakes.Printers(one, two));
+        var (first, second) = (new Resolver { Fails = true }, new Resolver());
+        await vm.EnqueueJobAsync(Job(one), first);
+        await vm.EnqueueJobAsync(Job(two), second);
+
+        vm.SelectedOption = UnavailablePageOption.Cancel;
+        await vm.SubmitCommand.ExecuteAsync(null);
+        Assert.Equal("Printer 1 is not available.", vm.UnavailableString);
+
+        first.Fails = false;
+        await vm.SubmitCommand.ExecuteAsync(null);
+
+        Assert.True(first.Cancelled);
+        Assert.False(second.Cancelled);
+        Assert.Equal("Printer 2 is not available.", vm.UnavailableString);
+    }
+
+    private sealed class Resolver : IUnavailableJobResolver
+    {
+        public bool Fails { get; set; }
+        public bool Cancelled { get; private set; }
+        public InstalledPrinter? RedirectedTo { get; private set; }
+
         public void RequeueForRetry() { }
-        public Task RedirectAsync(InstalledPrinter newPrinter) => Task.CompletedTask;
         public Task StashAsync(string directoryPath) => Task.CompletedTask;
-        public ValueTask CancelAsync() => ValueTask.CompletedTask;
+
+        public Task RedirectAsync(InstalledPrinter newPrinter)
+        {
+            RedirectedTo = newPrinter;
+            return Task.CompletedTask;
+        }
+
+        public ValueTask CancelAsync()
+        {
+            if (Fails)
+                throw new IOException("the job's file is in use");
+            Cancelled = true;
+            return ValueTask.CompletedTask;
+        }
     }
 }
 

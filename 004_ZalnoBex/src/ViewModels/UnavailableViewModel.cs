@@ -205,19 +205,21 @@ namespace ZalnoBex.ViewModels
             await _semaphore.WaitAsync();
             try
             {
-                // The job leaves the queue before it is resolved. If resolving throws, the catch
-                // reports it and the next job is not shown.
-                if (!_queue.TryDequeue(out var job))
+                // The job leaves the queue once it is resolved. If resolving throws, the catch
+                // reports it and the job stays shown, so it can be chosen for again.
+                if (!_queue.TryPeek(out var job))
                 {
                     return;
                 }
                 await SubmitAsync(job);
+                _queue.Dequeue();
 
                 if (_queue.TryPeek(out var nextJob))
                 {
                     // Passing the finished job lets UpdateUi skip the list rebuild when both jobs
-                    // target the same printer.
+                    // target the same printer. The choice starts at Preserve, as for the first job.
                     UpdateUi(nextJob.Info, job.Info);
+                    SelectedOption = UnavailablePageOption.Preserve;
                 }
                 else
                 {
