@@ -15,8 +15,7 @@ public sealed class WindowService : IWindowService
 	{
 		if (MainThread.IsMainThread)
 		{
-			Platforms.ToTrayAsync();
-			return Task.CompletedTask;
+			return Platforms.ToTrayAsync();
 		}
 
 		return MainThread.InvokeOnMainThreadAsync(Platforms.ToTrayAsync);
