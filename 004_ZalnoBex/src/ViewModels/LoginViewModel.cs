@@ -108,6 +108,10 @@ public sealed partial class LoginViewModel : ObservableObject, IQueryAttributabl
         // The advanced section starts expanded whenever a default datacenter hostname is
         // configured, so the preset value is visible.
         IsLocationSettingExpanded = !string.IsNullOrEmpty(SelectedServerHostname);
+        if (IsLocationSettingExpanded)
+        {
+            LocationSettingString = "Hide advanced settings...";
+        }
         // The listener is registered first and the options are applied afterwards, so a change
         // between the two steps still runs on the main thread.
         _authOptionsSubscription = authOptions.AddMainThreadChangeListener(ApplyOptions);
@@ -253,9 +257,9 @@ public sealed partial class LoginViewModel : ObservableObject, IQueryAttributabl
         catch (Exception e)
         {
             // A cancellation is silent only when it comes from this call's own token, that is,
-            // when the user cancelled from the progress popup. Any other TaskCanceledException,
+            // when the user cancelled from the progress popup. Any other OperationCanceledException,
             // including one from an inner timeout, is logged and reported like any other failure.
-            if (e is not TaskCanceledException canceledException || canceledException.CancellationToken != tokenSource.Token)
+            if (e is not OperationCanceledException canceledException || canceledException.CancellationToken != tokenSource.Token)
             {
                 _logger.LogError(e, "External authentication failed");
                 _eventBus.Event(new MessageEvent("An unexpected error occured during authentication"));
@@ -289,6 +293,7 @@ public sealed partial class LoginViewModel : ObservableObject, IQueryAttributabl
                     dataCenterHostname = selectedServerLocation.ServerHostname;
                     SelectedServerLocation = selectedServerLocation;
                     IsLocationSettingExpanded = true;
+                    LocationSettingString = "Hide advanced settings...";
                 }
                 else
                 {

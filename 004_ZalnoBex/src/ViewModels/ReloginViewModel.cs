@@ -105,7 +105,7 @@ public partial class ReloginViewModel : ObservableObject
         {
             // A cancellation caused by our own token is expected and is neither logged nor shown;
             // any other exception is reported.
-            if (!(ex is TaskCanceledException tce && tce.CancellationToken == tokenSource.Token))
+            if (!(ex is OperationCanceledException oce && oce.CancellationToken == tokenSource.Token))
             {
                 _logger.LogError(ex, "External authentication failed");
                 _eventBus.Event(new MessageEvent("An unexpected error occured during authentication", false));
