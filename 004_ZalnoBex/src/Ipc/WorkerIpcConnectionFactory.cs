@@ -154,8 +154,17 @@ internal sealed class WorkerIpcConnectionFactory : IWorkerIpcConnectionFactory
         var protocol = _protocolFactory.CreateProtocol(stream);
         var protocolWriter = new WorkerIpcProtocolWriter(protocol);
 
-        // Deserialize the service config from the initial message
-        var serviceConfig = await ReadInitialMessageAsync(protocol, cancellationToken);
+        // Deserialize the service config from the initial message; a failed read closes the stream
+        ServiceConfig serviceConfig;
+        try
+        {
+            serviceConfig = await ReadInitialMessageAsync(protocol, cancellationToken);
+        }
+        catch
+        {
+            await stream.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
 
         var connection = new WorkerIpcConnectionInfo(stream, protocol, protocolWriter, serviceConfig);
 

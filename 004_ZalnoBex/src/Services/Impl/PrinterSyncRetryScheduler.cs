@@ -102,8 +102,11 @@ namespace ZalnoBex.Services.Impl
         private void ScheduleRetry()
         {
             var cts = new CancellationTokenSource();
-            _pendingRetry = cts;
             var token = cts.Token;
+            // An arm made meanwhile by an overlapping update is cancelled, so one stays pending.
+            var previous = Interlocked.Exchange(ref _pendingRetry, cts);
+            previous?.Cancel();
+            previous?.Dispose();
 
             // Runs detached with CancellationToken.None so the delay is cancelled only through the
             // pending token; failures are logged, never rethrown.

@@ -52,7 +52,7 @@ internal sealed class SystemAccountAuthService(
     {
         try
         {
-            var identity = WindowsIdentity.GetCurrent();
+            using var identity = WindowsIdentity.GetCurrent();
 
             // Only Microsoft accounts can use the non-interactive path; other account types fail
             // without any network call.
