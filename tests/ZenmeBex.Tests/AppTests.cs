@@ -230,6 +230,8 @@ public class AppTests(AppFixture cloud)
     {
         await using var app = await StartSignedInAsync();
         await AppFixture.WaitForPrinterAsync("ipps://127.0.0.1:8631/ipp/print/7104");
+        // CUPS takes a driverless queue's jobs once it has made the queue's model.
+        Assert.True(await app.WaitForDriverlessModelsAsync(), app.Output);
         app.Click("Print queue");
         await app.WaitForAsync("PrintQueuePage");
 
