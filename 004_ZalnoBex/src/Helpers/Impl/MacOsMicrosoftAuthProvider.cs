@@ -1,6 +1,4 @@
-using System.Buffers.Text;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Web;
@@ -61,8 +59,7 @@ internal sealed class MacOsMicrosoftAuthProvider : IExternalAuthProvider
             // The state ties the answer to this request; with PKCE (S256) only the holder of the
             // verifier can redeem the code.
             var state = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-            var codeVerifier = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
-            var codeChallenge = Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(codeVerifier)));
+            var (codeVerifier, codeChallenge) = OidcCodeFlow.NewPkce();
             var requestUrl = "https://login.microsoftonline.com/common/oauth2/v2.0/authorize" +
                 $"?client_id={ClientId}" +
                 $"&response_type=code" +

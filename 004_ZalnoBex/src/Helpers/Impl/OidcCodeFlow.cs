@@ -25,6 +25,16 @@ internal static class OidcCodeFlow
     private static readonly HashSet<string> InteractionErrors = ["login_required", "interaction_required", "consent_required", "account_selection_required"];
 
     /// <summary>
+    /// A PKCE (S256) pair: the challenge goes with the authorize request, and only the holder of the
+    /// verifier can redeem the code that comes back.
+    /// </summary>
+    public static (string Verifier, string Challenge) NewPkce()
+    {
+        var verifier = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
+        return (verifier, Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))));
+    }
+
+    /// <summary>
     /// Runs the flow; a refusal comes back in <see cref="OidcSignIn.Error" />, a closed browser or a
     /// cancel as <see cref="TaskCanceledException" />.
     /// </summary>
@@ -40,9 +50,7 @@ internal static class OidcCodeFlow
     {
         // The state ties the answer to this request, so an answer meant for another sign-in is refused.
         var state = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-        // PKCE (S256): only the holder of the verifier can redeem the code.
-        var codeVerifier = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
-        var codeChallenge = Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(codeVerifier)));
+        var (codeVerifier, codeChallenge) = NewPkce();
         var query = new StringBuilder()
             .Append("client_id=").Append(Uri.EscapeDataString(settings.ClientId!))
             .Append("&response_type=code")
