@@ -214,6 +214,9 @@ public class AppTests(AppFixture cloud)
     {
         await using var app = await StartSignedInAsync();
         await AppFixture.WaitForPrinterAsync("lpd://127.0.0.1:5515/7101");
+        // A job sent while the sync still changes the queue finds it without its model.
+        await app.WaitForLogAsync("Printer synchronization ended");
+        await app.WaitForDriverlessModelsAsync();
         var file = Path.Join(AppContext.BaseDirectory, "scans", "invoice-1001.pdf");
 
         Process.Start("lp", ["-d", "zenmebex-cloud-client_VS-7101", "-t", "report", file])!.WaitForExit();
