@@ -55,7 +55,7 @@ internal sealed class ServicePrinterSyncCoordinator : IServicePrinterSyncCoordin
     public async Task<IReadOnlyList<InstalledPrinter>> CommitAsync(ConnectedUserInfo user, IReadOnlyCollection<int> keptPrinterIds, CancellationToken cancellationToken = default)
     {
         var ownerSid = Key(user);
-        // The pending set is taken out before the lock is acquired, so records made after this
+        // The pending set is taken out before the commit lock is acquired, so records made after this
         // point go to a later commit.
         List<InstalledPrinter>? installed;
         lock (_pending)
