@@ -39,7 +39,7 @@ public class LegacyPrinterAggregate
 	public string DriverName { get; set; } = null!;
 
 	[Column("portName")]
-	public string? PortName { get; set; } = null!;
+	public string? PortName { get; set; }
 
 	[Column("isConfigured")]
 	public bool IsConfigured { get; set; }

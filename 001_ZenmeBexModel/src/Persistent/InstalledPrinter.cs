@@ -32,9 +32,9 @@ public sealed class InstalledPrinter
 	}
 
 	[SetsRequiredMembers]
-	public InstalledPrinter(PrintSpooler serverInfo, InstalledPrinterLocalInfo localInfo)
+	public InstalledPrinter(PrintSpooler printer, InstalledPrinterLocalInfo localInfo)
 	{
-		ServerInfo = new InstalledPrinterServerInfo(serverInfo);
+		ServerInfo = new InstalledPrinterServerInfo(printer);
 		LocalInfo = localInfo;
 	}
 
