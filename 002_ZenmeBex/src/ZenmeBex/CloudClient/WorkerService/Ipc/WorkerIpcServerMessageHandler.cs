@@ -283,9 +283,7 @@ internal sealed partial class WorkerIpcServerMessageHandler : IWorkerIpcServerMe
             var manager = _printerManagerFactory.Create(printer.CloudHostname);
             await _printerAccessRightsHelper.ConfigurePrinterOwnerAsync(printer.ServerInfo);
             cancellationToken.ThrowIfCancellationRequested();
-            var result = await manager.UninstallPrinterAsync(printer, cancellationToken);
-
-            return result;
+            return await manager.UninstallPrinterAsync(printer, cancellationToken);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -294,13 +292,13 @@ internal sealed partial class WorkerIpcServerMessageHandler : IWorkerIpcServerMe
         }
     }
 
-    private async Task<PrinterDriverUploadResponse> HandleInstallDriverAsync(IpcMessage request, CancellationToken cancellationToken)
+    private async Task<PrinterDriverUploadResponse> HandleInstallDriverAsync(IpcMessage message, CancellationToken cancellationToken)
     {
         Sdk.Models.Driver? printerDriver;
 
         try
         {
-            printerDriver = request.DeserializeJson(WorkerIpcJsonContext.Default.Driver);
+            printerDriver = message.DeserializeJson(WorkerIpcJsonContext.Default.Driver);
         }
         catch (Exception ex)
         {

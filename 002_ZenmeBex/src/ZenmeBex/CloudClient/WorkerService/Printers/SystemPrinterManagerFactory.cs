@@ -9,8 +9,7 @@ namespace ZenmeBex.CloudClient.WorkerService.Printers;
 
 /// <summary>
 /// Per-connection factory for <see cref="ISystemPrinterManager"/>.
-/// Every call produces a new instance wired to a
-/// <see cref="WorkerIpcAppContextSupplier"/> for the given cloud host.
+/// Every call produces a new instance.
 /// </summary>
 internal sealed class SystemPrinterManagerFactory : ISystemPrinterManagerFactory
 {
