@@ -32,19 +32,19 @@ public class PrintJobNotifier : IPrintJobNotifier
     public void NotifySuccess(IPrintSessionInfo item)
     {
         var printerServerInfo = item.PrinterServerInfo;
-        var printer = printerServerInfo.Name;
+        var printerName = printerServerInfo.Name;
         var printerScope = ScopeHelper.ToMessage(printerServerInfo.DestinationType);
         var jobName = item.FileInfo.DisplayName;
 
         _logger.LogInformation("PRINT SUCCESS; TARGET: {PrinterScope}; PRINTER: {PrinterName}; FILE: {JobName}",
-            printerScope, printer, jobName);
+            printerScope, printerName, jobName);
 
 
         // The log entry is always written; this setting only hides the pop-up for the user.
         if (_optionsMonitor.CurrentValue.DisablePrintSuccessNotification) return;
 
 
-        var message = $"PRINT SUCCESS\nTARGET: {printerScope}\nPRINTER: {printer}\nJOB NAME: {jobName}";
+        var message = $"PRINT SUCCESS\nTARGET: {printerScope}\nPRINTER: {printerName}\nJOB NAME: {jobName}";
 
         _eventBus.Event(new MessageEvent(message, true));
     }
@@ -52,18 +52,18 @@ public class PrintJobNotifier : IPrintJobNotifier
     public void NotifyError(IPrintSessionInfo item, Exception exception)
     {
         var printerServerInfo = item.PrinterServerInfo;
-        var printer = printerServerInfo.Name;
+        var printerName = printerServerInfo.Name;
         var printerScope = ScopeHelper.ToMessage(printerServerInfo.DestinationType);
         var jobName = item.FileInfo.DisplayName;
 
         _logger.LogError(exception, "PRINT ERROR; TARGET: {PrinterScope}; PRINTER: {PrinterName}; FILE: {JobName}",
-            printerScope, printer, jobName);
+            printerScope, printerName, jobName);
 
 
         // Errors are always logged, even when the user notification is turned off.
         if (_optionsMonitor.CurrentValue.DisablePrintErrorNotification) return;
 
-        var message = $"PRINT ERROR\nTARGET: {printerScope}\nPRINTER: {printer}\nJOB NAME: {jobName}" +
+        var message = $"PRINT ERROR\nTARGET: {printerScope}\nPRINTER: {printerName}\nJOB NAME: {jobName}" +
                       $"\nREASON: {exception.Message}";
 
         _eventBus.Event(new MessageEvent(message, true));

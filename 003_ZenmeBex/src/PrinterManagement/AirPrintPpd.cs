@@ -49,14 +49,14 @@ public static partial class AirPrintPpd
 		return DefaultOptionRegex.Replace(ppdContent, (match) =>
 		{
 			var option = match.Groups[1].Value;
-			if (!defaultsDictionary.TryGetValue(option, out var id))
+			if (!defaultsDictionary.TryGetValue(option, out var choice))
 				return match.Value;
 
 			// Never default to a choice the printer does not offer.
-			if (!HasChoice(ppdContent, option, id))
+			if (!HasChoice(ppdContent, option, choice))
 				return match.Value;
 
-			return "*Default" + option + ": " + id;
+			return "*Default" + option + ": " + choice;
 		});
 	}
 

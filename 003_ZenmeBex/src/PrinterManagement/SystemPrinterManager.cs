@@ -141,7 +141,7 @@ public sealed class SystemPrinterManager : ISystemPrinterManager
             var displayName = $"{spoolerName} - ZenmeBex";
             // Guid.Empty and the everywhere model are placeholders; only the LPD path below marks
             // the printer as configured.
-            var localInfo = new InstalledPrinterLocalInfo(Guid.Empty, "everywhere", null, nameInOs, type);
+            var localInfo = new InstalledPrinterLocalInfo(Guid.Empty, DriverlessModel, null, nameInOs, type);
 
             if (spooler.IsDriverless)
             {
@@ -216,8 +216,8 @@ public sealed class SystemPrinterManager : ISystemPrinterManager
     private async ValueTask<string?> TryGenerateAirPrintPpdAsync(string printerUri, int spoolerId, CancellationToken cancellationToken)
     {
         // ipp2ppd needs both the tool and the AirPrint.ppd template from the system frameworks.
-        if (!File.Exists("/System/Library/Printers/Libraries/ipp2ppd") ||
-            !File.Exists("/System/Library/Frameworks/ApplicationServices.framework/Versions/A/Frameworks/PrintCore.framework/Versions/A/Resources/AirPrint.ppd"))
+        if (!File.Exists(CommandHelper.Ipp2PpdPath) ||
+            !File.Exists(CommandHelper.AirPrintPpdTemplatePath))
         {
             _logger.LogWarning("ipp2ppd is not available, falling back to the {DriverName} model.", DriverlessModel);
             return null;

@@ -36,7 +36,7 @@ public interface IFileSerializer
 {
     T? DeserializeFromFile<T>(string filePath, JsonTypeInfo<T> typeInfo);
 
-    void SerializeToFile<T>(string file, T t, JsonTypeInfo<T> typeInfo);
+    void SerializeToFile<T>(string file, T value, JsonTypeInfo<T> typeInfo);
 }
 
 public interface IScheduledTask

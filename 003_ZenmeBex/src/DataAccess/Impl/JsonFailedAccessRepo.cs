@@ -12,7 +12,7 @@ namespace ZenmeBex.DataAccess.Impl;
 /// </summary>
 public sealed class JsonFailedAccessRepo : BaseJsonRepo<string, FileUploadInfo>, IFailedAccessRepo
 {
-    private readonly ILoggerFactory _ILoggerFactory;
+    private readonly ILoggerFactory _loggerFactory;
 
     /// <summary>
     /// Constructor.
@@ -29,7 +29,7 @@ public sealed class JsonFailedAccessRepo : BaseJsonRepo<string, FileUploadInfo>,
         // The base constructor has already run with this factory before this null check, so a null
         // factory reaches the base first. Records are keyed by their input file path, so two
         // uploads of one file share one entry.
-        _ILoggerFactory = iLoggerFactory ?? throw new ArgumentNullException(nameof(iLoggerFactory));
+        _loggerFactory = iLoggerFactory ?? throw new ArgumentNullException(nameof(iLoggerFactory));
     }
 
     public async Task SaveAsync(FileUploadInfo info)

@@ -13,7 +13,7 @@ namespace ZenmeBex.DataAccess.Impl;
 /// </summary>
 public sealed class JsonPrintDriverRepo : BaseJsonRepo<Guid, InstalledDriver>, IPrintDriverRepo
 {
-    private readonly ILoggerFactory _ILoggerFactory;
+    private readonly ILoggerFactory _loggerFactory;
 
     /// <summary>
     /// Constructor.
@@ -30,7 +30,7 @@ public sealed class JsonPrintDriverRepo : BaseJsonRepo<Guid, InstalledDriver>, I
         // The base constructor receives this factory before the check runs here. Entries are keyed
         // by the driver Guid and kept under the "printers\drivers" subpath, next to the printer
         // store in "printers\printers".
-        _ILoggerFactory = iLoggerFactory ?? throw new ArgumentNullException(nameof(iLoggerFactory));
+        _loggerFactory = iLoggerFactory ?? throw new ArgumentNullException(nameof(iLoggerFactory));
     }
 
     public async Task<IDriverInstallSession> BeginBulkOperationAsync()

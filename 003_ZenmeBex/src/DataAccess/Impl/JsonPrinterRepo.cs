@@ -42,7 +42,7 @@ public sealed class JsonPrinterRepo : BaseJsonRepo<JsonPrinterRepo.KeyStruct, In
         public InstalledPrinterType Type { get; }
     }
 
-    private readonly ILoggerFactory _ILoggerFactory;
+    private readonly ILoggerFactory _loggerFactory;
 
     /// <summary>
     /// Each printer is keyed by the pair of ID and PrinterType rather than by ID alone. The whole
@@ -53,7 +53,7 @@ public sealed class JsonPrinterRepo : BaseJsonRepo<JsonPrinterRepo.KeyStruct, In
     {
         // This null check runs only after the base constructor has already received the factory.
         // No argument other than the factory is checked in this constructor.
-        _ILoggerFactory = iLoggerFactory ?? throw new ArgumentNullException(nameof(iLoggerFactory));
+        _loggerFactory = iLoggerFactory ?? throw new ArgumentNullException(nameof(iLoggerFactory));
     }
 
     public async Task<InstalledPrinter?> GetAsync(int printerId)

@@ -190,7 +190,6 @@ public class SitedOneDriveUploadClient: IUploadClient {
     private async Task<string?> PutChunkQuery(Uri uploadUri, byte[] chunk, Int32 chunkLength, Int64 position, Int64 totalLength) {
         var uploadTries = 0;
         var trackedExceptions = new List<Exception>();
-        Exception lastException;
         while (uploadTries < MaxUploadAttempts) {
             uploadTries++;
             // The content and request are rebuilt on every attempt because an HttpRequestMessage
@@ -231,7 +230,7 @@ public class SitedOneDriveUploadClient: IUploadClient {
 
         // A single failure is passed on as is. Several failures are wrapped together, in the order
         // they occurred.
-        lastException = trackedExceptions.Count == 1
+        var lastException = trackedExceptions.Count == 1
             ? trackedExceptions[0]
             : new AggregateException(trackedExceptions.ToArray());
 

@@ -123,7 +123,7 @@ public sealed class WorkerIpcResponseDictionary
             }
 
             _disposedValue = true;
-            _responseDictionary.UnregisterJsonHandler(RequestId);
+            _responseDictionary.UnregisterHandler(RequestId);
         }
 
         public void Dispose()
@@ -139,7 +139,7 @@ public sealed class WorkerIpcResponseDictionary
 
     private readonly object _lock = new();
 
-    private readonly Dictionary<int, IResponseHandler> _data = [];
+    private readonly Dictionary<int, IResponseHandler> _handlers = [];
 
     private int _lastRequestId;
 
@@ -163,7 +163,7 @@ public sealed class WorkerIpcResponseDictionary
 
             // The indexer overwrites silently, so a wrapped id that is still pending would replace
             // the older handler.
-            _data[id] = responseHandler;
+            _handlers[id] = responseHandler;
 
             return new ResponseHandlerWrapper(this, id);
         }
@@ -183,7 +183,7 @@ public sealed class WorkerIpcResponseDictionary
 
         lock (_lock)
         {
-            if (_data.TryGetValue(message.RequestId, out var handler))
+            if (_handlers.TryGetValue(message.RequestId, out var handler))
             {
                 // The handler runs under the lock, so it must not register or unregister on this
                 // dictionary.
@@ -197,11 +197,11 @@ public sealed class WorkerIpcResponseDictionary
         }
     }
 
-    private void UnregisterJsonHandler(int requestId)
+    private void UnregisterHandler(int requestId)
     {
         lock (_lock)
         {
-            _data.Remove(requestId);
+            _handlers.Remove(requestId);
         }
     }
 

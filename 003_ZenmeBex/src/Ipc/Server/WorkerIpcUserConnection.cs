@@ -5,9 +5,9 @@ namespace ZenmeBex.Ipc.Server;
 /// <summary>
 /// Pairs the writer for one client with the identity resolved when that client connected.
 /// </summary>
-public sealed class WorkerIpcUserConnection(WorkerIpcProtocolWriter Writer, ConnectedUserInfo userInfo)
+public sealed class WorkerIpcUserConnection(WorkerIpcProtocolWriter writer, ConnectedUserInfo userInfo)
 {
-    public WorkerIpcProtocolWriter Writer { get; } = Writer;
+    public WorkerIpcProtocolWriter Writer { get; } = writer;
 
     public ConnectedUserInfo UserInfo { get; } = userInfo;
 }

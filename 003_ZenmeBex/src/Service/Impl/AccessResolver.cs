@@ -18,8 +18,7 @@ public class AccessResolver(ILogger<AccessResolver> logger) : IAccessResolver
         var currentScope = printerInfo.DestinationType;
         logger.LogDebug("Resolving access for printer ({PrinterId}) {PrinterName} using scope {ScopeName}.", 
             printerInfo.Id, printerInfo.Name, currentScope.ToMessage());
-        var client = new ZenmeBex.Sdk.OptimiCaptureClient(CredentialManager.BaseUri);
-        using var _ = client;
+        using var client = new OptimiCaptureClient(CredentialManager.BaseUri);
         
         client.AuthenticationProvider = new AuthenticationProvider(client);
 

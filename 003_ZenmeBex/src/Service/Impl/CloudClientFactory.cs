@@ -23,12 +23,12 @@ public sealed class CloudClientFactory(System.Net.Http.IHttpClientFactory client
             throw new ClientUnauthorizedException();
         }
 
-        var createClient = new OptimiCaptureClient(
+        var client = new OptimiCaptureClient(
             new OptimiCaptureService(clientFactory, CredentialManager.BaseUri)
         );
         // The provider needs the client it is attached to, so it is set after construction.
-        createClient.AuthenticationProvider = new AuthenticationProvider(createClient);
+        client.AuthenticationProvider = new AuthenticationProvider(client);
 
-        return createClient;
+        return client;
     }
 }

@@ -28,11 +28,11 @@ public sealed class FileSerializer : IFileSerializer
         }
     }
 
-    public void SerializeToFile<T>(string file, T t, JsonTypeInfo<T> typeInfo)
+    public void SerializeToFile<T>(string file, T value, JsonTypeInfo<T> typeInfo)
     {
         var tempFile = file + ".tmp";
 
-        File.WriteAllText(tempFile, JsonSerializer.Serialize(t, typeInfo));
+        File.WriteAllText(tempFile, JsonSerializer.Serialize(value, typeInfo));
 
         // Writing a temporary file first and then moving it over the target means readers never
         // see a half-written file.

@@ -49,7 +49,7 @@ public class LpdHandler : ILpdHandler
 
 			var dataFile = printJob.DataFile;
 			var inputFilePath = dataFile.Filename;
-			var cFile = printJob.ControlFile.ControlFileCommands;
+			var controlFileCommands = printJob.ControlFile.ControlFileCommands;
 
 			var data = new FileUploadInfo()
 			{
@@ -57,8 +57,8 @@ public class LpdHandler : ILpdHandler
 				InputFilePath = inputFilePath,
 				TargetFileName = $"{Path.GetFileNameWithoutExtension(inputFilePath.AsSpan())}." +
 				                 $"{PdlHelper.ToExtension(dataFile.Pdl)}",
-				DisplayName = cFile.JobName ?? cFile.FileName,
-				JobOwner = cFile.UserId ?? cFile.UserName,
+				DisplayName = controlFileCommands.JobName ?? controlFileCommands.FileName,
+				JobOwner = controlFileCommands.UserId ?? controlFileCommands.UserName,
 				JobFileSize = printJob.Size
 			};
 

@@ -25,9 +25,9 @@ public static class MacCatalystGroupsHelper
 
         // Holds the current user's group ids, the primary group included, so the lookup is a plain
         // membership test over gr_gid.
-        var userGrousPtr    = GetCurrentUserGroups().AsSpan();
+        var userGroups = GetCurrentUserGroups().AsSpan();
 
-        return userGrousPtr.Contains(groupId);
+        return userGroups.Contains(groupId);
     }
     
     /// <summary>
