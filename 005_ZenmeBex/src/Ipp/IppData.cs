@@ -84,24 +84,24 @@ internal class IppData
     private byte[] ToData(short codeOperationValue)
     {
         using var stream = new System.IO.MemoryStream();
-        var w = new IppWriter(stream);
-        w.Write(Version);
-        w.Write(codeOperationValue);
-        w.Write(RequestId);
+        var writer = new IppWriter(stream);
+        writer.Write(Version);
+        writer.Write(codeOperationValue);
+        writer.Write(RequestId);
 
         foreach (var group in IppConstants.AttributeGroups)
         {
             var headers = Headers.Where(e => e.Group == group).ToList();
             if (!headers.Any())
                 continue;
-            w.Write((byte)group);
+            writer.Write((byte)group);
             foreach (var attribute in headers)
             {
-                w.Write(attribute);
+                writer.Write(attribute);
             }
         }
 
-        w.Write((byte)0x03);
+        writer.Write((byte)IppAttributeGroup.EndOfAttributes);
         return stream.ToArray();
     }
 

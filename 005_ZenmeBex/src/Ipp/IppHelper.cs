@@ -24,12 +24,12 @@ internal class IppHelper
         var response = new IppData();
         try
         {
-            var r = new IppReader(stream);
-            var version = r.ReadInt16();
+            var reader = new IppReader(stream);
+            var version = reader.ReadInt16();
             if (version != 0x0100 && version != 0x0101 && version != 0x0200)
                 return response;
-            response.OperationId = r.ReadInt16();
-            response.RequestId = r.ReadInt32();
+            response.OperationId = reader.ReadInt16();
+            response.RequestId = reader.ReadInt32();
 
             var currentGroup = IppAttributeGroup.Unassigned0;
 
@@ -37,19 +37,19 @@ internal class IppHelper
             var name = string.Empty;
             do
             {
-                valueTag = r.ReadByte();
-                if (valueTag < 16)
+                valueTag = reader.ReadByte();
+                if (valueTag < IppConstants.AttributeGroupCount)
                 {
                     currentGroup = (IppAttributeGroup)valueTag;
                     continue;
                 }
                 var syntaxId = (IppAttributeSyntax)valueTag;
-                var pair = ReadValue(r, syntaxId);
+                var pair = ReadValue(reader, syntaxId);
 
                 name = string.IsNullOrEmpty(pair.Key) ? name : pair.Key;
 
                 response.AddAttribute(currentGroup, syntaxId, name, pair.Value);
-            } while (valueTag != 0x03);
+            } while (valueTag != (byte)IppAttributeGroup.EndOfAttributes);
         }
         catch (EndOfStreamException ex)
         {
@@ -59,33 +59,33 @@ internal class IppHelper
         return response;
     }
 
-    private static KeyValuePair<string, string> ReadValue(IppReader stream, IppAttributeSyntax syntax)
+    private static KeyValuePair<string, string> ReadValue(IppReader reader, IppAttributeSyntax syntax)
     {
-        var len = stream.ReadInt16();
+        var len = reader.ReadInt16();
         var buf = new byte[len];
-        stream.Read(buf, 0, buf.Length);
+        reader.Read(buf, 0, buf.Length);
         var name = System.Text.Encoding.ASCII.GetString(buf);
 
-        len = stream.ReadInt16();
+        len = reader.ReadInt16();
 
         string data;
         switch (syntax)
         {
             case IppAttributeSyntax.Boolean:
-                data = stream.ReadByte().ToString(System.Globalization.CultureInfo.InvariantCulture);
+                data = reader.ReadByte().ToString(System.Globalization.CultureInfo.InvariantCulture);
                 break;
             case IppAttributeSyntax.Integer:
             case IppAttributeSyntax.Enum:
-                data = stream.ReadInt32().ToString(System.Globalization.CultureInfo.InvariantCulture);
+                data = reader.ReadInt32().ToString(System.Globalization.CultureInfo.InvariantCulture);
                 break;
             case IppAttributeSyntax.RangeOfInteger:
-                var low = stream.ReadInt32().ToString(System.Globalization.CultureInfo.InvariantCulture);
-                var high = stream.ReadInt32().ToString(System.Globalization.CultureInfo.InvariantCulture);
+                var low = reader.ReadInt32().ToString(System.Globalization.CultureInfo.InvariantCulture);
+                var high = reader.ReadInt32().ToString(System.Globalization.CultureInfo.InvariantCulture);
                 data = $"{low}-{high}";
                 break;
             default:
                 buf = new byte[len];
-                stream.Read(buf, 0, buf.Length);
+                reader.Read(buf, 0, buf.Length);
                 data = System.Text.Encoding.UTF8.GetString(buf);
                 break;
         }

@@ -40,12 +40,12 @@ internal class IppReader
 
     public void Read(byte[] array, int idx, int length)
     {
-        var temp = 0;
-        while (temp < length)
+        var total = 0;
+        while (total < length)
         {
-            var oldTemp = temp;
-            temp += _stream.Read(array, idx + temp, length - temp);
-            if (oldTemp == temp)
+            var previousTotal = total;
+            total += _stream.Read(array, idx + total, length - total);
+            if (previousTotal == total)
             {
                 throw new EndOfStreamException();
             }

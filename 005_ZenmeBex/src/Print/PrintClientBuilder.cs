@@ -107,9 +107,9 @@ namespace ZenmeBex.Print
         /// Replaces the shared factory in LogManager, so other loggers it creates later are
         /// affected too. The builder's logger is re-created so it uses the new factory.
         /// </summary>
-        public PrintClientBuilder AddLogerFactory(ILoggerFactory _factory)
+        public PrintClientBuilder AddLoggerFactory(ILoggerFactory factory)
         {
-            LogManager.SetLoggerFactory(_factory);
+            LogManager.SetLoggerFactory(factory);
             _log = LogManager.CreateLogger<PrintClientBuilder>();
 
             return this;
@@ -188,14 +188,13 @@ namespace ZenmeBex.Print
             if (NetworkUtils.HasPortEnabled(_task.PrinterIp, 631))
             {
 
-                // The query is passed 5, presumably a limit for the capability request.
-                PrinterCapabilities cp = IppHelper.PrinterCapabilities(_task, 5);
+                PrinterCapabilities capabilities = IppHelper.PrinterCapabilities(_task, 5);
 
-                if (cp != null)
+                if (capabilities != null)
                 {
-                    _log.LogDebug(IppDebugInfo(cp));
+                    _log.LogDebug(IppDebugInfo(capabilities));
 
-                    var nonAuthEndpoints = cp.Endpoints.Where(e => !e.RequiresAuthentication);
+                    var nonAuthEndpoints = capabilities.Endpoints.Where(e => !e.RequiresAuthentication);
 
                     if (nonAuthEndpoints.Any())
                     {
@@ -224,26 +223,26 @@ namespace ZenmeBex.Print
             return false;
         }
 
-        private string IppDebugInfo(PrinterCapabilities cp)
+        private string IppDebugInfo(PrinterCapabilities capabilities)
         {
 
             var sb = new StringBuilder();
 
             sb.AppendLine(_task.PrinterIp);
 
-            if (cp != null)
+            if (capabilities != null)
             {
-                sb.AppendLine(cp.Name);
+                sb.AppendLine(capabilities.Name);
 
                 // Only a positive status adds a line. StatusReasons are joined with commas when
                 // there is no message text.
-                if (cp.Status > 0)
+                if (capabilities.Status > 0)
                 {
-                    var reason = string.IsNullOrEmpty(cp.StatusMessage) ? string.Join(",", cp.StatusReasons) : cp.StatusMessage;
-                    sb.Append(cp.Status).Append(": ").AppendLine(reason);
+                    var reason = string.IsNullOrEmpty(capabilities.StatusMessage) ? string.Join(",", capabilities.StatusReasons) : capabilities.StatusMessage;
+                    sb.Append(capabilities.Status).Append(": ").AppendLine(reason);
                 }
 
-                foreach (var endpoint in cp.Endpoints)
+                foreach (var endpoint in capabilities.Endpoints)
                 {
                     sb.Append(endpoint.Url).Append(": ").Append(endpoint.Port).Append(", ").Append(endpoint.IsSecure).Append(", ").Append(endpoint.RequiresAuthentication).AppendLine();
                 }

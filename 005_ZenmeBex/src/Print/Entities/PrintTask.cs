@@ -39,9 +39,9 @@ namespace ZenmeBex.Print.Entities
         {
             if (string.IsNullOrEmpty(ForceUri))
             {
-                var HttpsPort = PrinterVendorHelper.UseHttpsPortForIpps(Vendor) ? 443: 631;
+                var securePort = PrinterVendorHelper.UseHttpsPortForIpps(Vendor) ? 443: 631;
                 var httpProtocol = UseSecure ? "s" : string.Empty;
-                var port = UseSecure ? HttpsPort : 631;
+                var port = UseSecure ? securePort : 631;
 
                 return $"http{httpProtocol}://{PrinterIp}:{port}/ipp/print";
             }

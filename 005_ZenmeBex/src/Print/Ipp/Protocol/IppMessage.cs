@@ -66,7 +66,7 @@ public sealed class IppMessage
             var tag = reader.ReadByte();
             if (tag == EndOfAttributes)
                 return message;
-            if (tag < 0x10)
+            if (tag < IppConstants.AttributeGroupCount)
             {
                 group = new IppGroup(tag, new List<IppHeader>());
                 message.Groups.Add(group);
