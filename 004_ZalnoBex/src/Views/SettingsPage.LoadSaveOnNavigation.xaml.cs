@@ -8,11 +8,11 @@ public partial class SettingsPage
     {
         InitializeComponent();
         BindingContext = vm;
-        // Gives the view model a back-reference to this page so it can call FocusRefhreshButton.
+        // Gives the view model a back-reference to this page so it can call FocusRefreshButton.
         vm.Page = this;
     }
 
-    public void FocusRefhreshButton()
+    public void FocusRefreshButton()
     {
         RefreshButton.Focus();
     }
