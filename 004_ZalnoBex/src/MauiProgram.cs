@@ -109,7 +109,7 @@ public class MauiProgram {
         ConfigureCloudNodeHttpClient(services);
 
         services.AddTransient<ZenmeBex.Event.IEventBus, ZalnoBex.Event.Impl.EventBus>();
-        services.AddTransient<IFolderPicker>(sevices => FolderPicker.Default);
+        services.AddTransient<IFolderPicker>(sp => FolderPicker.Default);
         services.AddTransient<IDialogService, DialogService>();
         services.AddTransient<IClock, SystemClock>();
 

@@ -26,28 +26,28 @@ internal class NSApplicationBinding : NSObject, INSObjectFactory, INativeObject
     public static void InitializeButtons()
     {
         Selector sel = new Selector("standardWindowButton:");
-        var _windows = (NSArray)SharedApplication.PerformSelector(new Selector("windows"));
-        for (nuint i = 0; i < _windows.Count; i++)
+        var windows = (NSArray)SharedApplication.PerformSelector(new Selector("windows"));
+        for (nuint i = 0; i < windows.Count; i++)
         {
-            var item = _windows.ValueAt(i);
-            nint obj = item.Handle;
+            var item = windows.ValueAt(i);
+            nint windowHandle = item.Handle;
             // A window handle or a button handle may be null, so each one is checked before
             // messaging it.
-            if (obj != IntPtr.Zero)
+            if (windowHandle != IntPtr.Zero)
             {
-                nint closeButton = Bindings.IntPtr_objc_msgSend_UInt(obj, sel.Handle, 2);
-                if (closeButton != IntPtr.Zero)
+                nint zoomButton = Bindings.IntPtr_objc_msgSend_UInt(windowHandle, sel.Handle, 2);
+                if (zoomButton != IntPtr.Zero)
                 {
-                    Runtime.GetNSObject(closeButton)?.SetValueForKey(NSNumber.FromBoolean(false), new NSString("Enabled"));
+                    Runtime.GetNSObject(zoomButton)?.SetValueForKey(NSNumber.FromBoolean(false), new NSString("Enabled"));
                 }
 
-                nint zoomButton = Bindings.IntPtr_objc_msgSend_UInt(obj, sel.Handle, 0);
-                if (zoomButton != IntPtr.Zero)
+                nint closeButton = Bindings.IntPtr_objc_msgSend_UInt(windowHandle, sel.Handle, 0);
+                if (closeButton != IntPtr.Zero)
                 {
                     // Both target and action are replaced, so NSCallbackBinding.Instance must
                     // respond to hide: for the click to do anything.
-                    Bindings.Void_objc_msgSend_IntPtr(zoomButton, new Selector("setTarget:").Handle, NSCallbackBinding.Instance.Handle);
-                    Bindings.Void_objc_msgSend_IntPtr(zoomButton, new Selector("setAction:").Handle, NSCallbackBinding.HideSelector.Handle);
+                    Bindings.Void_objc_msgSend_IntPtr(closeButton, new Selector("setTarget:").Handle, NSCallbackBinding.Instance.Handle);
+                    Bindings.Void_objc_msgSend_IntPtr(closeButton, new Selector("setAction:").Handle, NSCallbackBinding.HideSelector.Handle);
                 }
             }
         }
@@ -82,7 +82,7 @@ internal class NSApplicationBinding : NSObject, INSObjectFactory, INativeObject
 
     public virtual void ActivateIgnoringOtherApps(bool flag)
     {
-        Bindings.Void_objc_msgSend_bool(Handle, new Selector("activateIgnoringOtherApps:").Handle, flag);
+        Bindings.Void_objc_msgSend_bool(Handle, ActivateIgnoringOtherAppsSelector.Handle, flag);
     }
 
     public static readonly Selector ActivateIgnoringOtherAppsSelector = new Selector("activateIgnoringOtherApps:");

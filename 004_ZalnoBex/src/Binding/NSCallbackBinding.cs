@@ -218,8 +218,8 @@ internal class NSCallbackBinding : NSObject
     {
         // Unlike the constructor's services, this one is looked up on every double click. A
         // missing service counts as signed out and leads to sign-in.
-        var authService = ServiceProvider.GetService<ILoginService>();
-        if (authService == null || !authService.IsLogged())
+        var loginService = ServiceProvider.GetService<ILoginService>();
+        if (loginService == null || !loginService.IsLogged())
         {
             _authService.NavigateToAuthenticationAsync(true);
         }

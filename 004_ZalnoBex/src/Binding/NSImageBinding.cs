@@ -28,11 +28,11 @@ public class NSImageBinding : NSObject
     }
 
     [Export("initWithContentsOfFile:")]
-    public virtual void InitWithContentsOfFile(IntPtr imagePathHandler)
+    public virtual void InitWithContentsOfFile(IntPtr imagePathHandle)
     {
         // init may return a different object than alloc did, so Handle is replaced with the
         // returned pointer; a zero result means the file could not be loaded.
-        Handle = Bindings.IntPtr_objc_msgSend_IntPtr(Handle, NSImageBinding.InitWithContentsOfFileSelector.Handle, imagePathHandler);
+        Handle = Bindings.IntPtr_objc_msgSend_IntPtr(Handle, NSImageBinding.InitWithContentsOfFileSelector.Handle, imagePathHandle);
     }
 #pragma warning restore CA1707, CS8618
 }

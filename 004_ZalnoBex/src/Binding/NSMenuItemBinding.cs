@@ -14,7 +14,7 @@ public class NSMenuItemBinding : NSObject
     public static readonly Selector SetTitleSelector = new("setTitle:");
     
 #pragma warning disable CS8618, CA1707
-    public NSMenuItemBinding(IntPtr handler) : base(handler)
+    public NSMenuItemBinding(IntPtr handle) : base(handle)
     {
     }
 
@@ -52,7 +52,7 @@ public class NSMenuItemBinding : NSObject
     public NSString? Title
     {
         [Export("setTitle:")]
-        set => Bindings.Void_objc_msgSend_IntPtr(Handle, NSMenuItemBinding.SetTitleSelector.Handle, ((NSObject)value!).Handle);
+        set => Bindings.Void_objc_msgSend_IntPtr(Handle, NSMenuItemBinding.SetTitleSelector.Handle, value!.Handle);
     }
 #pragma warning restore CA1707, CS8618
 }

@@ -15,10 +15,10 @@ public static class NSPrinterBinding
     /// <returns></returns>
     public static string[]? GetPrinterNames()
     {
-        var class_ptr = Class.GetHandle("NSPrinter");
-        var sel_printerNamesHandle = Selector.GetHandle("printerNames");
+        var printerClass = Class.GetHandle("NSPrinter");
+        var printerNamesSelector = Selector.GetHandle("printerNames");
         // printerNames is a class method, so the message goes to the NSPrinter class handle.
-        var array = Runtime.GetNSObject<NSArray>(Bindings.IntPtr_objc_msgSend(class_ptr, sel_printerNamesHandle));
+        var array = Runtime.GetNSObject<NSArray>(Bindings.IntPtr_objc_msgSend(printerClass, printerNamesSelector));
 
         // Returns null when no array object comes back. Otherwise the native names are converted
         // to managed strings.

@@ -64,13 +64,13 @@ public class NSStatusBar : NSObject
     /// <summary>
     /// Statuses the item with length.
     /// </summary>
-    /// <param name="pos">The pos.</param>
+    /// <param name="length">The length.</param>
     /// <returns></returns>
-    public virtual NSStatusItem StatusItemWithLength(NFloat pos)
+    public virtual NSStatusItem StatusItemWithLength(NFloat length)
     {
         // The length is a CGFloat, hence the nfloat send variant. It must be called on the
         // SystemStatusBar result, not on RUNTIME_INSTANCE. AppKit removes a status item that
         // nothing holds, so the caller must keep the result.
-        return new NSStatusItem(Runtime.GetNSObject(Bindings.IntPtr_objc_msgSend_nfloat(Handle, StatusItemWithLengthSelector.Handle, pos)).Handle);
+        return new NSStatusItem(Runtime.GetNSObject(Bindings.IntPtr_objc_msgSend_nfloat(Handle, StatusItemWithLengthSelector.Handle, length)).Handle);
     }
 }

@@ -29,9 +29,9 @@ public class NSStatusBarBinding : NSObject
     }
 
     [Export("statusItemWithLength:")]
-    public virtual NSStatusItemBinding StatusItemWithLength(nfloat pos) =>
+    public virtual NSStatusItemBinding StatusItemWithLength(nfloat length) =>
         new(ObjCRuntime.Runtime.GetNSObject(
-            Bindings.IntPtr_objc_msgSend_nfloat(Handle, NSStatusBarBinding.StatusItemWithLengthSelector.Handle, pos)
+            Bindings.IntPtr_objc_msgSend_nfloat(Handle, NSStatusBarBinding.StatusItemWithLengthSelector.Handle, length)
         ).Handle);
 #pragma warning restore CA1707, CS8618
 }

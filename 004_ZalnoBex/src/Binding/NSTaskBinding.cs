@@ -30,13 +30,13 @@ public class NSTaskBinding : NSObject
     public NSString? LaunchPath
     {
         [Export("setLaunchPath:")]
-        set => Bindings.Void_objc_msgSend_IntPtr(Handle, NSTaskBinding.SetLaunchPathSelector.Handle, ((NSObject)value!).Handle);
+        set => Bindings.Void_objc_msgSend_IntPtr(Handle, NSTaskBinding.SetLaunchPathSelector.Handle, value!.Handle);
     }
 
     public NSArray? Arguments
     {
         [Export("setArguments:")]
-        set => Bindings.Void_objc_msgSend_IntPtr(Handle, NSTaskBinding.SetArgumentsSelector.Handle, ((NSObject)value!).Handle);
+        set => Bindings.Void_objc_msgSend_IntPtr(Handle, NSTaskBinding.SetArgumentsSelector.Handle, value!.Handle);
     }
 
     public NSPipeBinding StandardOutput

@@ -96,13 +96,13 @@ public static class MacCatalystGroupsHelper
         {
             // Buffer sizes run 32, 64, 128 ... up to 16384; on success the count is updated to the
             // number of groups actually written.
-            var result = 32 << i;
-            var groups = new uint[result];
+            var count = 32 << i;
+            var groups = new uint[count];
             // -1 means the buffer was too small; the count passed in is reset each round by the
             // new size.
-            if (Libc.getgrouplist(unixUserName!, gid, groups, ref result) != -1)
+            if (Libc.getgrouplist(unixUserName!, gid, groups, ref count) != -1)
             {
-                return new ArraySegment<uint>(groups, 0, result);
+                return new ArraySegment<uint>(groups, 0, count);
             }
         }
 

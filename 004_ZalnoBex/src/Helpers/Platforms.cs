@@ -30,9 +30,9 @@ public static class Platforms
     {
         try
         {
-            if (ServiceProvider.GetService<IRouterService>() is { } _router)
+            if (ServiceProvider.GetService<IRouterService>() is { } router)
             {
-                await _router.ChangeLocation<SettingsPage>();
+                await router.ChangeLocation<SettingsPage>();
             }
         }
         catch (Exception e)
@@ -68,7 +68,7 @@ public static class Platforms
     {
         // Navigation is awaited first, so the window shows settings when it reappears.
         await OnMainWindowClosing();
-        if ((window.Handler?.PlatformView as MauiWinUIWindow) is { } winUIWindow)
+        if (window.Handler?.PlatformView is MauiWinUIWindow winUIWindow)
         {
             winUIWindow.AppWindow.Hide();
         }

@@ -43,7 +43,7 @@ public sealed partial class LoginViewModel : ObservableObject, IQueryAttributabl
         set
         {
             _email = value;
-            IsLoginButtonEnabled = CheckLoginButtonAvability();
+            IsLoginButtonEnabled = CheckLoginButtonAvailability();
             OnPropertyChanged(nameof(Email));
         }
     }
@@ -56,7 +56,7 @@ public sealed partial class LoginViewModel : ObservableObject, IQueryAttributabl
         set
         {
             _running = value;
-            IsLoginButtonEnabled = CheckLoginButtonAvability();
+            IsLoginButtonEnabled = CheckLoginButtonAvailability();
             OnPropertyChanged(nameof(Running));
         }
     }
@@ -81,7 +81,7 @@ public sealed partial class LoginViewModel : ObservableObject, IQueryAttributabl
                 _serverLocation = serverLocation;
                 SelectedServerHostname = serverLocation.ServerHostname;
             }
-            IsLoginButtonEnabled = CheckLoginButtonAvability();
+            IsLoginButtonEnabled = CheckLoginButtonAvailability();
         }
     }
 
@@ -140,7 +140,7 @@ public sealed partial class LoginViewModel : ObservableObject, IQueryAttributabl
     /// running. Because Email and Running both call this, it also blocks a second concurrent
     /// attempt.
     /// </summary>
-    private bool CheckLoginButtonAvability()
+    private bool CheckLoginButtonAvailability()
     {
         return !string.IsNullOrEmpty(Email) &&
                _emailRegex.IsMatch(Email) &&

@@ -125,13 +125,13 @@ public partial class ReloginViewModel : ObservableObject
     {
         // A single location built from the current base URI; only ServerHostname carries a value,
         // Id and DisplayName are empty.
-        ServerLocation targeServerLocations = new ServerLocation
+        ServerLocation targetServerLocation = new ServerLocation
         {
             Id = "",
             DisplayName = "",
             ServerHostname = CredentialManager.BaseUri.Authority
         };
 
-        return [targeServerLocations];
+        return [targetServerLocation];
     }
 }

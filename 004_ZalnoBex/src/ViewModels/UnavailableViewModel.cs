@@ -48,17 +48,17 @@ namespace ZalnoBex.ViewModels
 
                 // Exactly one entry is removed, so the result holds one slot fewer than the list.
                 var result = new InstalledPrinterWrapper[printers.Length - 1];
-                Span<InstalledPrinterWrapper> cache = result;
+                Span<InstalledPrinterWrapper> destination = result;
 
                 // Example: for ids [A, B, C] with B excluded, the index is 1. A is copied to slot
                 // 0 and C to slot 1, giving [A, C].
                 if (excludedIndex > 0)
                 {
-                    printers[..excludedIndex].CopyTo(cache);
+                    printers[..excludedIndex].CopyTo(destination);
                 }
                 if (excludedIndex < printers.Length)
                 {
-                    printers[(excludedIndex + 1)..].CopyTo(cache[excludedIndex..]);
+                    printers[(excludedIndex + 1)..].CopyTo(destination[excludedIndex..]);
                 }
                 return result;
             }

@@ -18,7 +18,7 @@ public partial class SettingsPage : ContentPage
     /// <summary>
     /// Despite the name, this focuses the folder entry.
     /// </summary>
-    public void FocusRefhreshButton()
+    public void FocusRefreshButton()
     {
         FolderEntry.Focus();
     }

@@ -25,7 +25,7 @@ namespace ZalnoBex.Callbacks.Impl
             _downloadDocumentsService = downloadDocumentsService;
         }
 
-        public void Callback(T t)
+        public void Callback(T eventObj)
         {
             if (!Running.Wait(0))
             {

@@ -21,7 +21,7 @@ namespace ZalnoBex.Callbacks.Impl
             _scheduledTasks = scheduledTasks;
         }
 
-        public void Callback(T t)
+        public void Callback(T eventObj)
         {
             foreach (var task in _scheduledTasks)
             {
@@ -50,7 +50,7 @@ namespace ZalnoBex.Callbacks.Impl
             _lifeCycleService = lifeCycleService;
         }
 
-        public void Callback(T t)
+        public void Callback(T eventObj)
         {
             Task.Run(_lifeCycleService.FinishSyncManagerAsync).GetAwaiter().GetResult();
         }
@@ -68,7 +68,7 @@ namespace ZalnoBex.Callbacks.Impl
             _lifeCycleService = lifeCycleService;
         }
 
-        public void Callback(T t)
+        public void Callback(T eventObj)
         {
             _lifeCycleService.FinishTray();
         }

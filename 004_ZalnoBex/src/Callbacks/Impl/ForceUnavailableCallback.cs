@@ -29,16 +29,16 @@ namespace ZalnoBex.Callbacks.Impl
         /// The event comes from the print queue's thread; the view model's properties are bound to
         /// the page, so the job is enqueued on the main thread. Failures are only logged.
         /// </summary>
-        public async void Callback(ForceUnavailableEvent t)
+        public async void Callback(ForceUnavailableEvent eventObj)
         {
             try
             {
-                await MainThread.InvokeOnMainThreadAsync(() => _viewModel.EnqueueJobAsync(t.Item, t.Resolver));
+                await MainThread.InvokeOnMainThreadAsync(() => _viewModel.EnqueueJobAsync(eventObj.Item, eventObj.Resolver));
                 await _routerService.Route<UnavailablePage>();
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "Failed to show the unavailable page for job {JobName}", t.Item.FileInfo.DisplayName);
+                _logger.LogError(ex, "Failed to show the unavailable page for job {JobName}", eventObj.Item.FileInfo.DisplayName);
             }
         }
     }

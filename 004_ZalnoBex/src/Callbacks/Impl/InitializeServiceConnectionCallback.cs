@@ -25,7 +25,7 @@ namespace ZalnoBex.Callbacks.Impl
             _ipcConnectionFactory = ipcConnectionFactory;
         }
 
-        public void Callback(StartEvent t)
+        public void Callback(StartEvent eventObj)
         {
             _ = Task.Run(async () =>
             {

@@ -20,15 +20,15 @@ namespace ZalnoBex.Callbacks.Impl
             _messageService = messageService;
         }
 
-        public void Callback(T t)
+        public void Callback(T eventObj)
         {
-            if (t.Title is null)
+            if (eventObj.Title is null)
             {
-                _messageService.SendMessage(t.Message, t.IsUrgent);
+                _messageService.SendMessage(eventObj.Message, eventObj.IsUrgent);
             }
             else
             {
-                _messageService.SendMessage(t.Message, t.Title, t.IsUrgent);
+                _messageService.SendMessage(eventObj.Message, eventObj.Title, eventObj.IsUrgent);
             }
         }
     }
@@ -47,7 +47,7 @@ namespace ZalnoBex.Callbacks.Impl
             _openWebPageService = openWebPageService;
         }
 
-        public async void Callback(T t)
+        public async void Callback(T eventObj)
         {
             try
             {
@@ -72,7 +72,7 @@ namespace ZalnoBex.Callbacks.Impl
             _infoService = infoService;
         }
 
-        public void Callback(T t)
+        public void Callback(T eventObj)
         {
             _infoService.LogAppInfo();
         }

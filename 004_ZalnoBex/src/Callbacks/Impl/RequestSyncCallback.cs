@@ -19,7 +19,7 @@ namespace ZalnoBex.Callbacks.Impl
         /// <summary>
         /// The event payload is ignored; only the arrival of the event matters.
         /// </summary>
-        public void Callback(T t)
+        public void Callback(T eventObj)
         {
             _lifeCycleService?.RequestSync();
         }

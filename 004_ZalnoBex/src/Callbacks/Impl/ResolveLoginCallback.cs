@@ -23,7 +23,7 @@ namespace ZalnoBex.Callbacks.Impl
         /// Returns to the dispatcher at the first await, so login resolution finishes after the
         /// callback has returned.
         /// </summary>
-        public async void Callback(T t)
+        public async void Callback(T eventObj)
         {
             try
             {

@@ -15,9 +15,9 @@ namespace ZalnoBex.Callbacks.Impl
         private readonly IRouterService _routerService;
         private readonly ILogger<RouteCallback<T>> _logger;
 
-        public RouteCallback(IRouterService routeService, ILogger<RouteCallback<T>> logger)
+        public RouteCallback(IRouterService routerService, ILogger<RouteCallback<T>> logger)
         {
-            _routerService = routeService;
+            _routerService = routerService;
             _logger = logger;
         }
 
@@ -25,15 +25,15 @@ namespace ZalnoBex.Callbacks.Impl
         /// Returns to the dispatcher at the first await, so callers cannot observe when routing
         /// completes.
         /// </summary>
-        public async void Callback(T t)
+        public async void Callback(T eventObj)
         {
             try
             {
-                await _routerService.Route(t.Route);
+                await _routerService.Route(eventObj.Route);
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "Routing to {Route} failed.", t.Route);
+                _logger.LogError(ex, "Routing to {Route} failed.", eventObj.Route);
             }
         }
     }

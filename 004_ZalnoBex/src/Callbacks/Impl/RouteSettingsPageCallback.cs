@@ -22,7 +22,7 @@ namespace ZalnoBex.Callbacks.Impl
         /// The settings page is initialised, flows refreshed and the run button updated before
         /// navigating, so the page shows current state when it appears.
         /// </summary>
-        public async void Callback(T t)
+        public async void Callback(T eventObj)
         {
             try
             {

@@ -16,7 +16,7 @@ namespace ZalnoBex.Callbacks.Impl
             _settingsService = settingsService;
         }
 
-        public void Callback(T t)
+        public void Callback(T eventObj)
         {
             _settingsService?.SaveConfig();
         }

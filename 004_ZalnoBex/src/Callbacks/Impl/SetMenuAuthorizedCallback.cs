@@ -18,7 +18,7 @@ namespace ZalnoBex.Callbacks.Impl
             _menuSupplier = menuSupplier;
         }
 
-        public void Callback(T t)
+        public void Callback(T eventObj)
         {
             // Items are fetched afresh on each event rather than cached.
             var items = _menuSupplier.GetMenuItems();

@@ -18,7 +18,7 @@ namespace ZalnoBex.Callbacks.Impl
             _menuSupplier = menuSupplier;
         }
 
-        public void Callback(T t)
+        public void Callback(T eventObj)
         {
             var items = _menuSupplier.GetMenuItems();
             _trayService.SetMenuItems(items);

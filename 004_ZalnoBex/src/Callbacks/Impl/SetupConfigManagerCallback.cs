@@ -21,7 +21,7 @@ namespace ZalnoBex.Callbacks.Impl
             _logger = logger;
         }
 
-        public async void Callback(T t)
+        public async void Callback(T eventObj)
         {
             try
             {

@@ -16,7 +16,7 @@ namespace ZalnoBex.Callbacks.Impl
             _lifeCycleService = lifeCycleService;
         }
 
-        public void Callback(T t)
+        public void Callback(T eventObj)
         {
             _lifeCycleService.SetupCredentialManager();
         }

@@ -28,7 +28,7 @@ namespace ZalnoBex.Callbacks.Impl
             _printServer = printServer;
         }
 
-        public void Callback(LoginSuccessEvent t)
+        public void Callback(LoginSuccessEvent eventObj)
         {
             var start = Task.Run(async () =>
             {

@@ -19,7 +19,7 @@ namespace ZalnoBex.Callbacks.Impl
             _printServer = printServer;
         }
 
-        public void Callback(T t)
+        public void Callback(T eventObj)
         {
             try
             {

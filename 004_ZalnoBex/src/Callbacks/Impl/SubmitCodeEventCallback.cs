@@ -15,7 +15,7 @@ namespace ZalnoBex.Callbacks.Impl
             _codeService = codeService;
         }
 
-        public void Callback(T t)
+        public void Callback(T eventObj)
         {
             _codeService.SubmitCodeView();
         }

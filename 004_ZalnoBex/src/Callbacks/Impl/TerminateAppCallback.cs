@@ -15,7 +15,7 @@ namespace ZalnoBex.Callbacks.Impl
             _terminateAppService = terminateAppService;
         }
 
-        public void Callback(T t)
+        public void Callback(T eventObj)
         {
             _terminateAppService?.TerminateApp();
         }

@@ -16,7 +16,7 @@ namespace ZalnoBex.Callbacks.Impl
             _loginService = loginService;
         }
 
-        public void Callback(T t)
+        public void Callback(T eventObj)
         {
             if (_loginService.IsLogged())
             {

@@ -20,7 +20,7 @@ namespace ZalnoBex.Callbacks.Impl
         /// SignOutEvent here is the ZalnoBex.Event.Impl type named in the base interface. Sign-out
         /// ends on a background task, and the window is closed on the main thread.
         /// </summary>
-        public void Callback(SignOutEvent t)
+        public void Callback(SignOutEvent eventObj)
         {
             MainThread.BeginInvokeOnMainThread(_printQueueService.HidePrintQueue);
         }

@@ -113,9 +113,6 @@ internal sealed class MacOsMicrosoftAuthProvider : IExternalAuthProvider
 
     private async Task<ExternalAuthResult> RedeemAuthCodeAsync(List<ServerLocation> targetServerLocations, string authCode, string codeVerifier, IProgress<ExternalAuthPhase> progress, CancellationToken cancellationToken)
     {
-        var httpClientFactory = _httpClientFactory;
-        var discoveryClient = _discoveryClient;
-
         // prepare a request to retrieve the id_token
         using var requestBody = new FormUrlEncodedContent(
         [
@@ -127,7 +124,7 @@ internal sealed class MacOsMicrosoftAuthProvider : IExternalAuthProvider
             new KeyValuePair<string, string>("code_verifier", codeVerifier)
         ]);
 
-        using var client = httpClientFactory.CreateClient();
+        using var client = _httpClientFactory.CreateClient();
 
         using var response = await client.PostAsync("https://login.microsoftonline.com/common/oauth2/v2.0/token", requestBody, cancellationToken).ConfigureAwait(false);
 
@@ -166,7 +163,7 @@ internal sealed class MacOsMicrosoftAuthProvider : IExternalAuthProvider
             // signal that we are authenticated with the external provider
             progress.Report(ExternalAuthPhase.ServerSignIn);
 
-            return await discoveryClient.SignInExternalAsync(targetServerLocations, username, "microsoft",
+            return await _discoveryClient.SignInExternalAsync(targetServerLocations, username, "microsoft",
                 responseObj.AccessToken).ConfigureAwait(false);
         }
 

@@ -280,24 +280,24 @@ public sealed class PrintQueueManager : IPrintQueueManager
     /// </summary>
     private sealed class JobResolver : IUnavailableJobResolver
     {
-        private readonly PrintQueueManager mgr;
-        private readonly uint id;
+        private readonly PrintQueueManager _manager;
+        private readonly uint _id;
 
         public JobResolver(PrintQueueManager manager, uint id)
         {
-            mgr = manager; 
-            this.id = id;
+            _manager = manager;
+            _id = id;
         }
 
-        public void RequeueForRetry() => mgr.RequeueForRetry(id);
+        public void RequeueForRetry() => _manager.RequeueForRetry(_id);
 
         public Task RedirectAsync(InstalledPrinter newPrinter)
-            => mgr.RedirectJobAsync(id, newPrinter);
+            => _manager.RedirectJobAsync(_id, newPrinter);
 
         public Task StashAsync(string directoryPath)
-            => mgr.StashJobAsync(id, directoryPath);
+            => _manager.StashJobAsync(_id, directoryPath);
 
         public ValueTask CancelAsync()
-            => mgr.DeleteItemAsync(id);
+            => _manager.DeleteItemAsync(_id);
     }
 }

@@ -133,10 +133,10 @@ internal sealed class LegacyDatabaseMigrator(
 	private static void MigrateDrivers(SQLiteConnection connection, IDriverInstallSession session)
 	{
 		// A driver id that is not a valid GUID throws here and aborts the whole migration.
-		foreach (var d in connection.Table<LegacyPrinterDriver>().Deferred())
+		foreach (var driver in connection.Table<LegacyPrinterDriver>().Deferred())
 		{
-			var id = Guid.Parse(d.Id);
-			session.SaveDriver(new InstalledDriver(id, d.Name, d.DisplayName, d.InfFileName));
+			var id = Guid.Parse(driver.Id);
+			session.SaveDriver(new InstalledDriver(id, driver.Name, driver.DisplayName, driver.InfFileName));
 		}
 	}
 

@@ -80,10 +80,10 @@ internal sealed class LocalPrinterInstallScope : IPrinterInstallScope
         // printer change is attempted.
         if (!printer.IsDriverless)
         {
-            string? driverInstall = await InstallDriverAsync(printer, cancellationToken);
-            if (driverInstall != null)
+            string? driverError = await InstallDriverAsync(printer, cancellationToken);
+            if (driverError != null)
             {
-                return PrinterInstallOutcome.Failure(driverInstall);
+                return PrinterInstallOutcome.Failure(driverError);
             }
         }
 

@@ -31,7 +31,7 @@ internal sealed class PrintQueueService : IPrintQueueService
 			var window = App.CreateSecondaryWindow(new PrintQueuePage(new PrintQueueViewModel(_printQueueManager)));
 			// Closing with the window's own button skips HidePrintQueue, so this handler clears
 			// the reference and the next show opens a new window.
-			window.Destroying += OnXButtonClicked;
+			window.Destroying += OnWindowDestroying;
 			_window = window;
 			Application.Current!.OpenWindow(window);
 		}
@@ -48,7 +48,7 @@ internal sealed class PrintQueueService : IPrintQueueService
 		}
 	}
 
-	private static void OnXButtonClicked(object? sender, EventArgs _)
+	private static void OnWindowDestroying(object? sender, EventArgs _)
 	{
 		lock (_lockObj)
 		{

@@ -630,8 +630,7 @@ internal sealed class PrinterSyncManager : IPrinterSyncManager
     {
       return;
     }
-    var notificationMessage = message;
-    _eventBus.Event(new MessageEvent(notificationMessage, isUrgent: true));
+    _eventBus.Event(new MessageEvent(message, isUrgent: true));
   }
 
   private void NotifySyncErrorPrinter(PrintSpooler printer, string errorMessage)

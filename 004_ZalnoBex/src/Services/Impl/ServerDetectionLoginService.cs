@@ -47,14 +47,14 @@ namespace ZalnoBex.Services.Impl
             ISingletonStore<EmailDTO> emailStore,
             IEventBus eventBus,
             ILogger<ServerDetectionLoginService> logger,
-            IDialogService popupService,
+            IDialogService dialogService,
             CodeViewModel codeViewModel,
             IDeviceIdentityProvider deviceIdentityProvider)
         {
             _emailStore = emailStore;
             _eventBus = eventBus;
             _logger = logger;
-            _dialogService = popupService;
+            _dialogService = dialogService;
             _codeViewModel = codeViewModel;
             _deviceIdentityProvider = deviceIdentityProvider;
         }

@@ -69,15 +69,14 @@ public class SettingsService : ISettingsService
 	public async Task RefreshFlows()
 	{
 		_settingsViewModel.IsRefreshEnabled = false;
-		_settingsPage.FocusRefhreshButton();
+		_settingsPage.FocusRefreshButton();
 
 		IList<ScanWorkflow>? result = null;
 		try
 		{
 			using var client = new OptimiCaptureClient(CredentialManager.BaseUri, null);
 			client.AuthenticationProvider = new AuthenticationProvider(client);
-			var pw = _settingsViewModel.WorkflowPassword;
-			result = await client.ScanWorkflows.ListAsync(pw);
+			result = await client.ScanWorkflows.ListAsync(_settingsViewModel.WorkflowPassword);
 		}
 		catch (ClientUnauthorizedException)
 		{
@@ -98,8 +97,8 @@ public class SettingsService : ISettingsService
 		flows.Clear();
 		// The placeholder "All" with Id -1 stays selected unless a loaded workflow matches the
 		// saved WorkflowId; with no saved id, 0 is used for the match.
-		var emptyFlow = new ScanWorkflow { Id = -1, Name = "All" };
-		flows.Add(emptyFlow);
+		var selectedFlow = new ScanWorkflow { Id = -1, Name = "All" };
+		flows.Add(selectedFlow);
 
 		if (result is not null)
 		{
@@ -107,14 +106,14 @@ public class SettingsService : ISettingsService
 			foreach (var model in result)
 			{
 				flows.Add(model);
-				if (model.Id == workflowId) emptyFlow = model;
+				if (model.Id == workflowId) selectedFlow = model;
 			}
 		}
 
-		_settingsViewModel.SelectedScanWorkflow = emptyFlow;
+		_settingsViewModel.SelectedScanWorkflow = selectedFlow;
 
 		_settingsViewModel.IsRefreshEnabled = true;
-		_settingsPage.FocusRefhreshButton();
+		_settingsPage.FocusRefreshButton();
 	}
 
 	/// <summary>

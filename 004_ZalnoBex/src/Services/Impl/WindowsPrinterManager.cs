@@ -465,10 +465,10 @@ public sealed class WmiException : Exception
             }
 
             var description = properties["Description"];
-            if (description != null && description.Value is string @string)
+            if (description != null && description.Value is string descriptionText)
             {
                 builder.Append(" - ");
-                builder.Append(@string);
+                builder.Append(descriptionText);
             }
         }
 
