@@ -140,7 +140,6 @@ internal sealed record DriverSettingsData(Guid DriverId, string SettingsId, stri
 
 internal sealed record PrintDriverData(Guid Id, string Name, string DisplayName, string? InfFileName);
 
-
 internal sealed record PrintData(List<PrintDriverData> Drivers, List<PrinterData> Printers, List<IppDataFileData> IppDataFiles,
     List<DriverSettingsData> DriverSettings);
 
